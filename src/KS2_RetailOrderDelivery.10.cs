@@ -12,12 +12,6 @@ namespace Torvoza.Kingshop.NewDal
     public partial class KS2_RetailOrderDelivery
     {
         /// <summary>
-        /// This builder is shared by every public method on the instance and is reset before each
-        /// query. It is never created in the code shown, and two calls running at once on the same
-        /// instance would corrupt each other's SQL.
-        /// </summary>
-        private StringBuilder sb;
-        /// <summary>
         /// Recalculates weight and FactPostFee for every order linked to the given SortingIDs. The
         /// table passed in must have SortingID and GoodsWeight columns. The steps run without a
         /// transaction, so a failure partway through leaves the earlier updates committed.

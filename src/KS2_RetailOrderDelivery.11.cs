@@ -16,8 +16,6 @@ namespace Torvoza.Kingshop.NewDal
     public partial class KS2_RetailOrderDelivery
     {
         #region 变量
-        private int intSizeCount = 0;
-        private StringBuilder sb;
         #endregion 变量
 
         #region 属性

@@ -12,31 +12,17 @@ using Torvoza.Fgs.DAL.Common;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Kingshop.Dal.Picking;
 
-using Torvoza.Kingshop.Dal.Tool;
+using Tool = Torvoza.Common.Dal;
+using Torvoza.Kingshop.Dal.RetailOrderProcess;
 
 namespace Torvoza.Kingshop.NewDal
 {
     /// <summary>
     /// 数据层：发货
     /// </summary>
-    public class KS2_RetailOrderDelivery
+    public partial class KS2_RetailOrderDelivery
     {
         #region 定义属性
-        /// <summary>
-        /// 尺码字段数
-        /// </summary>
-        private int SizeCount
-        {
-            // The value is fetched again on every read, not cached.
-            get
-            {
-                return Generic.GetMaxSizeCount();
-            }
-        }
-        /// <summary>
-        /// SQL拼接
-        /// </summary>
-        private StringBuilder sb;
         #endregion
 
         /// <summary>

@@ -9,7 +9,6 @@ using Torvoza.Kingshop.Dal.Interface;
 using Torvoza.Kingshop.Dal.RetailOrderProcess;
 using Torvoza.Kingshop.Commons;
 using System.Collections.Generic;
-using Torvoza.Kingshop.Dal.Tool;
 using System.Data.Common;
 using System.Linq;
 using Torvoza.Central;
@@ -18,12 +17,6 @@ namespace Torvoza.Kingshop.NewDal
 {
 	public partial class KS2_RetailOrderDelivery
 	{
-		/// <summary>
-		/// Buffer shared by methods of this instance. GetCentralDeliveryGoodsInfoByRetailOrderID
-		/// and GetDeliveryGoodsInfoForOnlineStatus clear and rebuild it, and the catch blocks log
-		/// whatever text it holds at that moment.
-		/// </summary>
-		StringBuilder sb;
 		#region GetDeliveryGoodsInfoByRetailOrderID 零售订单发货
 		/// <summary>
 		/// 零售订单发货

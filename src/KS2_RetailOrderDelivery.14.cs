@@ -16,7 +16,6 @@ namespace Torvoza.Kingshop.NewDal
     /// </summary>
     public partial class KS2_RetailOrderDelivery
     {
-        private StringBuilder sb;
 
         /// <summary>
         /// 根据零售订单号或者电商订单号等获取不同平台相同单号所有单的物流和物流单号信息(去除已发货的单)
@@ -73,7 +72,7 @@ namespace Torvoza.Kingshop.NewDal
             {
                 // With the Kingshop log identity the error is logged and rethrown. Otherwise it is
                 // wrapped in SqlMsgException together with the SQL text.
-                if (GlobalStaticVariable.LogIdentity == LogIdentityEnums.Kingshop )
+                if (GlobalStaticVariable.LogIdentity == LogIdentityEnums.kingshop )
                 {
                     Log.Instance.SaveLog("KS2_RetailOrderDelivery.GetDeliveryInfoByOrderID", ex, sb.ToString());
                 }
@@ -225,11 +224,11 @@ namespace Torvoza.Kingshop.NewDal
 
                 // Only a difference of exactly 0 means the whole order has shipped. Any negative
                 // value means some sibling order has not shipped yet.
-                return UstomConvert.ToInt16(obj) == 0;
+                return ConvertService.ConvertToInt(obj) == 0;
             }
             catch (Exception ex)
             {
-                if (GlobalStaticVariable.LogIdentity == LogIdentityEnums.Kingshop )
+                if (GlobalStaticVariable.LogIdentity == LogIdentityEnums.kingshop )
                 {
                     Log.Instance.SaveLog("KS2_RetailOrderDelivery.CheckingCompletelyDeliver", ex, sb.ToString());
                 }

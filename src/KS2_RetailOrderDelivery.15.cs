@@ -3,7 +3,6 @@ using GENDAL = Torvoza.Fgs.DAL;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using System.Text;
 using Torvoza.Fgs.DAL.Common;
-using Torvoza.Fgs.DAL.GoodsLabel;
 using Torvoza.Sms;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Central;
@@ -18,21 +17,10 @@ namespace Torvoza.Kingshop.NewDal
 	{
 		#region 变量
 		//单个款号记录的最长SIZE
-		private int _intSizeCount = -1;
-
-		//单个款号记录的最长SIZE
 		private int intSizeCount = GENDAL.Generic.GetMaxSizeCount();
 		//动态获得属性名称用的StringBuilder
 		private StringBuilder sb = new StringBuilder();
 
-		/// <summary>
-		/// 插件的类支持接口,使用插接口请使用该属性来给插件的类类型赋值
-		/// </summary>
-		public Type pluginType = null;
-		/// <summary>
-		/// 插件的对象支持接口,使用插接口请使用该属性来给插件的对象赋值
-		/// </summary>
-		public object pluginObject = null;
 		#endregion
 
 		/// <summary>

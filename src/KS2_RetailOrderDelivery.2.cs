@@ -8,6 +8,8 @@ using Torvoza.Core;
 using Torvoza.Common.Dal;
 using Torvoza.DataTableEx;
 using Torvoza.Fgs.DAL;
+using Torvoza.Kingshop.Commons;
+using Torvoza.Kingshop.Dal.RetailOrderProcess;
 
 namespace Torvoza.Kingshop.NewDal
 {
@@ -18,15 +20,6 @@ namespace Torvoza.Kingshop.NewDal
     public partial class KS2_RetailOrderDelivery
     {
         #region"构造数据库访问对象"
-        /// <summary>
-        /// This stays 0 in this class and is passed to SizeField when the size columns are built.
-        /// </summary>
-        int intSizeCount = 0;       //尺码字段数量
-        /// <summary>
-        /// This builder is shared by every step and cleared with Length = 0 before each statement.
-        /// The catch block logs its current text.
-        /// </summary>
-        StringBuilder sb = new StringBuilder();
         #endregion
 
         #region 组合查询-分页显示

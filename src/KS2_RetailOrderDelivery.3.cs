@@ -6,19 +6,11 @@ using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Core;
 using Torvoza.Common.Dal;
 using Torvoza.Fgs.DAL;
-using Torvoza.Kingshop.Dal.Sorting;
 
 namespace Torvoza.Kingshop.NewDal
 {
     public partial class KS2_RetailOrderDelivery
     {
-        /// <summary>
-        /// Size-column count passed to SizeField when building the per-size sum columns; it is
-        /// never assigned in this file, so it stays at its default unless set elsewhere in the
-        /// class.
-        /// </summary>
-        int intSizeCount;   //增加动态尺码表
-
         /// <summary>
         /// 配货出库用取得配货信息
         /// </summary>

@@ -8,9 +8,12 @@ using Torvoza.Common.Dal;
 using Torvoza.Core;
 using Torvoza.DataTableEx;
 using Torvoza.Fgs.DAL;
+using Torvoza.Kingshop.Commons;
+using Torvoza.Kingshop.Dal.Picking;
 
 namespace Torvoza.Kingshop.NewDal
 {
+    using Commons = Torvoza.Common.Dal.Commons;
     public partial class KS2_RetailOrderDelivery
     {
         /// <summary>

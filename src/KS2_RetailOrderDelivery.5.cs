@@ -13,11 +13,6 @@ namespace Torvoza.Kingshop.NewDal
 {
     public partial class KS2_RetailOrderDelivery
     {
-        /// <summary>
-        /// Shared buffer reused by every query in CalcAndSaveSharing; each use clears it first, so
-        /// calls on one instance must not overlap.
-        /// </summary>
-        StringBuilder sb;
 
         /// <summary>
         /// 计算并保存这张单子的分摊金额

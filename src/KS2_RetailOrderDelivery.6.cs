@@ -5,7 +5,8 @@ using Microsoft.Practices.EnterpriseLibrary.Data;
 using System.Data;
 using Torvoza.Core;
 using Torvoza.Fgs.DAL;
-using Torvoza.Kingshop.Dal.Tool;
+using Torvoza.Common.Dal;
+using Tool = Torvoza.Common.Dal;
 using Torvoza.Kingshop.Dal.Interface;
 
 namespace Torvoza.Kingshop.NewDal

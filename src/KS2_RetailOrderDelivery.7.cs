@@ -9,7 +9,6 @@ using System.Data.SqlClient;
 using Torvoza.Core;
 using Torvoza.Common.Dal;
 using Torvoza.DataTableEx;
-using Torvoza.Fgs.DAL.GoodsLabel;
 using Torvoza.Kingshop.Dal.Picking;
 using Torvoza.Fgs.DAL.Common;
 using Torvoza.Kingshop.Commons;
@@ -18,7 +17,6 @@ namespace Torvoza.Kingshop.NewDal
 {
     public partial class KS2_RetailOrderDelivery
     {
-        private StringBuilder sb;
 
         /// <summary>
         /// 记账

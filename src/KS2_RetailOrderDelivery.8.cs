@@ -11,9 +11,7 @@ namespace Torvoza.Kingshop.NewDal
 {
     public partial class KS2_RetailOrderDelivery
     {
-        int intSizeCount = 0;
 
-        StringBuilder sb;
 
         /// <summary>
         /// Returns one row per goods/colour/length/size whose outbound quantity exceeds what the

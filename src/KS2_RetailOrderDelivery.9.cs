@@ -7,7 +7,6 @@ using Microsoft.Practices.EnterpriseLibrary.Data;
 using System.Data;
 using Torvoza.Kingshop.Dal.Interface;
 using PluginManager;
-using Torvoza.Fgs.Sql;
 using Torvoza.Kingshop.NewDal;
 using Torvoza.Common.Dal;
 using Torvoza.Fgs.DAL;
@@ -19,8 +18,6 @@ namespace Torvoza.Kingshop.NewDal
 {
     public partial class KS2_RetailOrderDelivery
     {
-        private int intSizeCount;                   //尺码个数
-        private StringBuilder sb;
 
         #region 调用API获取对应发货的数据
         /// <summary>

@@ -8,6 +8,7 @@ using Torvoza.Core;
 using Torvoza.Common.Dal;
 using Torvoza.DataTableEx;
 using Torvoza.Fgs.DAL;
+using Torvoza.Kingshop.Commons;
 
 namespace Torvoza.Kingshop.NewDal
 {
@@ -30,9 +31,7 @@ namespace Torvoza.Kingshop.NewDal
             }
         }
 
-        private int intSizeCount =0;
         
-        private StringBuilder sb = new StringBuilder();
 
         /// <summary>
         /// Returns the number of sorting records that match the conditions and the user's seller
