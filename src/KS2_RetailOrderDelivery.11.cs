@@ -311,7 +311,7 @@ namespace Torvoza.Kingshop.NewDal
                         cmdDelivery.Connection = conn;
                         db.AddInParameter(cmdDelivery, "DeliveryID", DbType.AnsiString, DeliveryID);
                         DataSet dsDelivery = db.ExecuteDataSet(cmdDelivery);
-                        ds.Tables.Add(dsDelivery.Tables[0]);
+                        ds.Tables.Add(dsDelivery.Tables[0].Copy());
                         ds.Tables[0].TableName = "Delivery";
                     }
                     #endregion
@@ -384,7 +384,7 @@ namespace Torvoza.Kingshop.NewDal
                         cmdDetail.Connection = conn;
                         db.AddInParameter(cmdDetail, "DeliveryID", DbType.AnsiString, DeliveryID);
                         DataSet dsDetail = db.ExecuteDataSet(cmdDetail);
-                        ds.Tables.Add(dsDetail.Tables[0]);
+                        ds.Tables.Add(dsDetail.Tables[0].Copy());
                         ds.Tables[1].TableName = "DeliveryDetail";
                     }
                     #endregion

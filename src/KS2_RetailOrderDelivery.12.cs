@@ -91,7 +91,7 @@ namespace Torvoza.Kingshop.NewDal
                         Tool.Tool.ExecuteNonQueryForLog(cmd);
                     }
 
-                    sb.AppendLine("");
+                    sb.Length = 0;
                     sb.AppendLine("SELECT DISTINCT B.RetailOrderID, A.EOrderID, A.BuyerNo, A.ReceiverName, A.ReceiverState, A.ReceiverCity, A.ReceiverDistrict, A.ReceiverStreet, A.ReceiverAddress");
                     sb.AppendLine("FROM KS2_RetailOrder A");
                     sb.AppendLine("INNER JOIN KS2_RetailOrderGoods B ON A.RetailOrderID = B.RetailOrderID");

@@ -582,7 +582,7 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("    , B.Long");
                     // The sorting detail stores sizes as columns. intSizeCount decides how many
                     // size columns are summed here.
-                    sb.AppendLine(SizeField.GetSizeSinglSumField(intSizeCount, "B.", ""));
+                    sb.AppendLine("    , " + SizeField.GetSizeSinglSumField(intSizeCount, "B.", ""));
                     sb.AppendLine("    , E.RetailOrderID");
                     sb.AppendLine("    , E.SortingID");
                     sb.AppendLine(" INTO [" + tTableNameTemp + "]");
