@@ -178,7 +178,10 @@ namespace SqlServerOnPostgres
             return Regex.IsMatch(s, "^[a-z_][a-z0-9_$]*$") && !Reserved.Contains(s) ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
-        public static string TableName(SchemaObjectName name) => Name(name.BaseIdentifier.Value);
+        // Only INFORMATION_SCHEMA keeps its schema: PostgreSQL has the same standard views.
+        public static string TableName(SchemaObjectName name) =>
+            (string.Equals(name.SchemaIdentifier?.Value, "INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase) ? "information_schema." : "")
+            + Name(name.BaseIdentifier.Value);
 
         /// <summary>The T-SQL text of a fragment, for error messages.</summary>
         public string Source(TSqlFragment f) =>
