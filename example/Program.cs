@@ -6,7 +6,7 @@ namespace Example
 {
     /// <summary>
     /// The library's example: shows an order's picking lists and refund count from the database in
-    /// App.config. Usage: Example.exe RetailOrderID
+    /// App.config, then ships the picking lists. Usage: Example.exe RetailOrderID
     /// </summary>
     public static class Program
     {
@@ -25,6 +25,7 @@ namespace Example
                 Console.WriteLine("  {0}  customer {1}  weight {2}", row["SortingID"], row["KSCustomer_ID"], row["GoodsWeight"]);
             }
             Console.WriteLine("Refunded or waiting goods lines: {0}", delivery.GetRefundInfo(args[0]));
+            Console.WriteLine("Shipping: {0}", delivery.AddDelivery(sortings.DataSet, "admin"));
             return 0;
         }
     }
