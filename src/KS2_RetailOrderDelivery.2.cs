@@ -482,8 +482,7 @@ namespace Torvoza.Kingshop.NewDal
                     // is worked out again in the order query below.
                     sb.AppendLine(" SELECT a.RetailOrderID,a.SortingID,koa.ExpressNo,1 GoodsWeight,koa.LogisticsID,l.LogisticsName");
                     sb.AppendLine("       ,b.Goods_no,c.ColorID,c.Long");
-                    // intSizeCount is never changed in this class, so the value 0 is always passed
-                    // here.
+                    // intSizeCount holds Generic.GetMaxSizeCount(), the largest size count in use.
                     sb.AppendLine("," + SizeField.GetSizeSinglSumField(intSizeCount, "c."));     //根据尺码多少返回尺码数量字段
                     sb.AppendLine(" INTO " + tempHZTable);//汇总
                     // SortingDetail is inner joined, so a sorting with no detail rows is dropped
