@@ -263,11 +263,11 @@ namespace Torvoza.Kingshop.NewDal
             sb.AppendLine("     LEFT JOIN KS2_Options D ON B.KSCustomer_ID = D.KSCustomer_ID AND D.[KEY] = 'KS2_RefundGoodsCanSorting'");
             sb.AppendLine(" WHERE EXISTS(SELECT 1 FROM [" + tbRetailOrder + "] CA WHERE A.RetailOrderID = CA.RetailOrderID)");
             // Refunded lines are left out, and so are lines waiting for seller agreement, unless
-            // KS2_RefundGoodsCanSorting is 1. Platform 27 lines are always kept. The OR binds
+            // KS2_RefundGoodsCanSorting is '1' or 'TRUE'. Platform 27 lines are always kept. The OR binds
             // outside the refund conditions but inside the outer parentheses, so the customer
             // filter still applies.
             sb.AppendLine(" AND (ISNULL(A.RefundStatus,'') <> 'SUCCESS'");
-            sb.AppendLine(" AND (ISNULL(A.RefundStatus,'') <> 'WAIT_SELLER_AGREE' OR ISNULL(D.DATA, 0) = 1)  OR B.PlatformID=27)");
+            sb.AppendLine(" AND (ISNULL(A.RefundStatus,'') <> 'WAIT_SELLER_AGREE' OR D.DATA IN ('1', 'TRUE'))  OR B.PlatformID=27)");
             sb.AppendLine("   AND B.Customer_ID = @Customer_ID");
             sb.AppendLine(" GROUP BY A.Goods_No, A.ColorID, A.Long,A.Size");
 
