@@ -59,7 +59,7 @@ create table ks2_retailorder (retailorderid varchar(50) primary key, eorderid va
   receiveraddress varchar, receivermobile varchar(50), receiverphone varchar(50), receivernameencrypt varchar, receiveraddressencrypt varchar,
   receivernamestringindex varchar, receivermobilestringindex varchar, receiverphonestringindex varchar,
   heavy numeric(18,2), factpostfee numeric(18,2), weighedtime timestamp, isweighed boolean, isjitx boolean, islock boolean, ismerge boolean,
-  issplit boolean, isfx boolean, ismanual boolean, prioritydelivery boolean, qualitycheckflag boolean, deliverytodoor boolean, barcode varchar(50));
+  issplit boolean, isfx boolean, ismanual boolean, prioritydelivery boolean, qualitycheckflag boolean, deliverytodoor boolean);
 create table ks2_retailordergoods (autoid varchar(36) primary key default gen_random_uuid()::text, retailorderid varchar(50), goods_no varchar(50),
   colorid varchar(50), long varchar(50), size varchar(50), barcode varchar(50), quantity int, discount numeric(18,4), totalfee numeric(18,2),
   discountprice numeric(18,2), refundstatus varchar(50), eordergoodsid varchar(50), webbarcodenum varchar(50), webgoodsnum varchar(50),

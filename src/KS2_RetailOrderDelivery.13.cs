@@ -176,7 +176,7 @@ namespace Torvoza.Kingshop.NewDal
                                         ,{"卖家备注","a.SellerRemark"}
                                         ,{"货品","b.Goods_No"}
                                         ,{"货品名称","g.Goods_Name"}
-                                        ,{"条形码","(SELECT TOP 1 barcode FROM BarCode bar WHERE bar.Barcode = a.Barcode)"}
+                                        ,{"条形码","(SELECT TOP 1 barcode FROM BarCode bar WHERE bar.Barcode = b.Barcode)"}
                                         ,{"数量","ISNULL(b.Quantity,0)"}
                                         ,{"内长","b.Long"}
                                         ,{"颜色编号","b.ColorID"}
