@@ -167,6 +167,18 @@ create table charges (charge_no varchar(50), customer_id varchar(50), charge_dat
   retailorderid varchar(50), billid varchar(50), billtype int);
 create table chargesgoodslist (id varchar(36) primary key, charge_no varchar(50), goods_no varchar(50), colorid varchar(50), long varchar(50), size varchar(50),
   quantity int, unitprice numeric(18,2), discountprice numeric(18,2), amount numeric(18,2));
+-- AddDelivery's freight charge takes MAX(Charge_No)+n in its transaction, its sharing charges pn_GetMaxBillIdByCustomerID on a
+-- connection of its own that can't see those rows before commit: so each insert raises sequence billidseen_<table>_<prefix>
+-- (seen by every session at once, committed or not) to the number's digits, and the procedure numbers after it
+create sequence billidseen_charges_f minvalue 0 start 0;
+create function ks_billidseen() returns trigger language plpgsql as $$
+declare id varchar := to_jsonb(new) ->> tg_argv[0]; n varchar := substr(id, length(tg_argv[1]) + 1);
+  s regclass := format('billidseen_%s_%s', tg_table_name, lower(tg_argv[1]))::regclass;
+begin
+  if id like tg_argv[1] || '%' and n ~ '^[0-9]{1,18}$' and n::bigint > coalesce(pg_sequence_last_value(s), 0) then perform setval(s, n::bigint); end if;
+  return null;
+end $$;
+create trigger charges_billidseen after insert on charges for each row execute function ks_billidseen('charge_no', 'F');
 create table message (id varchar(50) primary key, sendtime timestamp, msgtype varchar(50), senduser varchar(50), msgtext text, moduleid varchar(50),
   billprimarykey varchar(50), billno varchar(50), groupmsg boolean);
 create table vipgradechangelist (vip varchar(50), oldvipgrade varchar(50), newvipgrade varchar(50), changedate timestamp, checkid varchar(50), remark varchar);
@@ -362,16 +374,19 @@ begin
     deliveryid, coalesce(salecustomer_id, ''), coalesce(sendwarehouse_no, '')));
 end $$;
 
--- reserves billidcount numbers prefix+zone(3)+6 digits after the largest in tablename.fieldname and billidreserve; maxbillid = the first (customer_id unused)
+-- reserves billidcount numbers prefix+zone(3)+6 digits after the largest in tablename.fieldname, billidreserve and billidseen_*; maxbillid = the first (customer_id unused)
 create procedure pn_getmaxbillidbycustomerid(prefix varchar, tablename varchar, fieldname varchar, customer_id varchar default '',
   inout maxbillid varchar default null, billidcount integer default 1) language plpgsql as $$
 declare zone varchar := coalesce((select o.data from options o where o.name = 'Zone'), ''); tab varchar := lower(tablename); tablemax varchar; reserved varchar; base varchar;
+  seq regclass := to_regclass(format('billidseen_%s_%s', lower(tablename), lower(prefix))); seen varchar;
 begin
   if length(zone) < 3 then zone := rpad(zone, 3, '0'); end if;
   execute format('select max(%I) from %I where %I like $1', lower(fieldname), tab, lower(fieldname)) into tablemax using prefix || zone || '%';
   insert into billidreserve values (prefix, tab, null) on conflict do nothing;
   select r.maxbillid into reserved from billidreserve r where r.prefix = pn_getmaxbillidbycustomerid.prefix and r.tablename = tab for update;
-  base := greatest(prefix || zone || '000000', tablemax, case when reserved like prefix || zone || '%' then reserved end);
+  if seq is not null then seen := prefix || lpad(pg_sequence_last_value(seq)::text, length(zone) + 6, '0'); end if;
+  base := greatest(prefix || zone || '000000', tablemax, case when reserved like prefix || zone || '%' then reserved end,
+    case when seen like prefix || zone || '%' then seen end);
   maxbillid := get_maxbillid(prefix, base, 1);
   update billidreserve r set maxbillid = get_maxbillid(r.prefix, base, greatest(billidcount, 1)) where r.prefix = pn_getmaxbillidbycustomerid.prefix and r.tablename = tab;
 end $$;
