@@ -8,18 +8,6 @@ namespace Tests
     /// <summary>Small helpers shared by the check tests (job 5).</summary>
     internal static class CheckSeed
     {
-        /// <summary>A one-column table RetailOrderID with the given orders, as the callers hand it.</summary>
-        public static DataTable Orders(params string[] retailOrderIds)
-        {
-            var table = new DataTable();
-            table.Columns.Add("RetailOrderID");
-            foreach (string id in retailOrderIds)
-            {
-                table.Rows.Add(id);
-            }
-            return table;
-        }
-
         /// <summary>An order of store KS02 in warehouse W01, order status 2, operator status 3, then the columns set given.</summary>
         public static void Order(string retailOrderId, string set = "")
         {
@@ -120,10 +108,10 @@ namespace Tests
                 + " insert into sortinggoods (sortinggoodsid, sortingid, goods_no, quantity) values ('P20101', 'P201', 'G001', 1), ('P20102', 'P201', 'G002', 1);"
                 + " insert into sortingdetail (sortinggoodsid, colorid, long, s2, s3) values ('P20101', '01', '', 1, null), ('P20102', '01', '', null, 1)");
 
-            Assert.True(delivery.CheckIsSortingWithRetailOrderMatch(CheckSeed.Orders("R0001", "R0002"), out string msg));
+            Assert.True(delivery.CheckIsSortingWithRetailOrderMatch(TestDatabase.Ids("RetailOrderID", "R0001", "R0002").Tables[0], out string msg));
             Assert.Equal("", msg);
 
-            Assert.False(delivery.CheckIsSortingWithRetailOrderMatch(CheckSeed.Orders("R0001", "R201"), out msg));
+            Assert.False(delivery.CheckIsSortingWithRetailOrderMatch(TestDatabase.Ids("RetailOrderID", "R0001", "R201").Tables[0], out msg));
             string[] lines = Lines(msg);
             Assert.Equal("购买数量和配货数量不一致:", lines[0]);
             Assert.Equal(new[]
@@ -140,12 +128,12 @@ namespace Tests
             CheckSeed.Order("R211", "warehouse_no = ''");
             TestDatabase.Sql("insert into ks2_retailordergoods (autoid, retailorderid, goods_no, colorid, long, size, quantity) values ('A211', 'R211', 'G001', '01', '', 'S', 1)");
 
-            Assert.False(delivery.CheckIsSortingWithRetailOrderMatch(CheckSeed.Orders("R0003", "R211", "R0002"), out DataTable noMatch, out string msg));
+            Assert.False(delivery.CheckIsSortingWithRetailOrderMatch(TestDatabase.Ids("RetailOrderID", "R0003", "R211", "R0002").Tables[0], out DataTable noMatch, out string msg));
 
             Assert.Equal("订单“R0003”无配货单", msg.TrimEnd());
             DataRow row = Assert.Single(noMatch.Rows.Cast<DataRow>());
             Assert.Equal(new object[] { "R0003", "无配货单" }, row.ItemArray);
-            Assert.True(delivery.CheckIsSortingWithRetailOrderMatch(CheckSeed.Orders("R211"), out noMatch, out msg));
+            Assert.True(delivery.CheckIsSortingWithRetailOrderMatch(TestDatabase.Ids("RetailOrderID", "R211").Tables[0], out noMatch, out msg));
             Assert.Empty(noMatch.Rows);
         }
 
@@ -160,10 +148,10 @@ namespace Tests
                 + " insert into sortinggoods (sortinggoodsid, sortingid, goods_no, quantity) values ('P22101', 'P221', 'G002', 1);"
                 + " insert into sortingdetail (sortinggoodsid, colorid, long, s2) values ('P22101', '01', '', 1)");
 
-            Assert.True(delivery.CheckIsSortingWithRetailOrderMatch(CheckSeed.Orders("R221"), out DataTable noMatch, out string msg));
+            Assert.True(delivery.CheckIsSortingWithRetailOrderMatch(TestDatabase.Ids("RetailOrderID", "R221").Tables[0], out DataTable noMatch, out string msg));
 
             CheckSeed.StoreOption("KS2_RefundGoodsCanSorting", "TRUE");
-            Assert.False(delivery.CheckIsSortingWithRetailOrderMatch(CheckSeed.Orders("R221"), out noMatch, out msg));
+            Assert.False(delivery.CheckIsSortingWithRetailOrderMatch(TestDatabase.Ids("RetailOrderID", "R221").Tables[0], out noMatch, out msg));
             DataRow row = Assert.Single(noMatch.Rows.Cast<DataRow>());
             Assert.Equal(new object[] { "R221", "订单[R221] 配货单[P221] 货号[G001] 颜色[01] 内长[] 尺码[S] 购买数量1 配货数量0" }, row.ItemArray);
         }
@@ -307,8 +295,7 @@ namespace Tests
         {
             SeedOrder("631", "SUCCESS");
             SeedOrder("632", "WAIT_SELLER_AGREE");
-            var ds = new DataSet();
-            ds.Tables.Add(CheckSeed.Orders("R0001", "R631", "R632", "R0003"));
+            DataSet ds = TestDatabase.Ids("RetailOrderID", "R0001", "R631", "R632", "R0003");
 
             var result = delivery.CheckOfflineRefunseStatus(ds);
 

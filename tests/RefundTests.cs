@@ -36,15 +36,6 @@ insert into ks2_sortingtemp select retailorderid, autoid, 'P{id}' from ks2_retai
             TestDatabase.Sql(sql.ToString());
         }
 
-        internal static DataTable Orders(params string[] ids)
-        {
-            var table = new DataTable();
-            table.Columns.Add("RetailOrderID");
-            foreach (string id in ids)
-                table.Rows.Add(id);
-            return table;
-        }
-
         private static string[] Texts(DataTable table, string format) => table.Rows.Cast<DataRow>().Select(r => string.Format(format, r.ItemArray)).OrderBy(s => s).ToArray();
 
         [Fact]
@@ -52,7 +43,7 @@ insert into ks2_sortingtemp select retailorderid, autoid, 'P{id}' from ks2_retai
         {
             SeedOrder("L1", 3, null, true, ("G00101S", 2, "SUCCESS", false), ("G00201M", 1, null, false));
             SeedOrder("L2", 3, null, true, ("G00101L", 1, null, false));
-            DataTable rows = delivery.GetSortingTempRefundData(Orders("L1", "L2")).Tables[0];
+            DataTable rows = delivery.GetSortingTempRefundData(TestDatabase.Ids("RetailOrderID", "L1", "L2").Tables[0]).Tables[0];
             Assert.Equal(new[] { "L1 G001 G00101S XL1" }, Texts(rows, "{0} {1} {2} {3}"));
         }
 
@@ -61,7 +52,7 @@ insert into ks2_sortingtemp select retailorderid, autoid, 'P{id}' from ks2_retai
         {
             SeedOrder("W1", 3, null, true, ("G00101S", 2, "SUCCESS", false), ("G00201M", 1, "SUCCESS", false));
             SeedOrder("W2", 3, null, true, ("G00101S", 1, "SUCCESS", false), ("G00201M", 1, null, false));
-            DataTable rows = delivery.GetWholeOrderRefundData(Orders("W1", "W2")).Tables[0];
+            DataTable rows = delivery.GetWholeOrderRefundData(TestDatabase.Ids("RetailOrderID", "W1", "W2").Tables[0]).Tables[0];
             Assert.Equal(new[] { "W1" }, Texts(rows, "{0}"));
         }
 
@@ -69,7 +60,7 @@ insert into ks2_sortingtemp select retailorderid, autoid, 'P{id}' from ks2_retai
         public void StrippingLeavesTheRemainingSizesNotesItAndDropsEmptiedRows()
         {
             SeedOrder("U1", 3, null, true, ("G00101S", 2, "SUCCESS", false), ("G00101M", 1, null, false), ("G00101L", 1, "SUCCESS", false), ("G00201L", 1, "SUCCESS", false));
-            delivery.UpdateSortingGoodsByRefund(Orders("U1"));
+            delivery.UpdateSortingGoodsByRefund(TestDatabase.Ids("RetailOrderID", "U1").Tables[0]);
             Assert.Equal(new[] { "PU1G001 1 01 0 1 0" }, Texts(TestDatabase.Rows(
                 "select g.sortinggoodsid, g.quantity, d.colorid, d.s1, d.s2, d.s3 from sortinggoods g join sortingdetail d on d.sortinggoodsid = g.sortinggoodsid where g.sortingid = 'PU1'"), "{0} {1} {2} {3} {4} {5}"));
             Assert.Equal(new[] { "U1-2" }, Texts(TestDatabase.Rows("select kbautoid from ks2_sortingtemp where retailorderid = 'U1'"), "{0}"));
@@ -84,8 +75,8 @@ insert into ks2_sortingtemp select retailorderid, autoid, 'P{id}' from ks2_retai
             SeedOrder("S2", 1, "T1", false, ("G00201S", 1, "SUCCESS", false), ("G00201M", 1, "WAIT_SELLER_AGREE", false), ("G00102S", 1, null, true));
             SeedOrder("W3", 3, null, true, ("G00101S", 1, "SUCCESS", false), ("G00102S", 1, null, true));
             SeedOrder("W4", 3, null, true, ("G00101S", 1, "WAIT_SELLER_AGREE", false));
-            Assert.Equal(new[] { "T1 G001 G00102M XT1" }, Texts(delivery.GetSortingTempRefundData(Orders("T1", "W4")).Tables[0], "{0} {1} {2} {3}"));
-            Assert.Equal(new[] { "W3" }, Texts(delivery.GetWholeOrderRefundData(Orders("T1", "W3", "W4")).Tables[0], "{0}"));
+            Assert.Equal(new[] { "T1 G001 G00102M XT1" }, Texts(delivery.GetSortingTempRefundData(TestDatabase.Ids("RetailOrderID", "T1", "W4").Tables[0]).Tables[0], "{0} {1} {2} {3}"));
+            Assert.Equal(new[] { "W3" }, Texts(delivery.GetWholeOrderRefundData(TestDatabase.Ids("RetailOrderID", "T1", "W3", "W4").Tables[0]).Tables[0], "{0}"));
         }
 
         [Fact]
@@ -94,7 +85,7 @@ insert into ks2_sortingtemp select retailorderid, autoid, 'P{id}' from ks2_retai
             SeedOrder("T2", 3, null, true, ("G00101S", 1, "SUCCESS", false), ("G00201M", 1, null, false), ("G00102M", 1, null, true));
             SeedOrder("S3", 1, "T2", false, ("G00101L", 1, "SUCCESS", false), ("G00102M", 1, null, true));
             SeedOrder("W5", 3, null, true, ("G00101S", 1, "SUCCESS", false));
-            delivery.UpdateSortingGoodsByRefund(Orders("T2", "W5"), "剔除");
+            delivery.UpdateSortingGoodsByRefund(TestDatabase.Ids("RetailOrderID", "T2", "W5").Tables[0], "剔除");
             Assert.Equal(new[] { "PT2G002 1 01 0 1 0", "PW5G001 1 01 1 0 0" }, Texts(TestDatabase.Rows("select g.sortinggoodsid, g.quantity, d.colorid, coalesce(d.s1, 0), coalesce(d.s2, 0), coalesce(d.s3, 0)"
                 + " from sortinggoods g join sortingdetail d on d.sortinggoodsid = g.sortinggoodsid where g.sortingid in ('PT2', 'PW5')"), "{0} {1} {2} {3} {4} {5}"));
             Assert.Equal(new[] { "T2-2", "W5-1" }, Texts(TestDatabase.Rows("select kbautoid from ks2_sortingtemp where retailorderid in ('T2', 'W5')"), "{0}"));
@@ -123,8 +114,7 @@ insert into ks2_sortingtemp select retailorderid, autoid, 'P{id}' from ks2_retai
             RefundedGoodsTests.SeedOrder("F2", 2, null, true, ("G00101S", 1, "SUCCESS", false));
             // Not refunding, yet picked: the final query's OR branch (12.cs) returns every picked input order at status 3.
             RefundedGoodsTests.SeedOrder("F3", 3, null, true, ("G00101S", 1, null, false));
-            var input = new DataSet();
-            input.Tables.Add(RefundedGoodsTests.Orders("F1", "F2", "F3"));
+            DataSet input = TestDatabase.Ids("RetailOrderID", "F1", "F2", "F3");
             DataTable rows = new KS2_RetailOrderDelivery().GetRefundOrders(input).Tables["KS2_ApplyRefundOrders"];
             Assert.Equal(new[] { "F1 EF1 bF1 nF1", "F3 EF3 bF3 nF3" }, rows.Rows.Cast<DataRow>().Select(r => $"{r["RetailOrderID"]} {r["EOrderID"]} {r["BuyerNo"]} {r["ReceiverName"]}").OrderBy(s => s));
             Assert.Equal(new[] { "F1 0 True 0 0 0 0 还原 AutoSYSTEM", "F2 2 False 1 1 1 1 ", "F3 0 True 0 0 0 0 还原 AutoSYSTEM" }, TestDatabase.Rows(@"select o.retailorderid, o.operatorstatusid, o.islock,

@@ -58,23 +58,6 @@ insert into ks2_logisticskdncode values ('SF', 'KDN-SF');
 insert into ks2_options values ('KS01', 'KS2_AccessThridPartType', '2');");
         }
 
-        private static DataTable Table(params string[] columns)
-        {
-            var table = new DataTable();
-            foreach (string column in columns.Take(1))
-                table.Columns.Add(column);
-            foreach (string value in columns.Skip(1))
-                table.Rows.Add(value);
-            return table;
-        }
-
-        private static DataSet Set(DataTable table)
-        {
-            var ds = new DataSet();
-            ds.Tables.Add(table);
-            return ds;
-        }
-
         /// <summary>The values of one column, sorted and comma-joined.</summary>
         private static string Column(DataTable table, string column) =>
             string.Join(",", table.Rows.Cast<DataRow>().Select(r => Convert.ToString(r[column])).OrderBy(s => s, StringComparer.Ordinal));
@@ -86,7 +69,7 @@ insert into ks2_options values ('KS01', 'KS2_AccessThridPartType', '2');");
         public void UploadDataOfPlainMergedAndPlatform8Orders()
         {
             // Y2 has shipped (status 5) and is left out
-            DataSet api = delivery.CallAPI(Set(Table("RetailOrderID", "R0001", "M1", "R8", "R0003", "Y2")));
+            DataSet api = delivery.CallAPI(TestDatabase.Ids("RetailOrderID", "R0001", "M1", "R8", "R0003", "Y2"));
             Assert.Equal("M1,R0001,R0003", Column(api.Tables[0], "RetailOrderID"));
             DataRow plain = api.Tables[0].Select("RetailOrderID = 'R0001'").Single();
             Assert.Equal(("T1001", "SF", "SF001", 1, "张三", "顺丰速运", "95338"), ((string)plain["EOrderID"], (string)plain["LogisticsID"],
@@ -95,7 +78,7 @@ insert into ks2_options values ('KS01', 'KS2_AccessThridPartType', '2');");
             Assert.Equal("AMZSF", api.Tables[1].Rows[0]["LogisticsID"]);
             Assert.Equal("T2001:M1,T2002:M1", string.Join(",", api.Tables[2].Rows.Cast<DataRow>().Select(r => r["EOrderID"] + ":" + r["MergeRetailOrderID"]).OrderBy(s => s)));
 
-            DataSet data = delivery.GetDeliveryData(Table("RetailOrderID", "R0001", "M1", "R8"));
+            DataSet data = delivery.GetDeliveryData(TestDatabase.Ids("RetailOrderID", "R0001", "M1", "R8").Tables[0]);
             DataTable orders = data.Tables["KS2_RetailOrder"];
             Assert.Equal("M1,R0001", Column(orders, "RetailOrderID"));
             Assert.Equal("T2001,T2002", orders.Select("RetailOrderID = 'M1'")[0]["EOrderID"]);
@@ -193,7 +176,7 @@ insert into ks2_options values ('KS01', 'KS2_AccessThridPartType', '2');");
             Assert.Equal("S1:T2001:G00101M:1:0,S1:T2001:G00201L:1:0,S2:T2002:G00102S:2:0", string.Join(",", merged.Rows.Cast<DataRow>()
                 .Select(r => string.Join(":", r["RetailOrderID"], r["EOrderID"], r["BarCode"], r["Quantity"], r["SendStatus"])).OrderBy(s => s)));
 
-            Assert.Equal("V1:KS01", string.Join(",", delivery.GetVipRetailOrderID(Set(Table("SortingID", "PV1", "PV2", "P700000001"))).Rows
+            Assert.Equal("V1:KS01", string.Join(",", delivery.GetVipRetailOrderID(TestDatabase.Ids("SortingID", "PV1", "PV2", "P700000001")).Rows
                 .Cast<DataRow>().Select(r => r["RetailOrderID"] + ":" + r["KSCustomer_ID"])));
 
             TestDatabase.Sql("update warehouse set qmstorecode = 'QM01' where warehouse_no = 'W01'; insert into exchange_storerecord values ('KS02', 'C02', 'SHOP9')");

@@ -35,14 +35,6 @@ namespace Tests
                   values ('{orderId}', '{goods}', '{colorId}', '', '{size}', {quantity}, {(refundStatus == null ? "null" : "'" + refundStatus + "'")})");
         }
 
-        public static DataSet Ids(string column, params string[] ids)
-        {
-            var ds = new DataSet();
-            ds.Tables.Add().Columns.Add(column, typeof(string));
-            foreach (string id in ids) ds.Tables[0].Rows.Add(id);
-            return ds;
-        }
-
         /// <summary>The rows as "a|b|c" lines, sorted.</summary>
         public static string[] Lines(DataTable table, params string[] columns)
         {
@@ -67,7 +59,7 @@ namespace Tests
                 insert into sortingdetail (sortinggoodsid, colorid, long, s1, s2, s3) values ('P70000000200002', '01', '', 1, null, 2)");
             StockCase.PickingList("P7OTHER", "W01", false, "G002", "01", 5, 0, 0);
 
-            var result = delivery.GetDeliveryGoods(StockCase.Ids("SortingID", "P700000001", "P700000002"));
+            var result = delivery.GetDeliveryGoods(TestDatabase.Ids("SortingID", "P700000001", "P700000002"));
 
             Assert.Equal(new[]
             {
@@ -110,7 +102,7 @@ namespace Tests
             StockCase.Stock("W11IN2", "W11", "G001", "01", 9, 0, 0, date: "localtimestamp + interval '2 days'");
             StockCase.PickingList("P11", "W11", false, "G001", "01", 2, 3, 0);
 
-            DataTable result = delivery.GetCheckStockResult(StockCase.Ids("SortingID", "P11", "P700000001"));
+            DataTable result = delivery.GetCheckStockResult(TestDatabase.Ids("SortingID", "P11", "P700000001"));
 
             // S: stock to today 3 - 2 = 1 (the later receipt not counted) for 2 out; M: 5 for 3; W01 has 10 of each
             Assert.Equal(new[] { "W11|G001|T恤|01|黑色||S|1|2|-1" }, StockCase.Lines(result, WarehouseColumns));
@@ -127,7 +119,7 @@ namespace Tests
             StockCase.PickingList("P12", "W12", false, "G002", "01", 0, 4, 0);
             StockCase.PickingList("P12OTHER", "W12", false, "G002", "01", 0, 5, 0);
             StockCase.PickingList("P12SHIPPED", "W12", true, "G002", "01", 0, 50, 0);
-            DataSet sortings = StockCase.Ids("SortingID", "P12");
+            DataSet sortings = TestDatabase.Ids("SortingID", "P12");
 
             // mode 0: stock 10 covers the 4 out
             Assert.Empty(delivery.GetCheckStockResult(sortings).Rows);
@@ -156,7 +148,7 @@ namespace Tests
             StockCase.StoreOrder("R11", "C11", "KS01", "G001", "02", "L", 3);
             StockCase.StoreOrder("R11", "C11", "KS01", "G001", "02", "M", 4);
 
-            DataTable result = delivery.GetCheckCustomerStockResult(StockCase.Ids("RetailOrderID", "R11", "R0001"));
+            DataTable result = delivery.GetCheckCustomerStockResult(TestDatabase.Ids("RetailOrderID", "R11", "R0001"));
 
             // L: store stock 2 for 3 ordered (usable 2 - 3 = -1); M: 4 for 4
             Assert.Equal(new[] { "C11|G001|T恤|02|白色||L|2|3|-1" }, StockCase.Lines(result, StoreColumns));
@@ -164,7 +156,7 @@ namespace Tests
             // Cust_ReCalcStockType "0": the ledger alone, orders not held, only a negative stock is short (L: 2 - 4 = -2)
             TestDatabase.Sql("insert into customeroptions values ('C11', 'Cust_ReCalcStockType', '0')");
             StockCase.Stock("C11OUT", "C11", "G001", "02", 0, 0, -4, store: true);
-            result = delivery.GetCheckCustomerStockResult(StockCase.Ids("RetailOrderID", "R11"));
+            result = delivery.GetCheckCustomerStockResult(TestDatabase.Ids("RetailOrderID", "R11"));
             Assert.Equal(new[] { "C11|G001|L|1|3" }, StockCase.Lines(result, "店铺编号", "Goods_No", "Size", "ImportQty", "CurrentQty"));
         }
 
@@ -175,8 +167,8 @@ namespace Tests
             StockCase.PickingList("P12W02", "W02", false, "G001", "01", 5, 0, 0);
             StockCase.StoreOrder("R12C12", "C12", "KS01", "G001", "01", "S", 5);
 
-            Assert.Empty(delivery.GetCheckStockResult(StockCase.Ids("SortingID", "P12W02")).Rows);
-            Assert.Empty(delivery.GetCheckCustomerStockResult(StockCase.Ids("RetailOrderID", "R12C12")).Rows);
+            Assert.Empty(delivery.GetCheckStockResult(TestDatabase.Ids("SortingID", "P12W02")).Rows);
+            Assert.Empty(delivery.GetCheckCustomerStockResult(TestDatabase.Ids("RetailOrderID", "R12C12")).Rows);
         }
 
         [Fact]
@@ -185,7 +177,7 @@ namespace Tests
             TestDatabase.Sql("insert into customer values ('C13', '自营', 1, false, 'C00'); insert into ks2_customer (kscustomer_id, customer_id) values ('KS13', 'C13')");
             StockCase.StoreOrder("R13", "C13", "KS13", "G002", "01", "S", 1, "WAIT_SELLER_AGREE");
             StockCase.StoreOrder("R13", "C13", "KS13", "G002", "01", "M", 1, "SUCCESS");
-            DataSet orders = StockCase.Ids("RetailOrderID", "R13");
+            DataSet orders = TestDatabase.Ids("RetailOrderID", "R13");
 
             Assert.Empty(delivery.GetCheckCustomerStockResult(orders).Rows);
 
@@ -206,8 +198,8 @@ namespace Tests
             StockCase.StoreOrder("R14", "C14", "KS01", "G001", "02", "S", 1);
             StockCase.StoreOrder("R14", "C14", "KS01", "G001", "02", "M", 1);
 
-            Assert.Equal(new[] { "W14|G001|S|0|1" }, StockCase.Lines(delivery.GetCheckStockResult(StockCase.Ids("SortingID", "P14")), "仓库编号", "Goods_No", "Size", "ImportQty", "CurrentQty"));
-            Assert.Equal(new[] { "C14|G001|S|0|1" }, StockCase.Lines(delivery.GetCheckCustomerStockResult(StockCase.Ids("RetailOrderID", "R14")), "店铺编号", "Goods_No", "Size", "ImportQty", "CurrentQty"));
+            Assert.Equal(new[] { "W14|G001|S|0|1" }, StockCase.Lines(delivery.GetCheckStockResult(TestDatabase.Ids("SortingID", "P14")), "仓库编号", "Goods_No", "Size", "ImportQty", "CurrentQty"));
+            Assert.Equal(new[] { "C14|G001|S|0|1" }, StockCase.Lines(delivery.GetCheckCustomerStockResult(TestDatabase.Ids("RetailOrderID", "R14")), "店铺编号", "Goods_No", "Size", "ImportQty", "CurrentQty"));
         }
     }
 }

@@ -39,6 +39,19 @@ namespace Tests
             }
         }
 
+        /// <summary>A DataSet of one table with one column of the given values, as callers hand ids in.</summary>
+        public static DataSet Ids(string column, params string[] values)
+        {
+            var ds = new DataSet();
+            DataTable table = ds.Tables.Add();
+            table.Columns.Add(column);
+            foreach (string value in values)
+            {
+                table.Rows.Add(value);
+            }
+            return ds;
+        }
+
         public static object Scalar(string sql)
         {
             DataTable table = Rows(sql);
