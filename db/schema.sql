@@ -133,7 +133,7 @@ create table billidreserve (prefix varchar(10), tablename varchar(50), maxbillid
 create table goodslabel (labelno varchar(50) primary key, labelstatus int, customer_id varchar(50), warehouse_no varchar(50), position int);
 create table goodslabelbill (labelno varchar(50), accbilltype varchar(50), accbillno varchar(50), cartonmark varchar(50), updatetime timestamp, scantime timestamp);
 
--- shop receipts (type 1 = channel receipt; shoptinid is not unique in random-id mode)
+-- shop receipts (type 1 = channel receipt)
 create table shoptin (shoptinid varchar(50), deliveryid varchar(50), tinshop varchar(50), tin_date timestamp, operator varchar(50), remark text,
   fmwarehouse_no varchar(50), type int, posted boolean, postuser varchar(50), posteddate timestamp, input_date timestamp, manual_id varchar(50));
 create table shoptingoods (shoptingoodsid varchar(50), shoptinid varchar(50), goods_no varchar(50), unitprice numeric(18,2), quantity int, balanceprice numeric(18,2));

@@ -35,7 +35,7 @@ namespace Torvoza.Kingshop.NewDal
             // DefaultCheckCustomer_ID is null, empty or only spaces.
             sb.AppendLine("SELECT DISTINCT ID=IDENTITY(INT,1,1),A.DeliveryId,CASE WHEN RTRIM(ISNULL(C.DefaultCheckCustomer_ID,'')) = '' THEN KCA.Customer_Id ELSE C.DefaultCheckCustomer_ID END AS TinShop,CAST(CONVERT(VARCHAR(10),GETDATE(),23) AS DateTime) AS Tin_Date");
             sb.AppendLine("	,@Operator AS Operator,CAST(A.Remark AS VARCHAR(8000)) AS Remark,A.Warehouse_No AS FMWarehouse_No,1 AS [Type]");
-            sb.AppendLine("	,A.Posted,@Operator AS PostUser,A.PostedDate,GETDATE() AS Input_Date,A.RetailOrderID Manual_ID");
+            sb.AppendLine("	,A.Posted,@Operator AS PostUser,A.PostedDate,GETDATE() AS Input_Date,A.RetailOrderID Manual_ID" + (bAutoRandomCheckID ? ",'I' + LEFT(NEWID(),5) + LEFT(NEWID(),4) AS MaxID" : ""));
             sb.AppendLine("INTO [" + tbShopTin + "]");
             sb.AppendLine("FROM Delivery A");
             sb.AppendLine("INNER JOIN [" + tbSortingID + "] B ON A.SortingID=B.SortingID");
@@ -76,14 +76,8 @@ namespace Torvoza.Kingshop.NewDal
 
             if (bAutoRandomCheckID)
             {
-                using (cmd = db.GetSqlStringCommand("SELECT 'I' + LEFT(NEWID(),5) + LEFT(NEWID(),4) MaxID"))
-                {
-                    cmd.Connection = conn;
-                    cmd.Transaction = trans;
-                    // NEWID is read once here and quoted as a literal, so this same value goes
-                    // into every statement and every row of tbShopTin below.
-                    sShopTinID = string.Format("'{0}'",ConvertService.ConvertToString(cmd.ExecuteScalar()));
-                }
+                // Each receipt has its own random ID, made with its row of tbShopTin.
+                sShopTinID = "sti.MaxID";
             }
             else
             {

@@ -116,14 +116,18 @@ namespace Tests
             TestDatabase.Sql(@"update options set data = '1' where name = 'KS_AutoRandomCheckID';
                 insert into ks2_options values ('KS01', 'KS2_DeliveryBuildShopCheck', 'TRUE'); insert into retailpayment values ('XJ', true);");
 
-            Assert.Equal("OK", Ship("R0001"));
+            Assert.Equal("OK", Ship("R0001", "R0002"));
 
-            Assert.Matches("^I[0-9A-F]{9}\\|D700000001\\|C01$", Rows("select shoptinid, deliveryid, tinshop from shoptin").Single());
+            string[] receipts = Rows("select shoptinid, deliveryid, tinshop from shoptin order by deliveryid");
+            Assert.Matches("^I[0-9A-F]{9}\\|D700000001\\|C01$", receipts[0]);
+            Assert.Matches("^I[0-9A-F]{9}\\|D700000002\\|C01$", receipts[1]);
+            Assert.Equal(2, Rows("select distinct shoptinid from shoptin").Length);
+            Assert.Equal(3, Rows("select distinct shoptingoodsid from shoptingoods").Length);
             string checkId = Rows("select checkid from \"check\" where customer_id = 'C01' and manual_id = 'R0001'").Single();
             Assert.Matches("^K[0-9A-F]{9}$", checkId);
             Assert.Equal(new[] { checkId + "00001|G001|2|100.00|2", checkId + "00002|G002|1|200.00|" },
                 Rows("select g.checkgoodsid, goods_no, quantity, balanceprice, s1 from checkgoods g join checkdetail d using (checkgoodsid) where checkid = '" + checkId + "' order by 1"));
-            Assert.Equal(new[] { checkId + "|XJ|400.00" }, Rows("select checkid, paymentid, paymoney from checkpay"));
+            Assert.Equal(new[] { checkId + "|XJ|400.00" }, Rows("select checkid, paymentid, paymoney from checkpay where checkid = '" + checkId + "'"));
             Assert.Empty(Rows("select * from checkl"));
         }
 
