@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Core;
+using Torvoza.Fgs.DAL;
 
 namespace Torvoza.Common.Dal
 {
@@ -18,7 +19,7 @@ namespace Torvoza.Common.Dal
         /// </summary>
         public static int GetSizeCount()
         {
-            return Torvoza.Fgs.DAL.Generic.GetMaxSizeCount();
+            return Generic.GetMaxSizeCount();
         }
 
         /// <summary>
@@ -44,22 +45,8 @@ namespace Torvoza.Common.Dal
         /// </summary>
         public static bool ExistProcParam(string procName, string paramName)
         {
-            return ExistRoutine("SELECT COUNT(1) FROM INFORMATION_SCHEMA.PARAMETERS P INNER JOIN INFORMATION_SCHEMA.ROUTINES R ON P.SPECIFIC_NAME = R.SPECIFIC_NAME"
-                + " WHERE R.ROUTINE_NAME LIKE @Name AND P.PARAMETER_NAME LIKE '%' + @Param", procName, paramName);
-        }
-
-        internal static bool ExistRoutine(string sql, string name, string param)
-        {
-            Database db = DatabaseService.NewDatabase();
-            using (DbConnection conn = db.CreateConnection())
-            using (DbCommand cmd = db.GetSqlStringCommand(sql))
-            {
-                conn.Open();
-                cmd.Connection = conn;
-                db.AddInParameter(cmd, "Name", DbType.AnsiString, name);
-                db.AddInParameter(cmd, "Param", DbType.AnsiString, param);
-                return ConvertService.ConvertToInt(cmd.ExecuteScalar()) > 0;
-            }
+            return ConvertService.ConvertToInt(Generic.Scalar("SELECT COUNT(1) FROM INFORMATION_SCHEMA.PARAMETERS P INNER JOIN INFORMATION_SCHEMA.ROUTINES R ON P.SPECIFIC_NAME = R.SPECIFIC_NAME"
+                + " WHERE R.ROUTINE_NAME LIKE @Name AND P.PARAMETER_NAME LIKE '%' + @Param", "Name", procName, "Param", paramName)) > 0;
         }
 
         public static string VerticalTohorizontal(Database db, DbConnection conn, string table, string pivotColumn, Dictionary<string, string> valueColumns)

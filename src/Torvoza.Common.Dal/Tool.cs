@@ -17,28 +17,12 @@ namespace Torvoza.Common.Dal
         /// </summary>
         public static int ExecuteNonQueryForLog(this DbCommand cmd)
         {
-            try
-            {
-                return cmd.ExecuteNonQuery();
-            }
-            catch (System.Exception ex)
-            {
-                Log.Instance.SaveLog("Tool.ExecuteNonQueryForLog", ex, cmd.CommandText);
-                throw;
-            }
+            return Logged("Tool.ExecuteNonQueryForLog", cmd, cmd.ExecuteNonQuery);
         }
 
         public static object ExecuteScalarForLog(DbCommand cmd)
         {
-            try
-            {
-                return cmd.ExecuteScalar();
-            }
-            catch (System.Exception ex)
-            {
-                Log.Instance.SaveLog("Tool.ExecuteScalarForLog", ex, cmd.CommandText);
-                throw;
-            }
+            return Logged("Tool.ExecuteScalarForLog", cmd, cmd.ExecuteScalar);
         }
 
         /// <summary>
@@ -46,15 +30,7 @@ namespace Torvoza.Common.Dal
         /// </summary>
         public static DataSet ExecuteQueryForLog(Database db, DbCommand cmd, DbTransaction trans)
         {
-            try
-            {
-                return trans == null ? db.ExecuteDataSet(cmd) : db.ExecuteDataSet(cmd, trans);
-            }
-            catch (System.Exception ex)
-            {
-                Log.Instance.SaveLog("Tool.ExecuteQueryForLog", ex, cmd.CommandText);
-                throw;
-            }
+            return Logged("Tool.ExecuteQueryForLog", cmd, () => trans == null ? db.ExecuteDataSet(cmd) : db.ExecuteDataSet(cmd, trans));
         }
 
         public static void CreateIndex(Database db, DbConnection conn, StringBuilder sb, string table, string column)
@@ -92,7 +68,20 @@ namespace Torvoza.Common.Dal
 
         public static bool ExistsProcedure(string name)
         {
-            return Commons.ExistRoutine("SELECT COUNT(1) FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_TYPE = 'PROCEDURE' AND ROUTINE_NAME LIKE @Name", name, "");
+            return ConvertService.ConvertToInt(Torvoza.Fgs.DAL.Generic.Scalar("SELECT COUNT(1) FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_TYPE = 'PROCEDURE' AND ROUTINE_NAME LIKE @Name", "Name", name)) > 0;
+        }
+
+        private static T Logged<T>(string source, DbCommand cmd, System.Func<T> execute)
+        {
+            try
+            {
+                return execute();
+            }
+            catch (System.Exception ex)
+            {
+                Log.Instance.SaveLog(source, ex, cmd.CommandText);
+                throw;
+            }
         }
 
         /// <summary>
