@@ -43,7 +43,7 @@ namespace Torvoza.Kingshop.NewDal
                     var dtablename2 = DatabaseService.NewTempTableName();
                     // Both temp tables are loaded from the same input table, Tables[0], which must
                     // have a RetailOrderID column. The first filters the sorting query below. The
-                    // second feeds the OR branch of the final query.
+                    // second keeps the final query to the input orders.
                     var table1 = DatabaseService.DataTableToSqlTmpTable(db, conn, dsRetailOrder.Tables[0]);
                     Tool.Tool.CreateClusteredIndex(db, conn, sb, table1, "RetailOrderID");
                     var table2 = DatabaseService.DataTableToSqlTmpTable(db, conn, dsRetailOrder.Tables[0]);
@@ -108,9 +108,7 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("AND (ISNULL(A.OperatorStatusID,0) = 3");
                     sb.AppendLine("AND KO.Data IN ('1-自动锁单', '2-自动同意退款')");
                     sb.AppendLine("AND ISNULL(B.RefundStatus, '') IN ('WAIT_SELLER_AGREE', 'WAIT_BUYER_RETURN_GOODS', 'WAIT_SELLER_CONFIRM_GOODS', 'SUCCESS'))");
-                    // Because of this OR, every input order that survived the join is returned,
-                    // whether or not the refund branch matched.
-                    sb.AppendLine("OR( EXISTS (SELECT 1 FROM [" + table2 + "] T WHERE A.RetailOrderID = T.RetailOrderID))");
+                    sb.AppendLine("AND( EXISTS (SELECT 1 FROM [" + table2 + "] T WHERE A.RetailOrderID = T.RetailOrderID))");
                     DataSet myDS = null;
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {

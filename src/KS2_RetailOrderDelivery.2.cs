@@ -540,9 +540,9 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("       , koa.OperatorStatusID, koa.OrderStatusID, koa.IsLock");
                     sb.AppendLine("FROM " + tempMXTable + " a INNER JOIN KS2_RetailOrder koa ON a.RetailOrderID=koa.RetailOrderID ");
                     sb.AppendLine("                         INNER JOIN (");
-                    // Heavry is summed over all barcodes of one goods key. Two barcodes of the
-                    // same size weighing 0.5 each give 1.0 per unit.
-                    sb.AppendLine("                             SELECT CA.RetailOrderID, CA.Goods_No, CA.ColorID, CA.Long, CA.Size, SUM(CB.Heavry) Heavry");
+                    // Heavry is the unit weight of one goods key, taken once however many
+                    // lines carry it.
+                    sb.AppendLine("                             SELECT CA.RetailOrderID, CA.Goods_No, CA.ColorID, CA.Long, CA.Size, MAX(CB.Heavry) Heavry");
                     // A line counts as refunding unless its status is empty, SELLER_REFUSE_BUYER
                     // or CLOSED. MAX in the order query flags the whole order if any line is
                     // refunding.

@@ -905,9 +905,7 @@ namespace Torvoza.Kingshop.NewDal
                     cmd.Connection = cn;
                     cmd.Transaction = tr;
                     db.AddInParameter(cmd, "Date", DbType.DateTime, DateTime.Today);
-                    // Operator must not be null here, unlike earlier steps that fall back to an
-                    // empty string.
-                    db.AddInParameter(cmd, "Operator", DbType.String, Operator.Trim());
+                    db.AddInParameter(cmd, "Operator", DbType.String, (Operator ?? string.Empty).Trim());
                     Tool.ExecuteNonQueryForLog(cmd);
                 }
                 #endregion

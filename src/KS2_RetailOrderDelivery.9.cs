@@ -352,7 +352,7 @@ namespace Torvoza.Kingshop.NewDal
             {
                 foreach (DataRow dr in drPartitionRowNum)
                 {
-                    if (Convert.ToInt32(dr["PartitionRowNum"]) > 1)
+                    if (Convert.ToInt32(dr["PartitionRowNum"]) > 2)
                     {
                         continue;
                     }
@@ -438,7 +438,7 @@ namespace Torvoza.Kingshop.NewDal
             {
                 foreach (DataRow dr in drPartitionRowNum)
                 {
-                    if (Convert.ToInt32(dr["PartitionRowNum"]) > 1)
+                    if (Convert.ToInt32(dr["PartitionRowNum"]) > 2)
                     {
                         continue;
                     }

@@ -431,7 +431,7 @@ namespace Torvoza.Kingshop.NewDal
             sb.AppendLine(@"       , ISNULL(koa.DeliveryToDoor, 0) DeliveryToDoor, ISNULL(koa.IsManual, 0) IsManual");
             sb.AppendLine(@"FROM " + tb + @" a INNER JOIN KS2_RetailOrder koa ON a.RetailOrderID=koa.RetailOrderID ");
             sb.AppendLine(@"                         INNER JOIN (");
-            sb.AppendLine(@"                             SELECT CA.RetailOrderID, CA.Goods_No, CA.ColorID, CA.Long, CA.Size, SUM(CB.Heavry) Heavry");
+            sb.AppendLine(@"                             SELECT CA.RetailOrderID, CA.Goods_No, CA.ColorID, CA.Long, CA.Size, MAX(CB.Heavry) Heavry");
             // A line counts as applying for refund unless its status is empty, SELLER_REFUSE_BUYER
             // or CLOSED; MAX makes one such line flag the whole goods group.
             sb.AppendLine(@"                                 , MAX(CASE WHEN ISNULL(CA.RefundStatus, '') = '' OR ISNULL(CA.RefundStatus, '') = 'SELLER_REFUSE_BUYER' OR ISNULL(CA.RefundStatus, '') = 'CLOSED' THEN 0 ELSE 1 END) IsApplyRefund");
@@ -459,17 +459,16 @@ namespace Torvoza.Kingshop.NewDal
             sb.AppendLine(@"                         LEFT JOIN (SELECT TA.SortingID, TB.Goods_No, TB.ColorID, TB.Long, TB.Size");
             sb.AppendLine(@"                                           , MAX(CONVERT(INT, PriorityDelivery)) PriorityDelivery");
             sb.AppendLine(@"                                           , MAX(CONVERT(INT, QualityCheckFlag)) QualityCheckFlag");
-            // The ProblemDesc and OrderLabel lists are built over every order in tb, not per row,
-            // so each detail row carries the same comma-joined text; STUFF removes the leading
-            // comma.
+            // The ProblemDesc and OrderLabel lists are built over the row's own order lines;
+            // STUFF removes the leading comma.
             sb.AppendLine(@"                                           , STUFF((SELECT DISTINCT ',' + CA.[ProblemDesc]");
             sb.AppendLine(@"                                                    FROM [KS2_RetailOrderGoods] CA");
-            sb.AppendLine(@"                                                    INNER JOIN [" + tb + "] CB ON CA.RetailOrderID = CB.RetailOrderID");
+            sb.AppendLine(@"                                                    INNER JOIN [" + tb + "] CB ON CA.RetailOrderID = CB.RetailOrderID AND CB.SortingID = TA.SortingID AND CA.Goods_No = TB.Goods_No AND CA.ColorID = TB.ColorID AND CA.Long = TB.Long AND CA.Size = TB.Size");
             sb.AppendLine(@"                                                    WHERE ISNULL(CA.[ProblemDesc], '') <> ''");
             sb.AppendLine(@"                                                   FOR XML PATH('')), 1, 1, '') AS [ProblemDesc]");
             sb.AppendLine(@"                                           , STUFF((SELECT DISTINCT ',' + CA.[OrderLabel]");
             sb.AppendLine(@"                                                    FROM [KS2_RetailOrderGoods] CA");
-            sb.AppendLine(@"                                                    INNER JOIN [" + tb + "] CB ON CA.RetailOrderID = CB.RetailOrderID");
+            sb.AppendLine(@"                                                    INNER JOIN [" + tb + "] CB ON CA.RetailOrderID = CB.RetailOrderID AND CB.SortingID = TA.SortingID AND CA.Goods_No = TB.Goods_No AND CA.ColorID = TB.ColorID AND CA.Long = TB.Long AND CA.Size = TB.Size");
             sb.AppendLine(@"                                                    WHERE ISNULL(CA.[OrderLabel], '') <> ''");
             sb.AppendLine(@"                                                   FOR XML PATH('')), 1, 1, '') AS [OrderLabel]");
             sb.AppendLine(@"                                   FROM [" + tb + @"] TA");

@@ -123,7 +123,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AnOrderWithoutAPickingListIsListedUnlessTheCustomerShipsIt()
+        public void AnOrderWithoutAPickingListIsListedUnlessTheCustomerShipsItAndOneOnSeveralListsOnce()
         {
             CheckSeed.Order("R211", "warehouse_no = ''");
             TestDatabase.Sql("insert into ks2_retailordergoods (autoid, retailorderid, goods_no, colorid, long, size, quantity) values ('A211', 'R211', 'G001', '01', '', 'S', 1)");
@@ -135,6 +135,15 @@ namespace Tests
             Assert.Equal(new object[] { "R0003", "无配货单" }, row.ItemArray);
             Assert.True(delivery.CheckIsSortingWithRetailOrderMatch(TestDatabase.Ids("RetailOrderID", "R211").Tables[0], out noMatch, out msg));
             Assert.Empty(noMatch.Rows);
+
+            // An order on three picking lists is named once, in both forms.
+            CheckSeed.Order("R212");
+            TestDatabase.Sql("insert into sorting (sortingid, retailorderid) values ('P212', 'R212'), ('P213', 'R212'), ('P214', 'R212')");
+            Assert.False(delivery.CheckIsSortingWithRetailOrderMatch(TestDatabase.Ids("RetailOrderID", "R212").Tables[0], out noMatch, out msg));
+            Assert.Equal("订单“R212”包含多张配货单", msg);
+            Assert.Equal(new object[] { "R212", "包含多张配货单" }, Assert.Single(noMatch.Rows.Cast<DataRow>()).ItemArray);
+            Assert.False(delivery.CheckIsSortingWithRetailOrderMatch(TestDatabase.Ids("RetailOrderID", "R212").Tables[0], out msg));
+            Assert.Equal("订单“R212”包含多张配货单", msg);
         }
 
         [Fact]

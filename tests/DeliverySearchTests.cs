@@ -245,10 +245,11 @@ namespace Tests
             const string day = "2026-12-18";
             SeedPickedOrder("R0050", day, set: "operatorstatusid = 4, receiverstate = '上海', receiverstreet = '陆家嘴'");
             SeedPickedOrder("R0051", day, set: "receiveraddress = null, isweighed = true, heavy = null");
-            // Two more lines: G001 black S x2 (0.3 each) and the G002 line refunding; so 2 x 0.3 + 1 x 1 (no weight).
-            TestDatabase.Sql(@"update ks2_retailordergoods set refundstatus = 'WAIT_SELLER_AGREE', problemdesc = '破损' where autoid = 'R0050A';
+            // Two more lines of G001 black S x1 (0.3 a unit, counted once) and the G002 line refunding; so 2 x 0.3 + 1 x 1 (no weight).
+            TestDatabase.Sql(@"update ks2_retailordergoods set refundstatus = 'WAIT_SELLER_AGREE', problemdesc = '破损', orderlabel = '加急件' where autoid = 'R0050A';
+                update ks2_retailordergoods set problemdesc = '污渍' where autoid = 'R0051A';
                 insert into ks2_retailordergoods (autoid, retailorderid, goods_no, colorid, long, size, barcode, quantity, problemdesc, prioritydelivery)
-                  values ('R0050B', 'R0050', 'G001', '01', '', 'S', 'G00101S', 2, '缺货', true);
+                  values ('R0050B', 'R0050', 'G001', '01', '', 'S', 'G00101S', 1, '缺货', true), ('R0050C', 'R0050', 'G001', '01', '', 'S', 'G00101S', 1, null, null);
                 insert into sortinggoods (sortinggoodsid, sortingid, goods_no, quantity) values ('PR00502', 'PR0050', 'G001', 2);
                 insert into sortingdetail (sortinggoodsid, colorid, long, s1) values ('PR00502', '01', '', 2);
                 insert into ks2_expressprintlog values ('R0050', '2026-12-18 10:00'), ('R0050', '2026-12-19 08:30')");
@@ -261,7 +262,11 @@ namespace Tests
             DataRow other = Header(delivery.FindByPageIndex(Condition(day), 2, 1, "admin").Result.Tables["Sorting"], "R0051");
             Assert.Equal(new object[] { System.DBNull.Value, 0m, false }, new[] { other["ReceiverAddress"], other["GoodsWeight"], other["IsExamine"] });
             DataRow line = page.Tables["SortingDetail"].Rows.Cast<DataRow>().Single(r => (string)r["Goods_No"] == "G001");
-            Assert.Equal(new object[] { 1, "破损,缺货" }, new[] { line["PriorityDelivery"], line["ProblemDesc"] });
+            Assert.Equal(new object[] { 1, "缺货", System.DBNull.Value }, new[] { line["PriorityDelivery"], line["ProblemDesc"], line["OrderLabel"] });
+            // A detail row lists the notes and labels of its own order's lines of its goods only, whichever list of the page it shows.
+            var notes = new Dictionary<string, string> { ["PR0050 G001"] = "缺货 ", ["PR0050 G002"] = "破损 加急件", ["PR0051 G002"] = "污渍 " };
+            foreach (DataRow row in delivery.FindByPageIndex(Condition(day), 1, 2, "admin").Result.Tables["SortingDetail"].Rows)
+                Assert.Equal(notes[row["SortingID"] + " " + row["Goods_No"]], row["ProblemDesc"] + " " + row["OrderLabel"]);
             DataRow found = Header(delivery.Find(Condition(day), "admin").Tables["Sorting"], "R0050");
             Assert.Equal(new object[] { true, 1.6m, 3, true }, new[] { found["IsExamine"], found["GoodsWeight"], found["Quantity"], found["IsApplyRefund"] });
         }

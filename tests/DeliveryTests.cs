@@ -154,9 +154,12 @@ namespace Tests
                   ('KS02', 'KS2_DeliverySendSms', '0'), ('KS02', 'KS2_DeliverySmsContent', '已发货');
                 update ks2_retailorder set factpostfee = 12 where retailorderid in ('R0001', 'R0002')");
 
-            Assert.Equal("OK", Ship("R0001", "R0002"));
+            // shipped by a caller that names no operator
+            DataSet sortings = delivery.SelectSortingDataByID("R0001");
+            sortings.Tables[0].Merge(delivery.SelectSortingDataByID("R0002").Tables[0]);
+            Assert.Equal("OK", delivery.AddDelivery(sortings, null));
 
-            Assert.Equal(new[] { "C01 12.00 R0001" }, Column("select concat_ws(' ', customer_id, amount, manual_id) from charges where item = '电商运费'"));
+            Assert.Equal(new[] { "C01 12.00 R0001 ''" }, Column("select concat_ws(' ', customer_id, amount, manual_id, quote_literal(operator)) from charges where item = '电商运费'"));
             Assert.Equal(new[] { "王五您好，订单T1001已发货" }, Column("select msgtext from message"));
             Assert.Equal(new[] { "13800000001" }, SmsUtils.Sent.Select(m => m.Key));
         }

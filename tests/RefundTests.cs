@@ -112,12 +112,12 @@ insert into ks2_sortingtemp select retailorderid, autoid, 'P{id}' from ks2_retai
             TestDatabase.Sql("insert into ks2_options values ('KS01', 'KS2_RefundSortingType', '1-自动锁单')");
             RefundedGoodsTests.SeedOrder("F1", 3, null, true, ("G00101S", 2, "WAIT_SELLER_AGREE", false), ("G00201M", 1, null, false));
             RefundedGoodsTests.SeedOrder("F2", 2, null, true, ("G00101S", 1, "SUCCESS", false));
-            // Not refunding, yet picked: the final query's OR branch (12.cs) returns every picked input order at status 3.
+            // Picked, but not refunding: it keeps its picking list, its status and its lock.
             RefundedGoodsTests.SeedOrder("F3", 3, null, true, ("G00101S", 1, null, false));
             DataSet input = TestDatabase.Ids("RetailOrderID", "F1", "F2", "F3");
             DataTable rows = new KS2_RetailOrderDelivery().GetRefundOrders(input).Tables["KS2_ApplyRefundOrders"];
-            Assert.Equal(new[] { "F1 EF1 bF1 nF1", "F3 EF3 bF3 nF3" }, rows.Rows.Cast<DataRow>().Select(r => $"{r["RetailOrderID"]} {r["EOrderID"]} {r["BuyerNo"]} {r["ReceiverName"]}").OrderBy(s => s));
-            Assert.Equal(new[] { "F1 0 True 0 0 0 0 还原 AutoSYSTEM", "F2 2 False 1 1 1 1 ", "F3 0 True 0 0 0 0 还原 AutoSYSTEM" }, TestDatabase.Rows(@"select o.retailorderid, o.operatorstatusid, o.islock,
+            Assert.Equal(new[] { "F1 EF1 bF1 nF1" }, rows.Rows.Cast<DataRow>().Select(r => $"{r["RetailOrderID"]} {r["EOrderID"]} {r["BuyerNo"]} {r["ReceiverName"]}").OrderBy(s => s));
+            Assert.Equal(new[] { "F1 0 True 0 0 0 0 还原 AutoSYSTEM", "F2 2 False 1 1 1 1 ", "F3 3 False 1 1 1 1 " }, TestDatabase.Rows(@"select o.retailorderid, o.operatorstatusid, o.islock,
   (select count(*) from sorting s where s.retailorderid = o.retailorderid), (select count(*) from sortinggoods g where g.sortingid = 'P' || o.retailorderid),
   (select count(*) from sortingdetail d where d.sortinggoodsid like 'P' || o.retailorderid || '%'), (select count(*) from ks2_sortingtemp t where t.retailorderid = o.retailorderid),
   (select string_agg(l.remark || ' ' || l.operator, ',') from ks2_retailorderremarklog l where l.retailorderid = o.retailorderid)

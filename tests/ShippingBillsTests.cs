@@ -302,7 +302,7 @@ namespace Tests
         public void APluginInEnhancementTakesOverTheSharing()
         {
             TestDatabase.Sql(R0003Shared);
-            string folder = AppDomain.CurrentDomain.BaseDirectory + @"bin\Enhancement";
+            string folder = AppDomain.CurrentDomain.BaseDirectory + "bin/Enhancement";
             Directory.CreateDirectory(folder);
             try
             {

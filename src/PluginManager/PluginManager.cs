@@ -14,15 +14,17 @@ namespace PluginManager
 
         /// <summary>
         /// An instance of the first public class, in the assemblies (*.dll) of PluginPath, that
-        /// implements the interface of that name; null when there is none.
+        /// implements the interface of that name; null when there is none. A backslash in
+        /// PluginPath separates directories, on every system.
         /// </summary>
         public object GetPluginFunction(string interfaceName)
         {
-            if (!Directory.Exists(PluginPath))
+            string path = PluginPath.Replace('\\', Path.DirectorySeparatorChar);
+            if (!Directory.Exists(path))
             {
                 return null;
             }
-            Type type = Directory.GetFiles(PluginPath, "*.dll")
+            Type type = Directory.GetFiles(path, "*.dll")
                 .SelectMany(file => Assembly.LoadFrom(file).GetExportedTypes())
                 .FirstOrDefault(t => t.IsClass && !t.IsAbstract && t.GetInterface(interfaceName) != null);
             return type == null ? null : Activator.CreateInstance(type);
