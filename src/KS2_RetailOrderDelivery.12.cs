@@ -41,13 +41,10 @@ namespace Torvoza.Kingshop.NewDal
                     conn.Open();
                     var dtablename1 = DatabaseService.NewTempTableName();
                     var dtablename2 = DatabaseService.NewTempTableName();
-                    // Both temp tables are loaded from the same input table, Tables[0], which must
-                    // have a RetailOrderID column. The first filters the sorting query below. The
-                    // second keeps the final query to the input orders.
+                    // The temp table is loaded from the input table, Tables[0], which must have a
+                    // RetailOrderID column. It filters the sorting query below.
                     var table1 = DatabaseService.DataTableToSqlTmpTable(db, conn, dsRetailOrder.Tables[0]);
                     Tool.Tool.CreateClusteredIndex(db, conn, sb, table1, "RetailOrderID");
-                    var table2 = DatabaseService.DataTableToSqlTmpTable(db, conn, dsRetailOrder.Tables[0]);
-                    Tool.Tool.CreateClusteredIndex(db, conn, sb, table2, "RetailOrderID");
 
                     sb.Length = 0;
                     // Only orders that are both in the input and at OperatorStatusID 3 get sorting
@@ -102,13 +99,12 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendFormat("INNER JOIN [{0}] T ON T.RetailOrderID  = A.RetailOrderID \n", dtablename2);
                     sb.AppendLine("                 AND T.Goods_No = B.Goods_No AND T.ColorID = B.ColorID AND T.Long = B.Long AND T.Size = B.Size");
                     sb.AppendLine("WHERE 1 = 1");
-                    // The refund branch needs all of these: OperatorStatusID 3, the customer's
+                    // A returned order needs all of these: OperatorStatusID 3, the customer's
                     // KS2_RefundSortingType option set to one of the two listed values, and a
                     // goods line in one of the listed refund states.
                     sb.AppendLine("AND (ISNULL(A.OperatorStatusID,0) = 3");
                     sb.AppendLine("AND KO.Data IN ('1-自动锁单', '2-自动同意退款')");
                     sb.AppendLine("AND ISNULL(B.RefundStatus, '') IN ('WAIT_SELLER_AGREE', 'WAIT_BUYER_RETURN_GOODS', 'WAIT_SELLER_CONFIRM_GOODS', 'SUCCESS'))");
-                    sb.AppendLine("AND( EXISTS (SELECT 1 FROM [" + table2 + "] T WHERE A.RetailOrderID = T.RetailOrderID))");
                     DataSet myDS = null;
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {

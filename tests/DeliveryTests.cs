@@ -23,15 +23,15 @@ namespace Tests
             lock (SmsUtils.Sent) SmsUtils.Sent.Clear();
         }
 
-        /// <summary>Ships the picking lists of the orders in one call, as a caller does.</summary>
-        private string Ship(params string[] orders)
+        /// <summary>Ships the picking lists of the orders in one call by the operator, as a caller does.</summary>
+        private string Ship(string Operator, params string[] orders)
         {
             DataSet sortings = delivery.SelectSortingDataByID(orders[0]);
             foreach (string order in orders.Skip(1))
             {
                 sortings.Tables[0].Merge(delivery.SelectSortingDataByID(order).Tables[0]);
             }
-            string result = delivery.AddDelivery(sortings, "admin");
+            string result = delivery.AddDelivery(sortings, Operator);
             if (result == "OK")
             {
                 Assert.Equal(0L, TestDatabase.Scalar("select count(*) from errorlog"));
@@ -52,7 +52,7 @@ namespace Tests
                 insert into ks2_picking values ('PK1', 1);
                 insert into ks2_pickingsorting values ('PK1', 'P700000001', false), ('PK1', 'P700000002', false)");
 
-            Assert.Equal("OK", Ship("R0001", "R0002"));
+            Assert.Equal("OK", Ship("admin", "R0001", "R0002"));
 
             Assert.Equal(new[] { "D700000001 R0001 P700000001 C01 W01 2 t", "D700000002 R0002 P700000002 C01 W01 2 t" },
                 Column("select concat_ws(' ', deliveryid, retailorderid, sortingid, customer_id, warehouse_no, type, flag) from delivery order by 1"));
@@ -91,7 +91,7 @@ namespace Tests
                     fieldname varchar, customer_id varchar, inout maxbillid varchar) language plpgsql as $$ begin maxbillid := null; end $$");
             }
 
-            Assert.Equal("OK", Ship("R0001", "R0002"));
+            Assert.Equal("OK", Ship("admin", "R0001", "R0002"));
 
             Assert.Equal(new[] { "D700000050 R0002", "D700000051 R0001" }, Column("select concat_ws(' ', deliveryid, retailorderid) from delivery order by 1"));
             Assert.Equal(new[] { "D70000005100001", "D70000005100002" }, Column("select deliverygoodsid from deliverygoods order by 1"));
@@ -108,7 +108,7 @@ namespace Tests
         {
             TestDatabase.Sql("update ks2_retailorder set " + state + " where retailorderid = 'R0002'");
 
-            Assert.Equal(result, Ship("R0001", "R0002"));
+            Assert.Equal(result, Ship("admin", "R0001", "R0002"));
 
             Assert.Equal(0L, TestDatabase.Scalar("select (select count(*) from delivery) + (select count(*) from deliverygoods) + (select count(*) from stock where stockcode like '#%')"
                 + " + (select count(*) from ks2_retailorderremarklog) + (select count(*) from message) + (select count(*) from centraltask) + (select count(*) from accounting)"));
@@ -127,7 +127,7 @@ namespace Tests
                 insert into goodslabel values ('LB1', 1, 'C00', 'W01', null);
                 insert into goodslabelbill (labelno, accbilltype, accbillno, cartonmark) values ('LB1', '零售订单', 'R0002', 'M1')");
 
-            Assert.Equal("OK", Ship("R0001", "R0002"));
+            Assert.Equal("OK", Ship("admin", "R0001", "R0002"));
 
             DataTable deliveries = TestDatabase.Rows("select deliveryid, retailorderid from delivery order by retailorderid");
             string[] ids = deliveries.Rows.Cast<DataRow>().Select(r => (string)r["deliveryid"]).ToArray();
@@ -155,9 +155,7 @@ namespace Tests
                 update ks2_retailorder set factpostfee = 12 where retailorderid in ('R0001', 'R0002')");
 
             // shipped by a caller that names no operator
-            DataSet sortings = delivery.SelectSortingDataByID("R0001");
-            sortings.Tables[0].Merge(delivery.SelectSortingDataByID("R0002").Tables[0]);
-            Assert.Equal("OK", delivery.AddDelivery(sortings, null));
+            Assert.Equal("OK", Ship(null, "R0001", "R0002"));
 
             Assert.Equal(new[] { "C01 12.00 R0001 ''" }, Column("select concat_ws(' ', customer_id, amount, manual_id, quote_literal(operator)) from charges where item = '电商运费'"));
             Assert.Equal(new[] { "王五您好，订单T1001已发货" }, Column("select msgtext from message"));
@@ -171,7 +169,7 @@ namespace Tests
                 update ks2_retailordergoods set long = '0' where autoid = 'A2';
                 insert into ks2_goodsgroup values ('G002', '01', '0', 'M', 'G001', '02', '0', 'S', 2)");
 
-            Assert.Equal("OK", Ship("R0001", "R0002"));
+            Assert.Equal("OK", Ship("admin", "R0001", "R0002"));
 
             Assert.Equal(new[] { "C700000001 W01 C01 R0001 1" }, Column("select concat_ws(' ', balanceid, warehouse_no, customer_id, manual_id, type) from balance"));
             Assert.Equal(new[] { "C70000000100001 G001 2", "C70000000100002 G002 -1" }, Column("select concat_ws(' ', balancegoodsid, goods_no, quantity) from balancegoods order by 1"));
@@ -186,7 +184,7 @@ namespace Tests
                 insert into occupygoods values ('O100001', 'O1', 'G001', 6), ('O200001', 'O2', 'G001', 6);
                 insert into occupydetail (occupygoodsid, colorid, long, s1, s2, s3) values ('O100001', '01', '', 1, 3, 2), ('O200001', '01', '', 1, 3, 2)");
 
-            Assert.Equal("OK", Ship("R0001", "R0002"));
+            Assert.Equal("OK", Ship("admin", "R0001", "R0002"));
 
             Assert.Equal(new[] { "O100001 4 0 3 1", "O200001 6 1 3 2" }, Column(@"select concat_ws(' ', g.occupygoodsid, g.quantity, d.s1, d.s2, d.s3)
                 from occupygoods g join occupydetail d using (occupygoodsid) order by 1"));
@@ -206,7 +204,7 @@ namespace Tests
                 insert into cartongoods values ('CTG1', 'CT1', 'G002');
                 insert into cartondetail (cartongoodsid, colorid, long, s2) values ('CTG1', '01', '', 2)");
 
-            Assert.Equal("OK", Ship("R0001", "R0002"));
+            Assert.Equal("OK", Ship("admin", "R0001", "R0002"));
 
             Assert.Equal(new[] { "D700000001 CT1", "D700000002 " }, Column("select concat_ws(' ', deliveryid, coalesce(cartonid, '')) from delivery order by 1"));
             Assert.Equal(new[] { packed }, Column(@"select concat_ws(' ', g.goods_no, g.quantity, coalesce(d.s2::text, '_'), coalesce(d.s3::text, '_'))
