@@ -212,6 +212,15 @@ create function ks_filter(col text, val varchar, tab varchar, tabcol text) retur
   select case when coalesce(val, '') <> '' then format(' and %s = %L', col, val) else '' end
       || case when coalesce(tab, '') <> '' then format(' and %s in (select %I from %I)', col, tabcol, lower(tab)) else '' end $$;
 
+-- ledger (stock or customerstock) movements with detail: keycol, goods_no, colorid, long, s1..s16, filtered by keycol, goods_no
+-- and stockdate from startdate to enddate (whole day); '' = no filter
+create function ks_ledger(ledger text, keycol text, keyval varchar, keytab varchar, goods_no varchar, goodstable varchar,
+  startdate varchar default '', enddate varchar default '') returns text language sql immutable as $$
+  select format('select s.%1$s, s.goods_no, d.colorid, d.long, %2$s from %3$s s join %3$sdetail d on d.stockcode = s.stockcode where true', keycol, sizecols('d.s%1$s'), ledger)
+      || ks_filter('s.' || keycol, keyval, keytab, keycol) || ks_filter('s.goods_no', goods_no, goodstable, 'goods_no')
+      || case when coalesce(startdate, '') <> '' then format(' and s.stockdate >= %L::date', startdate) else '' end
+      || case when coalesce(enddate, '') <> '' then format(' and s.stockdate < %L::date + 1', enddate) else '' end $$;
+
 -- bill number idoffset steps after basebillid, same prefix and width: ('D','D700000123',2) -> 'D700000125'
 create function get_maxbillid(prefix varchar, basebillid varchar, idoffset bigint) returns varchar language sql immutable as $$
   select prefix || lpad(n::text, greatest(w, length(n::text)), '0')
@@ -268,10 +277,7 @@ end $$;
 create procedure p_recalcstockbywarehouse(datatable varchar, warehousetable varchar default '', warehouse_no varchar default '', goodstable varchar default '',
   goods_no varchar default '', startdate varchar default '', enddate varchar default '') language plpgsql as $$
 begin
-  call ks_sizetable(datatable, 'warehouse_no', format('select s.warehouse_no, s.goods_no, d.colorid, d.long, %s from stock s join stockdetail d on d.stockcode = s.stockcode where true%s%s%s%s',
-    sizecols('d.s%1$s'), ks_filter('s.warehouse_no', warehouse_no, warehousetable, 'warehouse_no'), ks_filter('s.goods_no', goods_no, goodstable, 'goods_no'),
-    case when coalesce(startdate, '') <> '' then format(' and s.stockdate >= %L::date', startdate) else '' end,
-    case when coalesce(enddate, '') <> '' then format(' and s.stockdate < %L::date + 1', enddate) else '' end));
+  call ks_sizetable(datatable, 'warehouse_no', ks_ledger('stock', 'warehouse_no', warehouse_no, warehousetable, goods_no, goodstable, startdate, enddate));
 end $$;
 
 -- datatable = stock ledger - unshipped picking lists (flag not set) - lines of retailordertable's orders of the warehouse without picking list; istotal: all warehouses as ''
@@ -279,8 +285,7 @@ create procedure p_getusablestock(warehouse_no varchar default '', warehousetabl
   datatable varchar default '', istotal boolean default false, retailordertable varchar default '') language plpgsql as $$
 declare src text;
 begin
-  src := format('select s.warehouse_no, s.goods_no, d.colorid, d.long, %s from stock s join stockdetail d on d.stockcode = s.stockcode where true%s%s',
-      sizecols('d.s%1$s'), ks_filter('s.warehouse_no', warehouse_no, warehousetable, 'warehouse_no'), ks_filter('s.goods_no', goods_no, goodstable, 'goods_no'))
+  src := ks_ledger('stock', 'warehouse_no', warehouse_no, warehousetable, goods_no, goodstable)
     || format(' union all select a.warehouse_no, b.goods_no, c.colorid, c.long, %s from sorting a join sortinggoods b on b.sortingid = a.sortingid'
       || ' join sortingdetail c on c.sortinggoodsid = b.sortinggoodsid where not coalesce(a.flag, false)%s%s', sizecols('-c.s%1$s'),
       ks_filter('a.warehouse_no', warehouse_no, warehousetable, 'warehouse_no'), ks_filter('b.goods_no', goods_no, goodstable, 'goods_no'));
@@ -299,10 +304,7 @@ end $$;
 create procedure p_recalcstockbycustomer(customer_id varchar default '', customertable varchar default '', goods_no varchar default '', goodstable varchar default '',
   datatable varchar default '', startdate varchar default '1900-01-01', enddate varchar default '2100-01-01') language plpgsql as $$
 begin
-  call ks_sizetable(datatable, 'customer_id', format('select s.customer_id, s.goods_no, d.colorid, d.long, %s from customerstock s join customerstockdetail d on d.stockcode = s.stockcode where true%s%s%s%s',
-    sizecols('d.s%1$s'), ks_filter('s.customer_id', customer_id, customertable, 'customer_id'), ks_filter('s.goods_no', goods_no, goodstable, 'goods_no'),
-    case when coalesce(startdate, '') <> '' then format(' and s.stockdate >= %L::date', startdate) else '' end,
-    case when coalesce(enddate, '') <> '' then format(' and s.stockdate < %L::date + 1', enddate) else '' end));
+  call ks_sizetable(datatable, 'customer_id', ks_ledger('customerstock', 'customer_id', customer_id, customertable, goods_no, goodstable, startdate, enddate));
 end $$;
 
 -- datatable = customerstock ledger - not refunded lines of the store's orders in process (operatorstatusid 1-4) or in retailordertable
@@ -310,8 +312,7 @@ create procedure p_getusablestockbycustomer(customer_id varchar default '', cust
   datatable varchar default '', retailordertable varchar default '') language plpgsql as $$
 begin
   call ks_sizetable(datatable, 'customer_id',
-    format('select s.customer_id, s.goods_no, d.colorid, d.long, %s from customerstock s join customerstockdetail d on d.stockcode = s.stockcode where true%s%s',
-      sizecols('d.s%1$s'), ks_filter('s.customer_id', customer_id, customertable, 'customer_id'), ks_filter('s.goods_no', goods_no, goodstable, 'goods_no'))
+    ks_ledger('customerstock', 'customer_id', customer_id, customertable, goods_no, goodstable)
     || format(' union all select o.customer_id, g.goods_no, g.colorid, g.long, %s from ks2_retailordergoods g'
       || ' join ks2_retailorder o on o.retailorderid = g.retailorderid join vgoodssize z on z.goods_no = g.goods_no and z.size = g.size'
       || ' where coalesce(g.refundstatus, '''') <> ''SUCCESS'' and (coalesce(o.operatorstatusid, 0) between 1 and 4%s)%s%s',
