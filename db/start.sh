@@ -1,5 +1,5 @@
 #!/bin/bash
-# Starts a private PostgreSQL 15 cluster on 127.0.0.1 (when none runs) and re-creates the database
+# Starts a private PostgreSQL 15 cluster on 127.0.0.1 (when none answers there) and re-creates the database
 # named by $1 (default ks2) from db/schema.sql, then loads the SQL files given after it.
 # Idempotent: run it as often as you like.
 set -e
@@ -13,7 +13,9 @@ if [ ! -f "$PGDATA/PG_VERSION" ]; then
   mkdir -p "$PGDATA"; [ "$(id -u)" = 0 ] && chown postgres "$PGDATA"
   as_pg "$PGBIN/initdb" -D "$PGDATA" -U postgres -A trust -E UTF8 --locale=C.UTF-8 >/dev/null
 fi
-if ! as_pg "$PGBIN/pg_ctl" -D "$PGDATA" status >/dev/null 2>&1; then
+if ! "$PGBIN/pg_isready" -q -h 127.0.0.1 -p $PORT; then
+  # a server of this folder that doesn't answer (shutting down, or on another port) is stopped first
+  as_pg "$PGBIN/pg_ctl" -D "$PGDATA" -w stop >/dev/null 2>&1 || true
   as_pg "$PGBIN/pg_ctl" -D "$PGDATA" -l "$PGDATA/server.log" -w \
     -o "-c listen_addresses=127.0.0.1 -p $PORT -k /tmp -c max_connections=200" start >/dev/null
 fi
