@@ -147,13 +147,9 @@ create table checkgoods (checkgoodsid varchar(50), checkid varchar(50), goods_no
   discountprice numeric(18,2), pre_discountprice numeric(18,2), balanceprice numeric(18,2), status varchar(50));
 create table checkdetail (checkgoodsid varchar(50), colorid varchar(50), long varchar(50),
   s1 int, s2 int, s3 int, s4 int, s5 int, s6 int, s7 int, s8 int, s9 int, s10 int, s11 int, s12 int, s13 int, s14 int, s15 int, s16 int);
-create table checkl (checkid varchar(50) primary key, customer_id varchar(50), checkdate timestamp, modi_date timestamp, operator varchar(50),
-  posted boolean, posteddate timestamp, postuser varchar(50), manual_id varchar(50), checktime timestamp, remark text, input_date timestamp,
-  vip_card varchar(50), retailorderid varchar(50));
-create table checklgoods (checkgoodsid varchar(50), checkid varchar(50), goods_no varchar(50), quantity int, unitprice numeric(18,2), discount numeric(18,4),
-  discountprice numeric(18,2), pre_discountprice numeric(18,2), balanceprice numeric(18,2), status varchar(50));
-create table checkldetail (checkgoodsid varchar(50), colorid varchar(50), long varchar(50),
-  s1 int, s2 int, s3 int, s4 int, s5 int, s6 int, s7 int, s8 int, s9 int, s10 int, s11 int, s12 int, s13 int, s14 int, s15 int, s16 int);
+create table checkl (like "check" including all);
+create table checklgoods (like checkgoods);
+create table checkldetail (like checkdetail);
 create table checkpay (checkid varchar(50), paymentid varchar(50), paymoney numeric(18,2), balance numeric(18,2));
 -- points per unit already given on check lines of pre-sale orders
 create table checkretailorderintegral (checkid varchar(50), checkgoodsid varchar(50), retailorderid varchar(50), goods_no varchar(50), integral numeric(18,2), quantity int);
