@@ -541,6 +541,7 @@ namespace Torvoza.Kingshop.NewDal
                 cmdVipGove.Connection = conn;
                 cmdVipGove.Transaction = tran;
                 cmdVipGove.ExecuteNonQuery();
+                cmdVipGove.Dispose();
 
                 sb.Clear();
                 sb.AppendLine("INSERT SysLog (LogTime ,ClientHost ,UserNo ,ModuleName ,Action ,Remark ,F1 ,F2)");
@@ -554,6 +555,7 @@ namespace Torvoza.Kingshop.NewDal
                 cmdLog.Connection = conn;
                 cmdLog.Transaction = tran;
                 cmdLog.ExecuteNonQuery();
+                cmdLog.Dispose();
             }
 
         }

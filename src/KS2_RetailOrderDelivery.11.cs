@@ -349,7 +349,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         cmdSizeData.Connection = conn;
                         db.AddInParameter(cmdSizeData, "DeliveryID", DbType.AnsiString, DeliveryID);
-                        db.ExecuteNonQuery(cmdSizeData);
+                        Tool.ExecuteNonQueryForLog(cmdSizeData);
                     }
                     string tmpSizeTableName = DatabaseService.NewTempTableName();
                     // Writes one row per size, with Size and Quantity, into tmpSizeTableName.

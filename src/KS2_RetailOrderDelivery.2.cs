@@ -530,9 +530,7 @@ namespace Torvoza.Kingshop.NewDal
                     // unit weight, and a missing weight counts as 1. For example, 3 units at 0.5
                     // give 1.5, and 3 units with no weight give 3.
                     sb.AppendLine("       ,a.RetailOrderID,koa.EOrderID,a.SortingID,a.ExpressNo, CASE WHEN koa.IsWeighed = 1 THEN MAX(ISNULL(koa.Heavy,0)) ELSE SUM(a.Quantity*ISNULL(kob.Heavry,1)) END GoodsWeight,a.LogisticsID,a.LogisticsName");
-                    // Only ReceiverAddress is not wrapped in ISNULL, so a NULL ReceiverAddress
-                    // makes the whole combined address NULL.
-                    sb.AppendLine("       ,koa.RetailOrderDate,kc.SellerNo,koa.ReceiverName,koa.ReceiverNameEncrypt,ISNULL(koa.ReceiverState,'')+ISNULL(koa.ReceiverCity,'')+ISNULL(koa.ReceiverDistrict,'')+ISNULL(koa.ReceiverStreet,'')+ koa.ReceiverAddress ReceiverAddress,koa.ReceiverAddressEncrypt,koa.BuyerNo");
+                    sb.AppendLine("       ,koa.RetailOrderDate,kc.SellerNo,koa.ReceiverName,koa.ReceiverNameEncrypt,ISNULL(koa.ReceiverState,'')+ISNULL(koa.ReceiverCity,'')+ISNULL(koa.ReceiverDistrict,'')+ISNULL(koa.ReceiverStreet,'')+ ISNULL(koa.ReceiverAddress,'') ReceiverAddress,koa.ReceiverAddressEncrypt,koa.BuyerNo");
                     sb.AppendLine("       ,CONVERT(BIT,MAX(kob.IsApplyRefund)) IsApplyRefund ");
                     sb.AppendLine("       ,koa.SellerRemark,koa.BuyerRemark,koa.OperatorRemark,ISNULL(koa.SellerFlag,0) AS SellerFlag ");
                     sb.AppendLine("       ,koa.KSCustomer_ID,koa.PlatformID");

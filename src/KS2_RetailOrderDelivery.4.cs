@@ -176,9 +176,9 @@ namespace Torvoza.Kingshop.NewDal
                 sb.AppendLine("	,a.Type [Mode],C.CartonID,CASE WHEN D.Mathod IN('自营','专柜') THEN 2 ELSE 1 END AS [Type]");
                 sb.AppendLine("INTO [" + deliveryTempTable + "]");
                 sb.AppendLine("FROM [" + tableName + "] A");
-                // A LEFT JOIN to Carton combined with DISTINCT still yields one header per carton
-                // if a sorting has several cartons.
-                sb.AppendLine("LEFT JOIN Carton C ON A.SortingID=C.SortingID");
+                // One header per sorting: a sorting packed into several cartons carries the first
+                // carton's ID.
+                sb.AppendLine("LEFT JOIN (SELECT SortingID, MIN(CartonID) CartonID FROM Carton GROUP BY SortingID) C ON A.SortingID=C.SortingID");
                 sb.AppendLine("INNER JOIN Customer D ON A.Customer_id=D.Customer_id");
                 sb.AppendLine(" WHERE 1=1 ");
                 sb.AppendLine("   AND NOT EXISTS (SELECT 1 FROM Delivery B WHERE A.RetailOrderID=B.RetailOrderID)");
@@ -1144,6 +1144,10 @@ namespace Torvoza.Kingshop.NewDal
                 tr.Commit();
                 // Clearing tr marks the transaction as finished for the catch block.
                 tr = null;
+                // "OK" is set once the data is committed. A failure in the cleanup, task, plugin,
+                // picking-order and SMS steps after this point is logged, but the caller still
+                // gets "OK".
+                retval = "OK";
 
                 #region 释放临时表
                 // Only these temp tables are dropped here. The others live until the connection
@@ -1163,11 +1167,6 @@ namespace Torvoza.Kingshop.NewDal
                     Torvoza.Central.CentralAPI.ExecuteTask(tid);
                 }
                 #endregion
-
-                // "OK" is set before the plugin, picking-order and SMS steps. A failure after this
-                // point is logged, but the caller still gets "OK" because the data is already
-                // committed.
-                retval = "OK";
 
                 #region 修改订单跟踪 - 开启 结束 期间所复制商品订单号
                 #region 创建插件实例，判断插件是否存在,不存在则需要自行处理逻辑，否则不会生成历史订单记录表

@@ -660,7 +660,7 @@ namespace Torvoza.Kingshop.NewDal
                 // This serves the same locking purpose as the Check update above, before the
                 // CheckL number is read.
                 sb.AppendLine("UPDATE [CheckL] SET CheckID=CheckID");
-                sb.AppendLine("WHERE CheckID=(SELECT TOP 1 CheckID from [Check])");
+                sb.AppendLine("WHERE CheckID=(SELECT TOP 1 CheckID from [CheckL])");
                 using (cmd = db.GetSqlStringCommand(sb.ToString()))
                 {
                     cmd.Connection = conn;

@@ -275,9 +275,9 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         //获取唯一订单商品价格
                         string tbOrigPrice = DatabaseService.NewTempTableName();
-                        // DISTINCT keeps one row per goods and price pair. If one Goods_No appears
-                        // with two unit prices, the LEFT JOIN below matches both and that goods is
-                        // counted twice.
+                        // DISTINCT keeps one row per goods and price pair; the LEFT JOIN below
+                        // matches each goods line to its own price, so a goods at two unit prices
+                        // is posted once at each.
                         strSQL = String.Format("SELECT DISTINCT Goods_No, UnitPrice INTO [{0}]"
                                             + " FROM [DeliveryGoods] WHERE DeliveryID = @DeliveryID"
                                             , tbOrigPrice);
@@ -312,7 +312,7 @@ namespace Torvoza.Kingshop.NewDal
                                          SELECT  @AccountingID, B.Goods_No, ISNULL(C.{1},0), SUM(ISNULL(B.Quantity,0)), SUM(ISNULL(B.Quantity,0)*ISNULL(C.{1},0))
                                          FROM [Delivery] A
                                          INNER JOIN DeliveryGoods B ON A.DeliveryID = B.DeliveryID
-                                         LEFT  JOIN [{0}] C ON B.Goods_No = C.Goods_No
+                                         LEFT  JOIN [{0}] C ON B.Goods_No = C.Goods_No AND B.UnitPrice = C.{1}
                                          WHERE A.DeliveryID = @DeliveryID
                                          GROUP BY A.DeliveryID, B.Goods_No, C.{1}"
                                          , tbOrigPrice, "UnitPrice");
@@ -419,7 +419,7 @@ namespace Torvoza.Kingshop.NewDal
                                          SELECT @ModuleID, A.DeliveryID, @AccountingType, @RegistrationID, @PriceType, B.Goods_No, ISNULL(C.{1},0), SUM(B.Quantity), SUM(ISNULL(B.Quantity,0)*ISNULL(C.{1},0))
                                          FROM [Delivery] A
                                               INNER JOIN DeliveryGoods B ON A.DeliveryID = B.DeliveryID
-                                              LEFT  JOIN [{0}] C ON B.Goods_No = C.Goods_No
+                                              LEFT  JOIN [{0}] C ON B.Goods_No = C.Goods_No AND B.UnitPrice = C.{1}
                                          WHERE A.DeliveryID = @DeliveryID
                                          GROUP BY A.DeliveryID, B.Goods_No, C.{1}"
                                                      , tbOrigPrice, "UnitPrice");
@@ -519,6 +519,7 @@ namespace Torvoza.Kingshop.NewDal
             DataTable dtWare;
             using (DbCommand cmdWare = db.GetSqlStringCommand(sb.ToString()))
             {
+                cmdWare.Connection = conn;
                 dtWare = db.ExecuteDataSet(cmdWare).Tables[0];
             }
             if (dtWare.Rows.Count == 0)
@@ -601,6 +602,7 @@ namespace Torvoza.Kingshop.NewDal
             DataTable dtWare;
             using (DbCommand cmdWare = db.GetSqlStringCommand(sb.ToString()))
             {
+                cmdWare.Connection = conn;
                 dtWare = db.ExecuteDataSet(cmdWare).Tables[0];
             }
             if (dtWare.Rows.Count == 0)

@@ -205,6 +205,7 @@ namespace Torvoza.Kingshop.NewDal
 
                 using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                 {
+                    cmd.Connection = conn;
                     dtNegateStockGoods = db.ExecuteDataSet(cmd).Tables[0];
                 }
             }
@@ -234,6 +235,7 @@ namespace Torvoza.Kingshop.NewDal
 
                 using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                 {
+                    cmd.Connection = conn;
                     dtNegateStockGoods = db.ExecuteDataSet(cmd).Tables[0];
                 }
             }
@@ -421,6 +423,7 @@ namespace Torvoza.Kingshop.NewDal
 
             using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
             {
+                cmd.Connection = conn;
                 dtNegateStockGoods = db.ExecuteDataSet(cmd).Tables[0];
             }
             return dtNegateStockGoods;
@@ -530,7 +533,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         cmd.Transaction = trans;
                     }
-                    db.ExecuteNonQuery(cmd, trans);
+                    Tool.ExecuteNonQueryForLog(cmd);
                 }
             }
         }

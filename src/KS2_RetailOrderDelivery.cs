@@ -420,7 +420,7 @@ namespace Torvoza.Kingshop.NewDal
             // times unit weight, with a missing weight counting as 1, so 3 units with no weight
             // give 3.
             sb.AppendLine(@"       ,a.RetailOrderID,a.SortingID,a.ExpressNo, CASE WHEN koa.IsWeighed = 1 THEN MAX(ISNULL(koa.Heavy,0)) ELSE SUM(a.Quantity*ISNULL(kob.Heavry,1)) END GoodsWeight,a.LogisticsID,a.LogisticsName");
-            sb.AppendLine(@"       ,koa.RetailOrderDate,kc.SellerNo,koa.ReceiverName,koa.ReceiverNameEncrypt,ISNULL(koa.ReceiverState,'')+ISNULL(koa.ReceiverCity,'')+ISNULL(koa.ReceiverDistrict,'')+ISNULL(koa.ReceiverStreet,'')+ koa.ReceiverAddress ReceiverAddress,koa.ReceiverAddressEncrypt,koa.BuyerNo");
+            sb.AppendLine(@"       ,koa.RetailOrderDate,kc.SellerNo,koa.ReceiverName,koa.ReceiverNameEncrypt,ISNULL(koa.ReceiverState,'')+ISNULL(koa.ReceiverCity,'')+ISNULL(koa.ReceiverDistrict,'')+ISNULL(koa.ReceiverStreet,'')+ ISNULL(koa.ReceiverAddress,'') ReceiverAddress,koa.ReceiverAddressEncrypt,koa.BuyerNo");
             sb.AppendLine(@"       ,CONVERT(BIT,MAX(kob.IsApplyRefund)) IsApplyRefund "); //是否申请了退换货 0表示未申请 1 表示申请了
             sb.AppendLine(@"       ,koa.SellerRemark,koa.BuyerRemark,koa.OperatorRemark,ISNULL(koa.SellerFlag,0) AS SellerFlag ");
             sb.AppendLine(@"       ,koa.KSCustomer_ID,koa.PlatformID");

@@ -244,7 +244,7 @@ namespace Tests
         {
             const string day = "2026-12-18";
             SeedPickedOrder("R0050", day, set: "operatorstatusid = 4, receiverstate = '上海', receiverstreet = '陆家嘴'");
-            SeedPickedOrder("R0051", day, set: "receiveraddress = null, isweighed = true, heavy = null");
+            SeedPickedOrder("R0051", day, set: "receiverstate = '上海', receiveraddress = null, isweighed = true, heavy = null");
             // Two more lines of G001 black S x1 (0.3 a unit, counted once) and the G002 line refunding; so 2 x 0.3 + 1 x 1 (no weight).
             TestDatabase.Sql(@"update ks2_retailordergoods set refundstatus = 'WAIT_SELLER_AGREE', problemdesc = '破损', orderlabel = '加急件' where autoid = 'R0050A';
                 update ks2_retailordergoods set problemdesc = '污渍' where autoid = 'R0051A';
@@ -258,9 +258,9 @@ namespace Tests
             DataRow header = Header(page.Tables["Sorting"], "R0050");
             Assert.Equal(new object[] { true, 1.6m, 3, true, "上海陆家嘴和平路5号", new System.DateTime(2026, 12, 19, 8, 30, 0) },
                 new[] { header["IsExamine"], header["GoodsWeight"], header["Quantity"], header["IsApplyRefund"], header["ReceiverAddress"], header["PrintDate"] });
-            // Without its last part the whole address is NULL; a weighed order with no weight weighs 0.
+            // Without its last part the address keeps the parts it has; a weighed order with no weight weighs 0.
             DataRow other = Header(delivery.FindByPageIndex(Condition(day), 2, 1, "admin").Result.Tables["Sorting"], "R0051");
-            Assert.Equal(new object[] { System.DBNull.Value, 0m, false }, new[] { other["ReceiverAddress"], other["GoodsWeight"], other["IsExamine"] });
+            Assert.Equal(new object[] { "上海", 0m, false }, new[] { other["ReceiverAddress"], other["GoodsWeight"], other["IsExamine"] });
             DataRow line = page.Tables["SortingDetail"].Rows.Cast<DataRow>().Single(r => (string)r["Goods_No"] == "G001");
             Assert.Equal(new object[] { 1, "缺货", System.DBNull.Value }, new[] { line["PriorityDelivery"], line["ProblemDesc"], line["OrderLabel"] });
             // A detail row lists the notes and labels of its own order's lines of its goods only, whichever list of the page it shows.

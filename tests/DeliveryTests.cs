@@ -200,7 +200,7 @@ namespace Tests
                 insert into boxbill values ('B1', 'P700000001', 'WareSorting'), ('B2', 'P700000001', 'WareSorting');
                 insert into boxes values ('B1', 3), ('B2', 1);
                 insert into boxdetail (boxno, goods_no, colorid, long, s1, s3) values ('B1', 'G001', '01', '', null, 1), ('B2', 'G002', '01', '', 5, null);
-                insert into carton values ('CT1', 'P700000001');
+                insert into carton values ('CT1', 'P700000001'), ('CT2', 'P700000001');
                 insert into cartongoods values ('CTG1', 'CT1', 'G002');
                 insert into cartondetail (cartongoodsid, colorid, long, s2) values ('CTG1', '01', '', 2)");
 

@@ -158,16 +158,18 @@ namespace Tests
         [Fact]
         public void DeliveryPostsTheChannelChainAndItsCommission()
         {
-            // C02 → C03 → C00 (owns W01): C02 owes the delivery price, C03 gets its 补货 price; C03 takes 10 % commission
+            // C02 → C03 → C00 (owns W01): C02 owes each line its delivery price (G002 at 200 and at 180), C03 gets its 补货 price; C03 takes 10 % commission
             TestDatabase.Sql(R0003Picked + @"update sorting set type = '补货' where sortingid = 'P700000003';
                 insert into customer values ('C03', '代理', 0.8, false, 'C00'); update customer set parentcustomer_id = 'C03' where customer_id = 'C02';
                 insert into customerprice values ('C03', 'G002', 150, 160, 170, 180);
-                insert into channelcommissionpolicy (customer_id, commissionrate) values ('C03', 0.1);");
+                insert into channelcommissionpolicy (customer_id, commissionrate) values ('C03', 0.1);
+                insert into sortinggoods values ('P70000000300002', 'P700000003', 'G002', 180, 1, 1);
+                insert into sortingdetail (sortinggoodsid, colorid, long, s2) values ('P70000000300002', '01', '', 1);");
 
             Assert.Equal("OK", Ship("R0003"));
 
-            Assert.Equal(new[] { "ChannelCommission|D700000001|2|C03|补货||0.00|0|60.00", "Delivery|D700000001|1|C02|补货|G002|200.00|3|600.00",
-                "Delivery|D700000001|2|C03|补货|G002|150.00|3|450.00" },
+            Assert.Equal(new[] { "ChannelCommission|D700000001|2|C03|补货||0.00|0|78.00", "Delivery|D700000001|1|C02|补货|G002|180.00|1|180.00",
+                "Delivery|D700000001|1|C02|补货|G002|200.00|3|600.00", "Delivery|D700000001|2|C03|补货|G002|150.00|4|600.00" },
                 Rows(@"select a.moduleid, a.billid, a.accountingtype, a.registrationid, a.pricetype, goods_no, price, quantity, amount
                     from accounting a join accountinglist l on l.accountingid = a.accountingid order by 1, 3"));
         }
