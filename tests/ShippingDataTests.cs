@@ -210,7 +210,7 @@ insert into ks2_options values ('KS01', 'KS2_AccessThridPartType', '2');");
         [Fact]
         public void OrdersOutsidePickingReportNoLines()
         {
-            // R0003 has no picking list and no Customer_id; only the plain id list of 10.cs ignores picking
+            // R0003 has no picking list and no Customer_id; only the one-argument GetEOrderGoodsIDByRetailOrderID ignores picking
             Assert.Equal("E4", delivery.GetEOrderGoodsIDByRetailOrderID("R0003"));
             Assert.Equal("", delivery.GetEOrderGoodsIDByRetailOrderID("R0003", "T1003"));
             Assert.Empty(delivery.GetGoodsByRetailOrderIDAndEOrderID("R0003", "T1003").Tables[0].Rows);

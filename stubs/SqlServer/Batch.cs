@@ -463,7 +463,7 @@ namespace SqlServerOnPostgres
                     Set(NpgsqlDbType.Time, () => value);
                     break;
                 case DbType.Date:
-                case DbType.Time: // a DateTime sent as Time (4.cs:904) stands for a date
+                case DbType.Time: // a DateTime sent as Time stands for a date
                 case DbType.DateTime:
                 case DbType.DateTime2:
                 case DbType.DateTimeOffset:
