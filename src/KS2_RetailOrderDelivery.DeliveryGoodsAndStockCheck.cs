@@ -120,9 +120,7 @@ namespace Torvoza.Kingshop.NewDal
                 // against the filter table.
                 Tool.CreateClusteredIndex(db, conn, sbSql, strFilterTable, "SortingID");
 
-                DataTable dtTmp = CheckStock(db, conn, ref sbSql, strFilterTable);
-
-                return dtTmp;
+                return CheckStock(db, conn, ref sbSql, strFilterTable);
             }
             catch (Exception ex)
             {
@@ -160,9 +158,7 @@ namespace Torvoza.Kingshop.NewDal
                 // for customer orders.
                 Tool.CreateClusteredIndex(db, conn, sbSql, strFilterTable, "RetailOrderID");
 
-                DataTable dtTmp = CheckCustomerStock(db, conn, ref sbSql, strFilterTable);
-
-                return dtTmp;
+                return CheckCustomerStock(db, conn, ref sbSql, strFilterTable);
             }
             catch (Exception ex)
             {

@@ -7,7 +7,6 @@ using Torvoza.Sms;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Central;
 using PluginManager;
-using Today = System.DateTime;
 namespace Torvoza.Kingshop.NewDal
 {
 	/// <summary>

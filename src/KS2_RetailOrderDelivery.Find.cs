@@ -19,9 +19,6 @@ namespace Torvoza.Kingshop.NewDal
     /// </summary>
     public partial class KS2_RetailOrderDelivery
     {
-        #region"构造数据库访问对象"
-        #endregion
-
         #region 组合查询-分页显示
         /// <summary>
         /// 根据条件查询记录

@@ -107,12 +107,12 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("          )");
                     sb.AppendLine("	     )");
                     sb.AppendLine("  AND  A.RetailOrderID=@RetailOrderID");
-                    using (DbCommand cmd2 = db.GetSqlStringCommand(sb.ToString()))
+                    using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
-                        cmd2.Connection = conn;
-                        db.AddInParameter(cmd2, "RetailOrderID", DbType.AnsiString, retailOrderID);
+                        cmd.Connection = conn;
+                        db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, retailOrderID);
                         // ConvertToInt handles a null or DBNull scalar from the driver.
-                        int count = ConvertService.ConvertToInt(cmd2.ExecuteScalar());//  [已申请售后原订单数量]
+                        int count = ConvertService.ConvertToInt(cmd.ExecuteScalar());//  [已申请售后原订单数量]
                         return count;
                     }
                 }
@@ -188,7 +188,6 @@ namespace Torvoza.Kingshop.NewDal
         private string GetFindTemp(DataSet dsFindCondition, Database db, DbConnection conn, string UserNo, bool isPage = false)
         {
             DbCommand cmd;
-            DataRow Row;
             //检索条件
             FindHelper fh = new FindHelper(dsFindCondition);
             fh.AddCondition("RetailOrderID", "A.RetailOrderID", DbType.AnsiString);
@@ -221,20 +220,19 @@ namespace Torvoza.Kingshop.NewDal
 
             // sb is shared by the whole instance, so it is cleared before each new statement.
             sb.Length = 0;
-            string tbSortingID = DatabaseService.NewTempTableName();
+            string tbRetailOrderID = DatabaseService.NewTempTableName();
             // DISTINCT is needed because the seller join and the conditions can repeat an order
             // ID.
             sb.AppendLine(@"SELECT DISTINCT A.RetailOrderID");
-            sb.AppendLine(" INTO [" + tbSortingID + "]");
+            sb.AppendLine(" INTO [" + tbRetailOrderID + "]");
             sb.AppendLine(" FROM KS2_RetailOrder A ");
             sb.AppendLine(" INNER JOIN KS2_Customer B ON a.KSCustomer_ID=b.KSCustomer_ID");
             sb.AppendLine(@" WHERE 2=2 " + fh.GetConditionSQL());
             
-            DataRow dataRow = dsFindCondition.Tables[0].FirstRow("ID='KingshopVersion'");
-            Row = dataRow;
+            DataRow kingshopVersionRow = dsFindCondition.Tables[0].FirstRow("ID='KingshopVersion'");
             // Only a KingshopVersion value of 2 limits the orders to platforms 0 and 50; a missing
             // row or any other value leaves platforms unfiltered.
-            if (dataRow != null && ConvertService.ConvertToInt(Row["Data"]) == 2)
+            if (kingshopVersionRow != null && ConvertService.ConvertToInt(kingshopVersionRow["Data"]) == 2)
             {
                 //如果是分销版金银版
                 sb.AppendLine("   AND A.PlatformID IN (0, 50)");
@@ -257,37 +255,36 @@ namespace Torvoza.Kingshop.NewDal
             // Stays null unless free text was given, which keeps the @DeliveryFailReason parameter
             // from being added when the SQL does not use it.
             string deliveryFailReason = null;
-            DataRow dataRow1 = dsFindCondition.Tables[0].FirstRow("ID='DeliveryFailReason'");
-            Row = dataRow1;
-            if (dataRow1 != null)
+            DataRow failReasonRow = dsFindCondition.Tables[0].FirstRow("ID='DeliveryFailReason'");
+            if (failReasonRow != null)
             {
-                var err = Row["Data"].ToString().Trim();
-                if (err == "正常订单")
+                var failReasonFilter = failReasonRow["Data"].ToString().Trim();
+                if (failReasonFilter == "正常订单")
                 {
-                    err = " = '' ";
+                    failReasonFilter = " = '' ";
                 }
-                else if (err == "发货失败")
+                else if (failReasonFilter == "发货失败")
                 {
-                    err = " <> '' ";
+                    failReasonFilter = " <> '' ";
                 }
-                else if (err == "全部")
+                else if (failReasonFilter == "全部")
                 {
-                    err = "";
+                    failReasonFilter = "";
                 }
                 else
                 {
                     // Any other text is matched with LIKE through a parameter, so the user can
                     // supply their own wildcards.
-                    deliveryFailReason = err;
-                    err = " LIKE @DeliveryFailReason ";
+                    deliveryFailReason = failReasonFilter;
+                    failReasonFilter = " LIKE @DeliveryFailReason ";
                 }
-                // An empty err means the '全部' choice, so no fail-reason filter is added at all.
-                if (!string.IsNullOrEmpty(err))
+                // An empty filter means the '全部' choice, so no fail-reason filter is added at all.
+                if (!string.IsNullOrEmpty(failReasonFilter))
                 {
                     // Only the newest 'Delivery' print error per order (highest AutoID) is
                     // compared. An order with no error row counts as '' and so matches the
                     // normal-order choice.
-                    sb.AppendLine(" AND (ISNULL((select TOP 1 ErrorInfo from KS2_ExpressEBillPrintErrorLog eelog where eelog.RetailOrderID=A.RetailOrderID and eelog.PrintType='Delivery' Order BY AutoID desc),'')) " + err + " ");
+                    sb.AppendLine(" AND (ISNULL((select TOP 1 ErrorInfo from KS2_ExpressEBillPrintErrorLog eelog where eelog.RetailOrderID=A.RetailOrderID and eelog.PrintType='Delivery' Order BY AutoID desc),'')) " + failReasonFilter + " ");
                 }
             }
 
@@ -311,30 +308,30 @@ namespace Torvoza.Kingshop.NewDal
             }
 
             sb.Length = 0;
-            sb.AppendLine(@"CREATE CLUSTERED INDEX IX_RetailOrderID ON [dbo].[" + tbSortingID + "] (RetailOrderID ASC)");
+            sb.AppendLine(@"CREATE CLUSTERED INDEX IX_RetailOrderID ON [dbo].[" + tbRetailOrderID + "] (RetailOrderID ASC)");
             using (cmd = db.GetSqlStringCommand(sb.ToString()))
             {
                 cmd.Connection = conn;
                 Tool.ExecuteNonQueryForLog(cmd);
             }
 
-            string tbSortingID2 = DatabaseService.NewTempTableName();
+            string tbPermittedSortingID = DatabaseService.NewTempTableName();
             sb.Length = 0;
             sb.AppendLine(@"SELECT DISTINCT A.SortingID");
-            sb.AppendLine(" INTO [" + tbSortingID2 + "]");
-            sb.AppendLine(" FROM Sorting A  INNER JOIN [" + tbSortingID + "] B ON A.RetailOrderID = B.RetailOrderID");
+            sb.AppendLine(" INTO [" + tbPermittedSortingID + "]");
+            sb.AppendLine(" FROM Sorting A  INNER JOIN [" + tbRetailOrderID + "] B ON A.RetailOrderID = B.RetailOrderID");
             // Warehouse rights are applied at the Sorting level, and '全部' again grants every
             // warehouse. An order with no Sorting row in a permitted warehouse drops out here.
             sb.AppendFormat("AND EXISTS (SELECT 1 FROM {0} WHERE WareHouse_No=A.WareHouse_No OR WareHouse_No='全部') \n", wareHouse);
                         
-            sb.AppendLine(@"CREATE CLUSTERED INDEX IX_SortingID ON [dbo].[" + tbSortingID2 + "] (SortingID)");
+            sb.AppendLine(@"CREATE CLUSTERED INDEX IX_SortingID ON [dbo].[" + tbPermittedSortingID + "] (SortingID)");
             using (cmd = db.GetSqlStringCommand(sb.ToString()))
             {
                 cmd.Connection = conn;
                 Tool.ExecuteNonQueryForLog(cmd);
             }
 
-            string tbSortingID3 = DatabaseService.NewTempTableName();
+            string tbSortingID = DatabaseService.NewTempTableName();
             sb.Length = 0;
             sb.AppendLine("SELECT A.SortingID");
             if (isPage)
@@ -343,15 +340,14 @@ namespace Torvoza.Kingshop.NewDal
                 // same rows between calls while the data is unchanged.
                 sb.AppendLine("     , ROW_NUMBER() OVER (ORDER BY A.SortingID) AS RowNumber");
             }
-            sb.AppendLine("  INTO [" + tbSortingID3 + "]");
-            sb.AppendLine("  FROM [" + tbSortingID2 + "] A ");
+            sb.AppendLine("  INTO [" + tbSortingID + "]");
+            sb.AppendLine("  FROM [" + tbPermittedSortingID + "] A ");
 
             using (cmd = db.GetSqlStringCommand(sb.ToString()))
             {
                 cmd.Connection = conn;
                 Tool.ExecuteNonQueryForLog(cmd);
             }
-            tbSortingID = tbSortingID3;
 
             Tool.CreateClusteredIndex(db, conn, sb, tbSortingID, "SortingID");
             
@@ -399,12 +395,12 @@ namespace Torvoza.Kingshop.NewDal
                 Tool.ExecuteNonQueryForLog(cmd);
             }
 
-            string tbSorting2 = DatabaseService.NewTempTableName();
+            string tbFirstSortingID = DatabaseService.NewTempTableName();
             sb.Length = 0;
             // TOP 1 with no ORDER BY: the detail result covers just one SortingID from this page,
             // whichever the server returns.
             sb.AppendLine("SELECT TOP 1 SortingID");
-            sb.AppendLine("INTO " + tbSorting2);
+            sb.AppendLine("INTO " + tbFirstSortingID);
             sb.AppendLine("FROM " + tb);
             using (cmd = db.GetSqlStringCommand(sb.ToString()))
             {
@@ -454,7 +450,7 @@ namespace Torvoza.Kingshop.NewDal
             sb.AppendLine(@"      ,SUM(a.Quantity) Quantity,isnull(g.HelpRemember,'') HelpRemember");
             sb.AppendLine(@"      , KOB.PriorityDelivery, KOB.QualityCheckFlag, KOB.[ProblemDesc], KOB.[OrderLabel]");
             sb.AppendLine(@"FROM " + tb + @" a INNER JOIN Goods g ON a.Goods_No=g.Goods_No ");
-            sb.AppendLine(@"                         INNER JOIN " + tbSorting2 + @" ts ON a.SortingID=ts.SortingID");
+            sb.AppendLine(@"                         INNER JOIN " + tbFirstSortingID + @" ts ON a.SortingID=ts.SortingID");
             sb.AppendLine(@"                         INNER JOIN vGoodsColor vgc ON a.Goods_NO=vgc.Goods_NO AND a.ColorID=vgc.ColorID");
             sb.AppendLine(@"                         LEFT JOIN (SELECT TA.SortingID, TB.Goods_No, TB.ColorID, TB.Long, TB.Size");
             sb.AppendLine(@"                                           , MAX(CONVERT(INT, PriorityDelivery)) PriorityDelivery");
