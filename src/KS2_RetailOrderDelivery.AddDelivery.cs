@@ -57,28 +57,26 @@ namespace Torvoza.Kingshop.NewDal
 
                 #region 建立配货单表
                 retval = "建立配货单临时表";
-                string tableName;
+                string sortingTempTable;
                 string sorting_sortingGoods_sortingDetailTempTable;
                 string sorting_sortingGoodsTempTable;
-                string sortingIDTempTable;
-                tableName = DatabaseService.NewTempTableName();
+                sortingTempTable = DatabaseService.NewTempTableName();
                 sorting_sortingGoodsTempTable = DatabaseService.NewTempTableName();
                 sorting_sortingGoods_sortingDetailTempTable = DatabaseService.NewTempTableName();
 
                 #region 配货单主表
-                sortingIDTempTable = strSortingIDTempTable;
                 sb.Clear();
                 sb.AppendLine("SELECT A.*");
-                sb.AppendLine(" INTO [" + tableName + "]");
+                sb.AppendLine(" INTO [" + sortingTempTable + "]");
                 sb.AppendLine(" FROM Sorting A");
                 sb.AppendLine(" WHERE 1=1");
                 sb.AppendLine(" AND EXISTS(SELECT 1 FROM [" + strSortingIDTempTable + "] CA WHERE CA.SortingID = A.SortingID) ");
 
                 // The temp table copies of Sorting, SortingGoods and SortingDetail are read
                 // outside the transaction, before any status checks.
-                sb.AppendLine("CREATE CLUSTERED INDEX IX_" + tableName + " ON [" + tableName + "](SortingID)");
-                sb.AppendLine("CREATE INDEX IX_" + tableName + "_Customer_id ON [" + tableName + "](Customer_id)");
-                sb.AppendLine("CREATE INDEX IX_" + tableName + "_Warehouse_No ON [" + tableName + "](Warehouse_No)");
+                sb.AppendLine("CREATE CLUSTERED INDEX IX_" + sortingTempTable + " ON [" + sortingTempTable + "](SortingID)");
+                sb.AppendLine("CREATE INDEX IX_" + sortingTempTable + "_Customer_id ON [" + sortingTempTable + "](Customer_id)");
+                sb.AppendLine("CREATE INDEX IX_" + sortingTempTable + "_Warehouse_No ON [" + sortingTempTable + "](Warehouse_No)");
 
                 using (cmd = db.GetSqlStringCommand(sb.ToString()))
                 {
@@ -93,7 +91,7 @@ namespace Torvoza.Kingshop.NewDal
                 sb.AppendLine(" INTO [" + sorting_sortingGoodsTempTable + "]");
                 sb.AppendLine(" FROM SortingGoods A");
                 sb.AppendLine(" WHERE 1=1");
-                sb.AppendLine(" AND EXISTS(SELECT 1 FROM [" + sortingIDTempTable + "] CA WHERE CA.SortingID = A.SortingID) ");
+                sb.AppendLine(" AND EXISTS(SELECT 1 FROM [" + strSortingIDTempTable + "] CA WHERE CA.SortingID = A.SortingID) ");
 
                 sb.AppendLine("CREATE CLUSTERED INDEX IX_" + sorting_sortingGoodsTempTable + "_SortingGoodsID ON [" + sorting_sortingGoodsTempTable + "](SortingGoodsID)");
                 sb.AppendLine("CREATE INDEX IX_" + sorting_sortingGoodsTempTable + "_SortingID ON [" + sorting_sortingGoodsTempTable + "](SortingID)");
@@ -175,7 +173,7 @@ namespace Torvoza.Kingshop.NewDal
                 // The label status update later maps 1 to sold and 2 to in transit.
                 sb.AppendLine("	,a.Type [Mode],C.CartonID,CASE WHEN D.Mathod IN('自营','专柜') THEN 2 ELSE 1 END AS [Type]");
                 sb.AppendLine("INTO [" + deliveryTempTable + "]");
-                sb.AppendLine("FROM [" + tableName + "] A");
+                sb.AppendLine("FROM [" + sortingTempTable + "] A");
                 // One header per sorting: a sorting packed into several cartons carries the first
                 // carton's ID.
                 sb.AppendLine("LEFT JOIN (SELECT SortingID, MIN(CartonID) CartonID FROM Carton GROUP BY SortingID) C ON A.SortingID=C.SortingID");
@@ -241,7 +239,7 @@ namespace Torvoza.Kingshop.NewDal
                 #region 统一包装预处理
 
                 // This count runs before the transaction starts, so tr is still null here.
-                int cnPackage = 0;
+                int platform17OrderCount = 0;
 
                 sb.Length = 0;
                 sb.AppendLine("SELECT COUNT(1)");
@@ -252,11 +250,11 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     cmd.Connection = cn;
                     cmd.Transaction = tr;
-                    cnPackage = ConvertService.ConvertToInt(cmd.ExecuteScalar());
+                    platform17OrderCount = ConvertService.ConvertToInt(cmd.ExecuteScalar());
                 }
                 // Box or carton re-packing only applies when the batch contains at least one order
                 // with PlatformID 17.
-                if (cnPackage > 0)
+                if (platform17OrderCount > 0)
                 {
                     string packageType = Generic.GetOptions("KS2_SystemVersion");
 
@@ -564,8 +562,8 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     cmd.Connection = cn;
                     cmd.Transaction = tr;
-                    int outcome = ConvertService.ConvertToInt(Tool.ExecuteScalarForLog(cmd));
-                    if (outcome > 0)
+                    int invalidStatusCount = ConvertService.ConvertToInt(Tool.ExecuteScalarForLog(cmd));
+                    if (invalidStatusCount > 0)
                     {
                         throw new Exception("订单操作状态异常，不允许发货");
                     }
@@ -586,8 +584,8 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     cmd.Connection = cn;
                     cmd.Transaction = tr;
-                    int outcome = ConvertService.ConvertToInt(Tool.ExecuteScalarForLog(cmd));
-                    if (outcome > 0)
+                    int lockedOrderCount = ConvertService.ConvertToInt(Tool.ExecuteScalarForLog(cmd));
+                    if (lockedOrderCount > 0)
                     {
                         throw new Exception("订单已锁定，不允许发货");
                     }
@@ -872,10 +870,10 @@ namespace Torvoza.Kingshop.NewDal
                 retval = "生成 实际邮费 费用单";
                 string newCharge_No;
 
-                // Charge numbers are taken inside the transaction. newDeliveryID carries the
+                // Charge numbers are taken inside the transaction. lastBillID carries the
                 // charge number on to the shop load-in step unless the balance step replaces it.
                 GetMaxID(cn, cmd, db, tr, zoneString, "F", out newCharge_No, "Charges", "Charge_No");
-                string newDeliveryID = newCharge_No;
+                string lastBillID = newCharge_No;
                 // Charge IDs continue from the fetched max, offset by ID, or by RowID when IDs are
                 // random.
                 string sqlNewChargesIDCols = "dbo.Get_MaxBillID('F','" + newCharge_No + "',A.ID)";
@@ -964,9 +962,9 @@ namespace Torvoza.Kingshop.NewDal
 
                         string newBalanceID;
                         GetMaxID(cn, cmd, db, tr, zoneString, "C", out newBalanceID, "Balance", "BalanceID");
-                        // From here newDeliveryID holds the balance number, which is what the shop
+                        // From here lastBillID holds the balance number, which is what the shop
                         // load-in step receives.
-                        newDeliveryID = newBalanceID;
+                        lastBillID = newBalanceID;
                         string sqlBalanceIDCols = "dbo.Get_MaxBillID('C','" + newBalanceID + "',A.ID)";
                         if (isAutoRandomDeliveryID)
                         {
@@ -1069,17 +1067,17 @@ namespace Torvoza.Kingshop.NewDal
 
                 // retval is passed by reference so the called method can report its own sub-step
                 // on failure.
-                AddShopLoadInAndCheck(Operator, cmd, db, cn, tr, strSortingIDTempTable, zoneString, newDeliveryID, ref retval);
+                AddShopLoadInAndCheck(Operator, cmd, db, cn, tr, strSortingIDTempTable, zoneString, lastBillID, ref retval);
 
                 #endregion
 
                 #region 积分
                 retval = "写入积分";
-                string tableName2 = DatabaseService.NewTempTableName();
+                string integralOrderTempTable = DatabaseService.NewTempTableName();
 
                 sb.Length = 0;
                 sb.AppendLine("SELECT RetailOrderID  ");
-                sb.AppendLine("INTO [" + tableName2 + "]");
+                sb.AppendLine("INTO [" + integralOrderTempTable + "]");
                 sb.AppendLine("FROM [" + deliveryTempTable + "] A");
                 //此订单是否不计算积分
                 sb.AppendLine(" where not exists (");
@@ -1097,7 +1095,7 @@ namespace Torvoza.Kingshop.NewDal
                     Tool.ExecuteNonQueryForLog(cmd);
                 }
 
-                UpdateIntegral(db, cn, tr, tableName2, Operator);
+                UpdateIntegral(db, cn, tr, integralOrderTempTable, Operator);
 
                 #endregion
 
@@ -1106,9 +1104,9 @@ namespace Torvoza.Kingshop.NewDal
                 // replaces the built-in calculation when one is found.
                 if (!KS2_Commons.IsVersion30())
                 {
-                    PluginManager.PluginManager pmMul = new PluginManager.PluginManager();
-                    pmMul.PluginPath = AppDomain.CurrentDomain.BaseDirectory + @"bin\Enhancement";
-                    var pluginFuncCalcAndSaveSharing = (Torvoza.Kingshop.Dal.Interface.IKS2_RetailOrderDelivery_CalcAndSaveSharing)pmMul.GetPluginFunction(typeof(Torvoza.Kingshop.Dal.Interface.IKS2_RetailOrderDelivery_CalcAndSaveSharing).Name);
+                    PluginManager.PluginManager pluginManager = new PluginManager.PluginManager();
+                    pluginManager.PluginPath = AppDomain.CurrentDomain.BaseDirectory + @"bin\Enhancement";
+                    var pluginFuncCalcAndSaveSharing = (Torvoza.Kingshop.Dal.Interface.IKS2_RetailOrderDelivery_CalcAndSaveSharing)pluginManager.GetPluginFunction(typeof(Torvoza.Kingshop.Dal.Interface.IKS2_RetailOrderDelivery_CalcAndSaveSharing).Name);
                     if (pluginFuncCalcAndSaveSharing != null)
                     {
                         // Task ids added by the sharing step go into the same list, so those tasks
@@ -1132,7 +1130,7 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     // One task is queued per new DeliveryID, inside the transaction, so a rollback
                     // discards the queued tasks too.
-                    int taskId = Torvoza.Central.Task.AddTask(db, cn, tr, "regent_KS_Delivery", ConvertService.ConvertToString(dr["DeliveryID"]), default(Torvoza.Central.Task.TaskType));
+                    int taskId = Torvoza.Central.Task.AddTask(db, cn, tr, "regent_KS_Delivery", ConvertService.ConvertToString(dr["DeliveryID"]), Torvoza.Central.Task.TaskType.Normal);
 
                     if (taskId > 0)
                     {

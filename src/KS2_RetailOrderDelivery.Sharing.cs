@@ -82,9 +82,9 @@ namespace Torvoza.Kingshop.NewDal
                         decimal fromMoney = -ConvertService.ConvertToDecimal(dssf.Tables[0].Compute("SUM(ShipperSharAmount)", ""));
                         if (fromMoney < 0)
                         {
-                            string XmlCharge = BuildCharges(db, conn, trans, sb, tableName, fromCustomerID,
+                            string chargeNo = BuildCharges(db, conn, trans, sb, tableName, fromCustomerID,
                                 RetailOrderID, ConvertService.ConvertToString(dr["DeliveryID"]), ConvertService.ConvertToString(dr["EOrderID"]), "ShipperSharAmount", fromMoney, Operator);
-                            int taskId = Task.AddTask(db, conn, trans, "charge", XmlCharge, Task.TaskType.Normal);
+                            int taskId = Task.AddTask(db, conn, trans, "charge", chargeNo, Task.TaskType.Normal);
                             // A task id of zero or less is not recorded in SuccTaskID.
                             if (taskId > 0)
                             {
@@ -97,9 +97,9 @@ namespace Torvoza.Kingshop.NewDal
                         fromMoney = -ConvertService.ConvertToDecimal(dssf.Tables[0].Compute("SUM(VIPAttributorSharAmount)", ""));
                         if (fromMoney < 0)
                         {
-                            string XmlCharge = BuildCharges(db, conn, trans, sb, tableName, toCustomerID,
+                            string chargeNo = BuildCharges(db, conn, trans, sb, tableName, toCustomerID,
                                 RetailOrderID, ConvertService.ConvertToString(dr["DeliveryID"]), ConvertService.ConvertToString(dr["EOrderID"]), "VIPAttributorSharAmount", fromMoney, Operator);
-                            int taskId = Task.AddTask(db, conn, trans, "charge", XmlCharge, Task.TaskType.Normal);
+                            int taskId = Task.AddTask(db, conn, trans, "charge", chargeNo, Task.TaskType.Normal);
                             if (taskId > 0)
                             {
                                 SuccTaskID.Add(taskId);
@@ -121,10 +121,10 @@ namespace Torvoza.Kingshop.NewDal
         /// <param name="MAXID"></param>
         public void AddShopLoadInAndCheck(string Operator, DbCommand cmd, Database db, DbConnection conn, DbTransaction trans, string tbSortingID, string Zone, string MAXID)
         {
-            // This overload is for callers that do not supply a centre code; the value the full
+            // This overload is for callers that need no step message; the message the full
             // overload writes back through ref is discarded.
-            string CenterCode = string.Empty;
-            AddShopLoadInAndCheck(Operator, cmd, db, conn, trans, tbSortingID, Zone, MAXID, ref CenterCode);
+            string returnMessage = string.Empty;
+            AddShopLoadInAndCheck(Operator, cmd, db, conn, trans, tbSortingID, Zone, MAXID, ref returnMessage);
         }
     }
 }
