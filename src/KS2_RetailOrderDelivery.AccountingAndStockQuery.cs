@@ -130,8 +130,7 @@ namespace Torvoza.Kingshop.NewDal
             // plus detail rows per group.
             if (KS2_Commons.IsVersion30())
             {
-                // This reuses the shared sb field, which this class never assigns. It must be set
-                // before this path runs.
+                // This reuses the shared sb field.
                 this.sb.Length = 0;
                 this.sb.AppendLine("INSERT INTO AccountingList( ModuleID, BillID, AccountingType, RegistrationID, Goods_No, PriceType, Price, Quantity, Amount )");
                 this.sb.AppendLine("SELECT @ModuleID, BillID, AccountingType, Customer_ID, @Goods_No, @PriceType, 0, 0, Amount");
@@ -169,7 +168,7 @@ namespace Torvoza.Kingshop.NewDal
                         //往会计科目记录表插入数据
                         string strBillID = ConvertService.ConvertToString(rowAccountList["BillID"]);
                         string strAccountingType = ConvertService.ConvertToString(rowAccountList["AccountingType"]);
-                        string strprice_id = ConvertService.ConvertToString(rowAccountList["Customer_ID"]);
+                        string strCustomerID = ConvertService.ConvertToString(rowAccountList["Customer_ID"]);
                         StringBuilder sql = new StringBuilder();
                         sql.Clear();
                         //往会计科目记录主表插入数据
@@ -193,7 +192,7 @@ namespace Torvoza.Kingshop.NewDal
                         db.AddInParameter(cmd, "@AccountingID", DbType.AnsiString, Guid.NewGuid().ToString());
                         db.AddInParameter(cmd, "@BillID", DbType.AnsiString, strBillID);
                         db.AddInParameter(cmd, "@AccountingType", DbType.AnsiString, strAccountingType);
-                        db.AddInParameter(cmd, "@Customer_ID", DbType.AnsiString, strprice_id);
+                        db.AddInParameter(cmd, "@Customer_ID", DbType.AnsiString, strCustomerID);
                         db.AddInParameter(cmd, "@Goods_No", DbType.AnsiString, string.Empty);
                         db.AddInParameter(cmd, "@PriceType", DbType.AnsiString, priceType);
                         cmd.Connection = conn;
@@ -508,8 +507,7 @@ namespace Torvoza.Kingshop.NewDal
 
             sb.Length = 0;
             sb.AppendLine("SELECT DISTINCT A.Warehouse_No");
-            // NOLOCK reads run outside the transaction, on a command that has no connection set,
-            // so rows not yet committed may be seen.
+            // NOLOCK reads may see rows that are not yet committed.
             sb.AppendLine("  FROM Sorting A WITH(NOLOCK)");
             sb.AppendLine(" INNER JOIN Warehouse B ON A.Warehouse_No = B.Warehouse_No");
             sb.AppendLine(" WHERE EXISTS(SELECT 1 FROM [" + tbSortingID + "] CA WHERE A.SortingID = CA.SortingID)");
@@ -550,7 +548,6 @@ namespace Torvoza.Kingshop.NewDal
             if (dtWare.Rows.Count == 0)
                 return dt;
 
-            StringBuilder sbTemp = new StringBuilder();
             string ware;
             int isCheckSoldOut;
             foreach (DataRow dr in dtWare.Rows)
@@ -599,26 +596,25 @@ namespace Torvoza.Kingshop.NewDal
             // Only stores that forbid negative stock are checked, one store at a time, for the
             // goods on the listed retail orders.
             sb.AppendLine("   AND ISNULL(B.AllowMinusStock,0) = 0");
-            DataTable dtWare;
-            using (DbCommand cmdWare = db.GetSqlStringCommand(sb.ToString()))
+            DataTable dtCustomer;
+            using (DbCommand cmdCustomer = db.GetSqlStringCommand(sb.ToString()))
             {
-                cmdWare.Connection = conn;
-                dtWare = db.ExecuteDataSet(cmdWare).Tables[0];
+                cmdCustomer.Connection = conn;
+                dtCustomer = db.ExecuteDataSet(cmdCustomer).Tables[0];
             }
-            if (dtWare.Rows.Count == 0)
+            if (dtCustomer.Rows.Count == 0)
                 return dt;
-            StringBuilder sbTemp = new StringBuilder();
-            string ware;
-            foreach (DataRow dr in dtWare.Rows)
+            string customerId;
+            foreach (DataRow dr in dtCustomer.Rows)
             {
-                ware = ConvertService.ConvertToString(dr["Customer_ID"]).TrimEnd();
-                DataTable dtForCheck = GetNegativeCustomerStockGoods(db, conn, ref sb, tbRetailOrder, ware);
+                customerId = ConvertService.ConvertToString(dr["Customer_ID"]).TrimEnd();
+                DataTable dtForCheck = GetNegativeCustomerStockGoods(db, conn, ref sb, tbRetailOrder, customerId);
                 foreach (DataRow drCheck in dtForCheck.Rows)
                 {
                     DataRow drTemp = dt.NewRow();
                     Row.CopyTo(drCheck, drTemp
                         , new string[] { "Goods_No", "Goods_Name", "ColorID", "Color", "Long", "Size", "ImportQty", "CurrentQty" });
-                    drTemp["店铺编号"] = ware;
+                    drTemp["店铺编号"] = customerId;
                     dt.Rows.Add(drTemp);
                 }
             }

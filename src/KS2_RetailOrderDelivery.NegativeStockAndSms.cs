@@ -22,19 +22,18 @@ namespace Torvoza.Kingshop.NewDal
         private DataTable GetNegativeStockGoods(Database db, DbConnection conn, ref StringBuilder sb, string tbSortingID, string warehouse_no, int stockControlMode)
         {
             DataTable dtNegateStockGoods;
-            string tbWarehouseStock = DatabaseService.NewTempTableName();
-            string tbUnion;
-            string tbSortingSizedataID = DatabaseService.NewTempTableName();
+            string tbSortingQty = DatabaseService.NewTempTableName();
+            string tbGoodsNo;
+            string tbSortingSizeData = DatabaseService.NewTempTableName();
             sb.Clear();
 
             sb.AppendLine("SELECT A.Goods_No");
             sb.AppendLine("     , B.ColorID");
             sb.AppendLine("     , B.Long");
             // Sums each size column S1..Sn across the sorting details, giving one row per goods,
-            // colour and length. The field count comes from intSizeCount, which must be set before
-            // this runs.
+            // colour and length. The field count comes from intSizeCount.
             sb.AppendLine("     , " + SizeField.GetSizeSinglSumField(intSizeCount, "B.", ""));
-            sb.AppendLine("  INTO [" + tbSortingSizedataID + "]");
+            sb.AppendLine("  INTO [" + tbSortingSizeData + "]");
             sb.AppendLine("  FROM Sorting TA WITH(NOLOCK)");
             sb.AppendLine(" INNER JOIN SortingGoods A WITH(NOLOCK) ON TA.SortingID = A.SortingID");
             sb.AppendLine(" INNER JOIN SortingDetail B WITH(NOLOCK) ON A.SortingGoodsID = B.SortingGoodsID");
@@ -50,17 +49,17 @@ namespace Torvoza.Kingshop.NewDal
                 Tool.ExecuteNonQueryForLog(cmd);
             }
 
-            // Turns the per-size columns into one row per size in tbWarehouseStock, which the
+            // Turns the per-size columns into one row per size in tbSortingQty, which the
             // later joins use on Goods_No, ColorID, Long and Size.
             using (DbCommand cmd = db.GetStoredProcCommand("p_GetColDataFromSize"))
             {
                 cmd.Connection = conn;
-                db.AddInParameter(cmd, "RowTable", DbType.AnsiString, tbSortingSizedataID);
-                db.AddInParameter(cmd, "ColTable", DbType.AnsiString, tbWarehouseStock);
+                db.AddInParameter(cmd, "RowTable", DbType.AnsiString, tbSortingSizeData);
+                db.AddInParameter(cmd, "ColTable", DbType.AnsiString, tbSortingQty);
                 Tool.ExecuteNonQueryForLog(cmd);
             }
 
-            Tool.CreateClusteredIndex(db, conn, sb, tbWarehouseStock, "IX_Goods_No", "Goods_No,ColorID,Long,Size");
+            Tool.CreateClusteredIndex(db, conn, sb, tbSortingQty, "IX_Goods_No", "Goods_No,ColorID,Long,Size");
 
             // This resets the shared builder, because CreateClusteredIndex has just been handed sb
             // and may have left text in it.
@@ -81,13 +80,13 @@ namespace Torvoza.Kingshop.NewDal
                 // Drops the sizes that are the main item of a goods group, so they are never
                 // reported as negative stock.
                 sb.Length = 0;
-                sb.AppendLine("DELETE FROM [" + tbWarehouseStock + "]");
+                sb.AppendLine("DELETE FROM [" + tbSortingQty + "]");
                 sb.AppendLine(" WHERE EXISTS(SELECT 1");
                 sb.AppendLine("                FROM KS2_GoodsGroup CA");
-                sb.AppendLine("               WHERE [" + tbWarehouseStock + "].Goods_No = CA.MainGoodsNo");
-                sb.AppendLine("                 AND [" + tbWarehouseStock + "].ColorID = CA.MainColorID");
-                sb.AppendLine("                 AND [" + tbWarehouseStock + "].Long = CA.MainLong");
-                sb.AppendLine("                 AND [" + tbWarehouseStock + "].Size = CA.MainSize");
+                sb.AppendLine("               WHERE [" + tbSortingQty + "].Goods_No = CA.MainGoodsNo");
+                sb.AppendLine("                 AND [" + tbSortingQty + "].ColorID = CA.MainColorID");
+                sb.AppendLine("                 AND [" + tbSortingQty + "].Long = CA.MainLong");
+                sb.AppendLine("                 AND [" + tbSortingQty + "].Size = CA.MainSize");
                 sb.AppendLine("             )");
 
                 using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
@@ -97,14 +96,14 @@ namespace Torvoza.Kingshop.NewDal
                 }
             }
 
-            tbUnion = DatabaseService.NewTempTableName();
+            tbGoodsNo = DatabaseService.NewTempTableName();
 
             sb.Length = 0;
             // Builds the distinct list of goods numbers that the stock procedures use to limit
             // their work to these goods only.
             sb.AppendLine("SELECT DISTINCT A.Goods_No");
-            sb.AppendLine("  INTO [" + tbUnion + "]");
-            sb.AppendLine("  FROM [" + tbWarehouseStock + "] A");
+            sb.AppendLine("  INTO [" + tbGoodsNo + "]");
+            sb.AppendLine("  FROM [" + tbSortingQty + "] A");
             sb.AppendLine(" WHERE 1 = 1");
 
             using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
@@ -113,7 +112,7 @@ namespace Torvoza.Kingshop.NewDal
                 Tool.ExecuteNonQueryForLog(cmd);
             }
 
-            Tool.CreateClusteredIndex(db, conn, sb, tbUnion, "IX_Goods_No", "Goods_No");
+            Tool.CreateClusteredIndex(db, conn, sb, tbGoodsNo, "IX_Goods_No", "Goods_No");
 
             // Mode 1 compares against usable stock, meaning stock net of orders that hold it. Any
             // other mode compares against recalculated warehouse stock.
@@ -158,7 +157,7 @@ namespace Torvoza.Kingshop.NewDal
                     db.AddInParameter(cmd, "Warehouse_No", DbType.AnsiString, warehouse_no);
                     db.AddInParameter(cmd, "WarehouseTable", DbType.AnsiString, string.Empty);
                     db.AddInParameter(cmd, "Goods_No", DbType.AnsiString, "");
-                    db.AddInParameter(cmd, "GoodsTable", DbType.AnsiString, tbUnion);
+                    db.AddInParameter(cmd, "GoodsTable", DbType.AnsiString, tbGoodsNo);
                     db.AddInParameter(cmd, "DataTable", DbType.AnsiString, tbWarehouseStockUsablTemp);
                     db.AddInParameter(cmd, "IsTotal", DbType.Boolean, false);
                     // RetailOrderTable is only passed when the order list was built. Otherwise the
@@ -192,7 +191,7 @@ namespace Torvoza.Kingshop.NewDal
                 sb.AppendLine("     , SUM(ISNULL(A.Quantity,0)) CurrentQty");
                 sb.AppendLine("     , (SELECT TOP(1) CA.Goods_Name FROM Goods CA WHERE CA.Goods_No = A.Goods_No) AS Goods_Name");
                 sb.AppendLine("     , (SELECT TOP(1) CA.Color FROM DictColor CA WHERE CA.ColorID = A.ColorID) AS Color");
-                sb.AppendLine("  FROM [" + tbWarehouseStock + "] A");
+                sb.AppendLine("  FROM [" + tbSortingQty + "] A");
                 sb.AppendLine("  LEFT JOIN [" + tbWarehouseStockUsable + "] B ON A.Goods_No = B.Goods_No");
                 sb.AppendLine("                 AND A.ColorID = B.ColorId");
                 sb.AppendLine("                 AND A.Long = B.Long");
@@ -213,7 +212,7 @@ namespace Torvoza.Kingshop.NewDal
             {
                 // Without stock control, stock is recalculated up to today and each outgoing
                 // quantity is compared with it directly.
-                string tbWarehouseStockUsable = GetWarehouseStock(db, conn, ref sb, warehouse_no, tbUnion);
+                string tbWarehouseStockUsable = GetWarehouseStock(db, conn, ref sb, warehouse_no, tbGoodsNo);
 
                 sb.Length = 0;
                 sb.AppendLine("SELECT A.Goods_No");
@@ -224,7 +223,7 @@ namespace Torvoza.Kingshop.NewDal
                 sb.AppendLine("     , A.Quantity CurrentQty");
                 sb.AppendLine("     , (SELECT TOP(1) CA.Goods_Name FROM Goods CA WHERE CA.Goods_No = A.Goods_No) AS Goods_Name");
                 sb.AppendLine("     , (SELECT TOP(1) CA.Color FROM DictColor CA WHERE CA.ColorID = A.ColorID) AS Color");
-                sb.AppendLine("  FROM [" + tbWarehouseStock + "] A");
+                sb.AppendLine("  FROM [" + tbSortingQty + "] A");
                 sb.AppendLine("  LEFT JOIN [" + tbWarehouseStockUsable + "] B ON A.Goods_No = B.Goods_No");
                 sb.AppendLine("                 AND A.ColorID = B.ColorId");
                 sb.AppendLine("                 AND A.Long = B.Long");
@@ -311,11 +310,11 @@ namespace Torvoza.Kingshop.NewDal
                 }
             }
 
-            string tbUnion = DatabaseService.NewTempTableName();
+            string tbGoodsNo = DatabaseService.NewTempTableName();
 
             sb.Length = 0;
             sb.AppendLine("SELECT DISTINCT A.Goods_No");
-            sb.AppendLine("  INTO [" + tbUnion + "]");
+            sb.AppendLine("  INTO [" + tbGoodsNo + "]");
             sb.AppendLine("  FROM [" + tbOrderGoods + "] A");
             sb.AppendLine(" WHERE 1 = 1");
 
@@ -325,19 +324,18 @@ namespace Torvoza.Kingshop.NewDal
                 Tool.ExecuteNonQueryForLog(cmd);
             }
 
-            Tool.CreateClusteredIndex(db, conn, sb, tbUnion, "IX_Goods_No", "Goods_No");
+            Tool.CreateClusteredIndex(db, conn, sb, tbGoodsNo, "IX_Goods_No", "Goods_No");
 
             string tbOrderUsable = DatabaseService.NewTempTableName();
             string tbOrderUsableTemp = DatabaseService.NewTempTableName();
-            // A separate name is used because tbRetailOrder already holds the caller's order
-            // table.
-            string tbRetailOrder2 = DatabaseService.NewTempTableName();
+            // The orders that hold stock, built only when KS_isUnExcludleAllOrder is on.
+            string tbOccupyStockOrder = DatabaseService.NewTempTableName();
             bool isUnExcludleAllOrder = ConvertService.ConvertToBool(OptionsSetNet.GetOptionDataByName("KS_isUnExcludleAllOrder"));
             if (isUnExcludleAllOrder)
             {
                 sb.Length = 0;
                 sb.AppendLine(" SELECT DISTINCT a.RetailOrderID");
-                sb.AppendLine(" INTO [" + tbRetailOrder2 + "]");
+                sb.AppendLine(" INTO [" + tbOccupyStockOrder + "]");
                 sb.AppendLine(" FROM KS2_RetailOrder A");
                 sb.AppendLine(" WHERE A.OrderStatusID IN (2,3) AND A.OperatorStatusID = 0");
                 sb.AppendLine("  AND ISNULL(A.IsMerge,0) = 0 AND ISNULL(A.IsSplit,0) = 0 ");
@@ -354,7 +352,7 @@ namespace Torvoza.Kingshop.NewDal
                     Tool.ExecuteNonQueryForLog(cmd);
                 }
 
-                Tool.CreateClusteredIndex(db, conn, sb, tbRetailOrder2, "RetailOrderID");
+                Tool.CreateClusteredIndex(db, conn, sb, tbOccupyStockOrder, "RetailOrderID");
             }
             // A value of "0" recalculates the channel's stock over the full date range without
             // excluding orders. Any other value, including empty, uses usable stock.
@@ -367,7 +365,7 @@ namespace Torvoza.Kingshop.NewDal
                     db.AddInParameter(cmd, "Customer_ID", DbType.AnsiString, customer_id);
                     db.AddInParameter(cmd, "CustomerTable", DbType.AnsiString, string.Empty);
                     db.AddInParameter(cmd, "Goods_No", DbType.AnsiString, "");
-                    db.AddInParameter(cmd, "GoodsTable", DbType.AnsiString, tbUnion);
+                    db.AddInParameter(cmd, "GoodsTable", DbType.AnsiString, tbGoodsNo);
                     db.AddInParameter(cmd, "DataTable", DbType.AnsiString, tbOrderUsableTemp);
                     // These bounds cover all records, so the recalculation includes every
                     // movement.
@@ -384,11 +382,11 @@ namespace Torvoza.Kingshop.NewDal
                     db.AddInParameter(cmd, "Customer_ID", DbType.AnsiString, customer_id);
                     db.AddInParameter(cmd, "CustomerTable", DbType.AnsiString, string.Empty);
                     db.AddInParameter(cmd, "Goods_No", DbType.AnsiString, "");
-                    db.AddInParameter(cmd, "GoodsTable", DbType.AnsiString, tbUnion);
+                    db.AddInParameter(cmd, "GoodsTable", DbType.AnsiString, tbGoodsNo);
                     db.AddInParameter(cmd, "DataTable", DbType.AnsiString, tbOrderUsableTemp);
                     if (isUnExcludleAllOrder)
                     {
-                        db.AddInParameter(cmd, "RetailOrderTable", DbType.AnsiString, tbRetailOrder2);
+                        db.AddInParameter(cmd, "RetailOrderTable", DbType.AnsiString, tbOccupyStockOrder);
                     }
                     Tool.ExecuteNonQueryForLog(cmd);
                 }
@@ -430,16 +428,16 @@ namespace Torvoza.Kingshop.NewDal
         }
 
         /// <summary>
-        /// Recalculates the warehouse stock for the goods in dtGoodsNo up to today. It returns the
+        /// Recalculates the warehouse stock for the goods in tbGoodsNo up to today. It returns the
         /// name of a temp table indexed on Goods_No, ColorID, Long and Size, with one row per size.
         /// </summary>
-        private string GetWarehouseStock(Database db, DbConnection conn, ref StringBuilder sb, string warehouse_No, string dtGoodsNo)
+        private string GetWarehouseStock(Database db, DbConnection conn, ref StringBuilder sb, string warehouse_No, string tbGoodsNo)
         {
             string tbWarehouseUsable = DatabaseService.NewTempTableName();
             string tbWarehouseUsableTemp = DatabaseService.NewTempTableName();
             // DateTime.MinValue means no StartDate is sent, so the recalculation starts from the
             // procedure's own default.
-            string dtStock = ReCalcStockByWarehouse(db, conn, string.Empty, warehouse_No, dtGoodsNo, string.Empty, DateTime.MinValue, DateTime.Today.Date);
+            string tbStock = ReCalcStockByWarehouse(db, conn, string.Empty, warehouse_No, tbGoodsNo, string.Empty, DateTime.MinValue, DateTime.Today);
 
             sb.Clear();
             sb.AppendLine("SELECT A.Goods_No,A.ColorID,A.Long");
@@ -447,7 +445,7 @@ namespace Torvoza.Kingshop.NewDal
             // hold several rows for the same key.
             sb.AppendLine(" ," + SizeField.GetSizeSinglSumField(intSizeCount, "A.", ""));
             sb.AppendLine("  INTO [" + tbWarehouseUsableTemp + "]");
-            sb.AppendLine("  FROM [" + dtStock + "] A");
+            sb.AppendLine("  FROM [" + tbStock + "] A");
             sb.AppendLine(" INNER JOIN Goods C WITH(NOLOCK) ON A.Goods_No = C.Goods_no");
             sb.AppendLine(" GROUP BY A.Goods_No,A.ColorID,A.Long");
             sb.AppendLine(" ORDER BY A.Goods_No,A.ColorID,A.Long");
@@ -606,16 +604,16 @@ namespace Torvoza.Kingshop.NewDal
             try
             {
                 DbCommand cmd;
-                String SizeField = "";
-                Int32 SizeCount = Common.Dal.Commons.GetSizeCount();
-                String SizeTotal = Common.Dal.Commons.GetListSizeString(SizeCount, "C.", false);
+                String sizeFieldName = "";
+                Int32 sizeCount = Common.Dal.Commons.GetSizeCount();
+                String sizeColumns = Common.Dal.Commons.GetListSizeString(sizeCount, "C.", false);
                 String tbRet = DatabaseService.NewTempTableName();
 
                 sb.Length = 0;
                 // TOP 0 copies the column layout from Stock, StockDetail and KS2_RetailOrder
                 // without copying any data. The cross join is harmless because no rows come back.
                 sb.AppendLine(@"SELECT TOP 0 RetailOrderID,B.Goods_No,C.ColorID,C.Long,");
-                sb.AppendLine(@" " + SizeTotal);
+                sb.AppendLine(@" " + sizeColumns);
                 sb.AppendLine(@" INTO [" + tbRet + "]");
                 sb.AppendLine(@" FROM Stock B, StockDetail C,KS2_RetailOrder");
 
@@ -629,21 +627,21 @@ namespace Torvoza.Kingshop.NewDal
                     Tool.ExecuteNonQueryForLog(cmd);
                 }
 
-                // Size fields run from S1 to S{SizeCount}. vGoodsSize maps each goods and size to
+                // Size fields run from S1 to S{sizeCount}. vGoodsSize maps each goods and size to
                 // its field name, so sizes with no mapping are dropped.
-                for (Int32 i = 1; i <= SizeCount; i++)
+                for (Int32 i = 1; i <= sizeCount; i++)
                 {
-                    SizeField = "S" + i.ToString();
+                    sizeFieldName = "S" + i.ToString();
 
                     sb.Length = 0;
-                    sb.AppendLine(@"INSERT INTO [" + tbRet + "] (RetailOrderID,Goods_No, ColorID, Long, [" + SizeField + "])");
+                    sb.AppendLine(@"INSERT INTO [" + tbRet + "] (RetailOrderID,Goods_No, ColorID, Long, [" + sizeFieldName + "])");
                     sb.AppendLine(@" SELECT A.RetailOrderID,A.Goods_No, A.ColorID, A.Long, A.Quantity");
                     sb.AppendLine(@" FROM [" + sizeDataTable + "] A INNER JOIN vGoodsSize B ON A.Goods_No = B.Goods_No AND A.Size = B.Size");
                     sb.AppendLine(@" WHERE B.FieldName = @SizeField");
 
                     using (cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
-                        db.AddInParameter(cmd, "SizeField", DbType.AnsiString, SizeField);
+                        db.AddInParameter(cmd, "SizeField", DbType.AnsiString, sizeFieldName);
                         cmd.Connection = conn;
                         if (tran != null)
                         {

@@ -6,7 +6,6 @@ using System.Data;
 using Torvoza.Core;
 using Torvoza.Fgs.DAL;
 using Torvoza.Common.Dal;
-using Tool = Torvoza.Common.Dal;
 using Torvoza.Kingshop.Dal.Interface;
 
 namespace Torvoza.Kingshop.NewDal
@@ -70,7 +69,7 @@ namespace Torvoza.Kingshop.NewDal
                 return;
             }
 
-            Tool.Tool.CreateClusteredIndex(db, conn, trans, sb, tbShopTin, "DeliveryId");
+            Tool.CreateClusteredIndex(db, conn, trans, sb, tbShopTin, "DeliveryId");
 
             var sShopTinID = "";
 
@@ -118,16 +117,16 @@ namespace Torvoza.Kingshop.NewDal
                 cmd.ExecuteNonQueryForLog();
 
             }
-            var index = 0;
+            var nShopTinSSTableCount = 0;
             // The ShopTinSS tables exist only in some databases. They are written only when the
             // table is found.
             using (cmd = db.GetSqlStringCommand("SELECT COUNT(*) FROM dbo.sysobjects WHERE id=object_id('dbo.ShopTinSSGoods') AND xtype='U'"))
             {
                 cmd.Connection = conn;
                 cmd.Transaction = trans;
-                index = ConvertService.ConvertToInt(cmd.ExecuteScalar());
+                nShopTinSSTableCount = ConvertService.ConvertToInt(cmd.ExecuteScalar());
             }
-            if (index == 1)
+            if (nShopTinSSTableCount == 1)
             {
                 sb.Length = 0;
                 sb.AppendLine("INSERT INTO ShopTinSSGoods");
@@ -159,7 +158,7 @@ namespace Torvoza.Kingshop.NewDal
                 cmd.ExecuteNonQueryForLog();
 
             }
-            if (index == 1)
+            if (nShopTinSSTableCount == 1)
             {
                 sb.Length = 0;
                 sb.AppendLine("INSERT INTO ShopTinSSDetail");
@@ -277,7 +276,7 @@ namespace Torvoza.Kingshop.NewDal
                 return;
             }
 
-            Tool.Tool.CreateIndex(db, conn, trans, sb, tbCheck, "Mathod");
+            Tool.CreateIndex(db, conn, trans, sb, tbCheck, "Mathod");
 
             var tbRetailCheck = DatabaseService.NewTempTableName();
             var tbRetailCheckGoods = DatabaseService.NewTempTableName();
@@ -304,23 +303,23 @@ namespace Torvoza.Kingshop.NewDal
                 cmd.Transaction = trans;
                 cmd.ExecuteNonQueryForLog();
             }
-            DataTable tbRetailCheckPromot = null;
+            DataTable dtRetailCheck = null;
             using (cmd = db.GetSqlStringCommand("SELECT * FROM [" + tbRetailCheck + "]"))
             {
                 cmd.Connection = conn;
                 cmd.Transaction = trans;
-                tbRetailCheckPromot = db.ExecuteDataSet(cmd, trans).Tables[0];
+                dtRetailCheck = db.ExecuteDataSet(cmd, trans).Tables[0];
             }
-            if (tbRetailCheckPromot != null && tbRetailCheckPromot.Rows.Count > 0)
+            if (dtRetailCheck != null && dtRetailCheck.Rows.Count > 0)
             {
-                Tool.Tool.CreateIndex(db, conn, trans, sb, tbRetailCheck, "ID");
-                Tool.Tool.CreateIndex(db, conn, trans, sb, tbRetailCheck, "SortingID");
-                Tool.Tool.CreateIndex(db, conn, trans, sb, tbRetailCheck, "RetailOrderID");
-                Tool.Tool.CreateIndex(db, conn, trans, sb, tbRetailCheck, "Manual_ID");
+                Tool.CreateIndex(db, conn, trans, sb, tbRetailCheck, "ID");
+                Tool.CreateIndex(db, conn, trans, sb, tbRetailCheck, "SortingID");
+                Tool.CreateIndex(db, conn, trans, sb, tbRetailCheck, "RetailOrderID");
+                Tool.CreateIndex(db, conn, trans, sb, tbRetailCheck, "Manual_ID");
                 // Each order's promotions are appended to its remark one row at a time. Each entry
                 // starts with a comma. The existing remark is cut to 4000 characters before the
                 // append.
-                foreach (DataRow rowprom in tbRetailCheckPromot.Rows)
+                foreach (DataRow rowprom in dtRetailCheck.Rows)
                 {
                     var sqlProm = string.Format(@"
                 DECLARE @s VARCHAR(8000)
@@ -570,21 +569,21 @@ namespace Torvoza.Kingshop.NewDal
                 cmd.Transaction = trans;
                 cmd.ExecuteNonQueryForLog();
             }
-            DataTable tbRetailCheckLPromot = null;
+            DataTable dtRetailCheckL = null;
             using (cmd = db.GetSqlStringCommand("SELECT * FROM [" + tbRetailCheckL + "]"))
             {
                 cmd.Connection = conn;
                 cmd.Transaction = trans;
-                tbRetailCheckLPromot = db.ExecuteDataSet(cmd, trans).Tables[0];
+                dtRetailCheckL = db.ExecuteDataSet(cmd, trans).Tables[0];
             }
-            if (tbRetailCheckLPromot != null && tbRetailCheckLPromot.Rows.Count > 0)
+            if (dtRetailCheckL != null && dtRetailCheckL.Rows.Count > 0)
             {
-                Tool.Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "ID");
-                Tool.Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "SortingID");
-                Tool.Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "Customer_id");
-                Tool.Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "RetailOrderID");
-                Tool.Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "Manual_ID");
-                foreach (DataRow rowprom in tbRetailCheckLPromot.Rows)
+                Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "ID");
+                Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "SortingID");
+                Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "Customer_id");
+                Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "RetailOrderID");
+                Tool.CreateIndex(db, conn, trans, sb, tbRetailCheckL, "Manual_ID");
+                foreach (DataRow rowprom in dtRetailCheckL.Rows)
                 {
                     var sqlProm = string.Format(@"
                 DECLARE @s VARCHAR(8000)
