@@ -37,7 +37,7 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbConnection conn = database.CreateConnection())
                 {
                     conn.Open();
-                    // The order IDs are copied into a temporary table so the query can join
+                    // The sorting IDs are copied into a temporary table so the query can join
                     // against any number of them without building an IN list.
                     string tTableName = DatabaseService.DataTableToSqlTmpTable(database, conn, dsSortingID.Tables[0]);
                     // The shared builder is cleared before each statement. The catch block logs
@@ -298,8 +298,8 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         cmd.Connection = conn;
                         database.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, RetailOrderID);
-                        DataTable dtDiff = database.ExecuteDataSet(cmd).Tables[0];
-                        if (dtDiff.Rows.Count > 0)
+                        DataTable dtMatch = database.ExecuteDataSet(cmd).Tables[0];
+                        if (dtMatch.Rows.Count > 0)
                         {
                             return true;
                         }

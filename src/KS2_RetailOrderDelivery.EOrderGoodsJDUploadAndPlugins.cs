@@ -15,8 +15,6 @@ namespace Torvoza.Kingshop.NewDal
 {
     public partial class KS2_RetailOrderDelivery
     {
-        #region 变量
-        #endregion 变量
 
         #region 属性
         /// <summary>
@@ -410,8 +408,7 @@ namespace Torvoza.Kingshop.NewDal
             using (DbConnection conn = db.CreateConnection())
             {
                 conn.Open();
-                DbTransaction trans;
-                trans = conn.BeginTransaction();
+                DbTransaction trans = conn.BeginTransaction();
                 try
                 {
                     sb.Length = 0;
@@ -620,7 +617,7 @@ namespace Torvoza.Kingshop.NewDal
                 // instead of returning false.
                 pluginObject = Activator.CreateInstance(pluginType);
 
-                return pluginObject == null ? false : true;
+                return pluginObject != null;
             }
             else
                 return false;
@@ -673,9 +670,7 @@ namespace Torvoza.Kingshop.NewDal
 
                 // A null return from the plugin makes ToString throw NullReferenceException, which
                 // reaches the catch below.
-                string str = method.Invoke(pluginObject, new object[] { RetailOrderID, ex }).ToString();
-               
-                return str;
+                return method.Invoke(pluginObject, new object[] { RetailOrderID, ex }).ToString();
             }
             catch (Exception ex1)
             {
@@ -724,9 +719,7 @@ namespace Torvoza.Kingshop.NewDal
                 MethodInfo method = pluginType.GetMethod("OverrideBuildShopTinAndCheckL");
 
                 // As above, a null plugin result throws when converted to a string.
-                string str = method.Invoke(pluginObject, new object[] { dsSortingID, Operator, ex }).ToString();
-
-                return str;
+                return method.Invoke(pluginObject, new object[] { dsSortingID, Operator, ex }).ToString();
             }
             catch (Exception ex1)
             {

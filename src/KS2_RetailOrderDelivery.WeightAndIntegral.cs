@@ -234,7 +234,7 @@ namespace Torvoza.Kingshop.NewDal
                         continue;
                     Customer_ID = ConvertService.ConvertToString(dr["Customer_ID"]);//订单对应的微店
 
-                    decimal decCreditPointDay = 0;//当前会员获取的积分
+                    decimal decLineIntegral = 0;//当前会员获取的积分
                     decimal Amount = ConvertService.ConvertToDecimal(dr["TotalFee"]);//订单总额
 
                     // 取VIP积分,取值优先级 VIP单品Integral大于 [TPController]大于商品档案Integral(积分表为空时)
@@ -257,14 +257,14 @@ namespace Torvoza.Kingshop.NewDal
                         db.AddInParameter(cmd, "Discount", DbType.AnsiString, dr["Discount"].ToString());
                         cmd.Connection = conn;
                         cmd.Transaction = trans;
-                        decCreditPointDay = ConvertService.ConvertToDecimal(cmd.ExecuteScalar());
+                        decLineIntegral = ConvertService.ConvertToDecimal(cmd.ExecuteScalar());
                     }
 
 
                     // A line that earns no points still has to drop its temp table before moving
                     // on. If it did not, the procedure would create the same name again on the
                     // next line.
-                    if (decCreditPointDay==0)
+                    if (decLineIntegral==0)
                     {//积分为0，则不获取积分大于0的处理
                         //如果有临时表则删除
                         sb.Length = 0;
@@ -277,10 +277,10 @@ namespace Torvoza.Kingshop.NewDal
                         }
                         continue;
                     }
-                    decTotalIntegral += decCreditPointDay;//加上明细精确2位小数的积分总额
+                    decTotalIntegral += decLineIntegral;//加上明细精确2位小数的积分总额
 
                     //根据4舍5入获取，积分默认是向下取整，向下取整的余额全部加到最后一条数据
-                    decCreditPointDay = Math.Floor(decCreditPointDay);
+                    decLineIntegral = Math.Floor(decLineIntegral);
 
                     //更新会员积分至零售订单单品明细          
                     sb.Clear();
@@ -325,7 +325,7 @@ namespace Torvoza.Kingshop.NewDal
 
                     //更新会员等级
 
-                    SetVipUp(db, conn, trans, sb, dr["RetailOrderID"].ToString(), Customer_ID, dr["vip"].ToString(), Operator, decCreditPointDay, Amount);
+                    SetVipUp(db, conn, trans, sb, dr["RetailOrderID"].ToString(), Customer_ID, dr["vip"].ToString(), Operator, decLineIntegral, Amount);
                 }
 
                 // 根据四舍五入获取，积分默认是向下取整，向下取整的余额全部加到最后一条数据
@@ -447,11 +447,11 @@ namespace Torvoza.Kingshop.NewDal
                 using (cmd = db.GetSqlStringCommand(sb.ToString()))
                 {
                     cmd.Connection = conn;
-                    DataTable dtTable2 = db.ExecuteDataSet(cmd, trans).Tables[0];
-                    foreach (DataRow dr2 in dtTable2.Rows)
+                    DataTable dtOrderIntegral = db.ExecuteDataSet(cmd, trans).Tables[0];
+                    foreach (DataRow drOrderIntegral in dtOrderIntegral.Rows)
                     {//应该只有一条数据
-                        SetVipUp(db, conn, trans, sb, dr2["RetailOrderID"].ToString(), dr2["Customer_ID"].ToString(), dr2["vip"].ToString(), Operator, ConvertService.ConvertToDecimal(dr2["Integral"]),
-                            ConvertService.ConvertToDecimal(dr2["TotalFee"]));
+                        SetVipUp(db, conn, trans, sb, drOrderIntegral["RetailOrderID"].ToString(), drOrderIntegral["Customer_ID"].ToString(), drOrderIntegral["vip"].ToString(), Operator, ConvertService.ConvertToDecimal(drOrderIntegral["Integral"]),
+                            ConvertService.ConvertToDecimal(drOrderIntegral["TotalFee"]));
                     }
                 }
             }
@@ -483,8 +483,8 @@ namespace Torvoza.Kingshop.NewDal
             // When this option equals 1, the amount sent to p_VipUp is zero, so only the points
             // count toward the upgrade.
             string vipUpType = Generic.GetOptions("VipUpCalcAmountType");
-            string vipgove = "";
-            string vipgrade = "";
+            string oldVipGrade = "";
+            string newVipGrade = "";
 
 
             sb.Clear();
@@ -497,7 +497,7 @@ namespace Torvoza.Kingshop.NewDal
                 db.AddInParameter(cmd, "Vip", DbType.AnsiString, strVip);
                 cmd.Connection = conn;
                 cmd.Transaction = tran;
-                vipgove = ConvertService.ConvertToString(cmd.ExecuteScalar());
+                oldVipGrade = ConvertService.ConvertToString(cmd.ExecuteScalar());
             }
 
             using (DbCommand cmd = db.GetStoredProcCommand("p_VipUp"))
@@ -523,25 +523,25 @@ namespace Torvoza.Kingshop.NewDal
                 db.AddInParameter(cmd, "Vip", DbType.AnsiString, strVip);
                 cmd.Connection = conn;
                 cmd.Transaction = tran;
-                vipgrade = ConvertService.ConvertToString(cmd.ExecuteScalar());
+                newVipGrade = ConvertService.ConvertToString(cmd.ExecuteScalar());
             }
 
             //写入VIP升级记录表
-            if (vipgove != vipgrade)
+            if (oldVipGrade != newVipGrade)
             {
                 sb.Clear();
                 sb.AppendLine("INSERT VipGradeChangeList (Vip ,OldVipGrade ,NewVipGrade ,ChangeDate ,CheckID ,Remark)");
                 sb.AppendLine("VALUES(@Vip,@OldVipGrade,@NewVipGrade,GETDATE(),'','自动，零售订单：'+@retailOrderID)");
 
-                DbCommand cmdVipGove = db.GetSqlStringCommand(sb.ToString());
-                db.AddInParameter(cmdVipGove, "Vip", DbType.AnsiString, strVip);
-                db.AddInParameter(cmdVipGove, "OldVipGrade", DbType.AnsiString, vipgove);
-                db.AddInParameter(cmdVipGove, "NewVipGrade", DbType.AnsiString, vipgrade);
-                db.AddInParameter(cmdVipGove, "retailOrderID", DbType.AnsiString, retailOrderID);
-                cmdVipGove.Connection = conn;
-                cmdVipGove.Transaction = tran;
-                cmdVipGove.ExecuteNonQuery();
-                cmdVipGove.Dispose();
+                DbCommand cmdGradeChange = db.GetSqlStringCommand(sb.ToString());
+                db.AddInParameter(cmdGradeChange, "Vip", DbType.AnsiString, strVip);
+                db.AddInParameter(cmdGradeChange, "OldVipGrade", DbType.AnsiString, oldVipGrade);
+                db.AddInParameter(cmdGradeChange, "NewVipGrade", DbType.AnsiString, newVipGrade);
+                db.AddInParameter(cmdGradeChange, "retailOrderID", DbType.AnsiString, retailOrderID);
+                cmdGradeChange.Connection = conn;
+                cmdGradeChange.Transaction = tran;
+                cmdGradeChange.ExecuteNonQuery();
+                cmdGradeChange.Dispose();
 
                 sb.Clear();
                 sb.AppendLine("INSERT SysLog (LogTime ,ClientHost ,UserNo ,ModuleName ,Action ,Remark ,F1 ,F2)");
@@ -606,7 +606,7 @@ namespace Torvoza.Kingshop.NewDal
         {
             Database db = DatabaseService.NewDatabase();
 
-            StringBuilder strTemp = new StringBuilder();
+            StringBuilder result = new StringBuilder();
 
             try
             {
@@ -629,14 +629,14 @@ namespace Torvoza.Kingshop.NewDal
 
                     foreach (DataRow dr in dt.Rows)
                     {
-                        if (strTemp.Length > 0)
+                        if (result.Length > 0)
                         {
-                            strTemp.Append(",");
+                            result.Append(",");
                         }
-                        strTemp.Append(dr["EOrderGoodsID"]);
+                        result.Append(dr["EOrderGoodsID"]);
                     }
 
-                    return strTemp.ToString();
+                    return result.ToString();
                 }
             }
             catch (Exception e)
