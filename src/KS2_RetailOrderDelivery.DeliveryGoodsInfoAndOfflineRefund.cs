@@ -49,7 +49,6 @@ namespace Torvoza.Kingshop.NewDal
 		public DataSet GetCentralDeliveryGoodsInfoByRetailOrderID(string RetailOrderID, string EOrderID, bool IsAutoRemoveUnqualified, string sPrintCustomAreaInfoList)
 		{
 			Database db = DatabaseService.NewDatabase();
-			StringBuilder sbsql = new StringBuilder();
 			try
 			{
 				using (System.Data.Common.DbConnection Conn = db.CreateConnection())
@@ -249,8 +248,8 @@ namespace Torvoza.Kingshop.NewDal
                     if (arrPrintCustomArea != null && arrPrintCustomArea.Length > 0)
                     {
                         foreach(string sPrintCustomAreaItem in arrPrintCustomArea){
-                            if (ConvertService.ConvertToBool(dicPrintCustomArea?.ContainsKey(sPrintCustomAreaItem)))
-                                lstPrintCustomAreaField.Add(dicPrintCustomArea?[sPrintCustomAreaItem] + " " + sPrintCustomAreaItem);   // 格式: 字段 别名
+                            if (dicPrintCustomArea.ContainsKey(sPrintCustomAreaItem))
+                                lstPrintCustomAreaField.Add(dicPrintCustomArea[sPrintCustomAreaItem] + " " + sPrintCustomAreaItem);   // 格式: 字段 别名
                         }
                         if (lstPrintCustomAreaField.Count > 0)
                         {
@@ -291,19 +290,19 @@ namespace Torvoza.Kingshop.NewDal
                 using (System.Data.Common.DbConnection Conn = db.CreateConnection())
                 {
                     Conn.Open();
-                    string vTable1 = DatabaseService.NewTempTableName();
-                    string vTable2 = DatabaseService.NewTempTableName();
-                    string vTable3 = DatabaseService.NewTempTableName();
+                    string tmpSortingSizeCols = DatabaseService.NewTempTableName();
+                    string tmpSortingSizeRows = DatabaseService.NewTempTableName();
+                    string tmpSortingBarCode = DatabaseService.NewTempTableName();
                     // With a sorting ID, the check is narrowed to barcodes in that sorting.
-                    // Sorting detail rows go into vTable1. p_GetColDataFromSize turns their size
-                    // columns into rows in vTable2, dropping nulls. They are then matched to
-                    // BarCode into vTable3. Each step reads the previous temp table, so the order
+                    // Sorting detail rows go into tmpSortingSizeCols. p_GetColDataFromSize turns their size
+                    // columns into rows in tmpSortingSizeRows, dropping nulls. They are then matched to
+                    // BarCode into tmpSortingBarCode. Each step reads the previous temp table, so the order
                     // is fixed.
                     if (!string.IsNullOrWhiteSpace(sortingId))
                     {
                         sbsql.Clear();
                         sbsql.AppendLine("select sg.SortingID,sg.Goods_No,sd.ColorID,sd.Long ," + Torvoza.Common.Dal.Commons.GetListSizeString(0, "", true, false));
-                        sbsql.AppendLine(" into " + vTable1);
+                        sbsql.AppendLine(" into " + tmpSortingSizeCols);
                         sbsql.AppendLine(" from SortingGoods sg INNER JOIN ");
                         sbsql.AppendLine("SortingDetail sd on sg.SortingGoodsID=sd.SortingGoodsID ");
                         sbsql.AppendLine("WHERE SortingId=@SortingId");
@@ -316,14 +315,14 @@ namespace Torvoza.Kingshop.NewDal
                         using (DbCommand comm = db.GetStoredProcCommand("p_GetColDataFromSize"))
                         {
                             comm.Connection = Conn;
-                            db.AddInParameter(comm, "RowTable", DbType.AnsiString, vTable1);
-                            db.AddInParameter(comm, "ColTable", DbType.AnsiString, vTable2);
+                            db.AddInParameter(comm, "RowTable", DbType.AnsiString, tmpSortingSizeCols);
+                            db.AddInParameter(comm, "ColTable", DbType.AnsiString, tmpSortingSizeRows);
                             db.AddInParameter(comm, "IsDelNull", DbType.Boolean, 1);
                             comm.ExecuteNonQuery();
                         }
 
                         sbsql.Clear();
-                        sbsql.AppendLine("SELECT BarCode into " + vTable3 + "  FROM " + vTable2 + " a");
+                        sbsql.AppendLine("SELECT BarCode into " + tmpSortingBarCode + "  FROM " + tmpSortingSizeRows + " a");
                         sbsql.AppendLine("INNER JOIN BarCode b on a.Goods_no=b.Goods_no and a.ColorID=b.ColorID and a.Long=b.Long and a.Size=b.Size");
                         using (DbCommand comm = db.GetSqlStringCommand(sbsql.ToString()))
                         {
@@ -334,16 +333,15 @@ namespace Torvoza.Kingshop.NewDal
 
                     }
 
-                    string tmpName = "";
+                    string tmpSortingGoods = "";
                     // sortingGoods must have Goods_no, ColorID, Long and Size columns, because its
                     // temp table is joined to BarCode on those four. An empty or null table
                     // applies no barcode filter.
                     if (sortingGoods != null && sortingGoods.Rows.Count > 0)
                     {
-                        tmpName = DatabaseService.DataTableToSqlTmpTable(db, Conn, sortingGoods);
+                        tmpSortingGoods = DatabaseService.DataTableToSqlTmpTable(db, Conn, sortingGoods);
                     }
 
-                    string vTmpTable = DatabaseService.NewTempTableName();
                     sbsql.Clear();
                     sbsql.AppendLine("SELECT A.RetailOrderID");
                     sbsql.AppendLine("FROM KS2_RetailOrder A");
@@ -356,11 +354,11 @@ namespace Torvoza.Kingshop.NewDal
                     // lines are checked.
                     if (!string.IsNullOrWhiteSpace(sortingId))
                     {
-                        sbsql.AppendLine("AND EXISTS(SELECT 1 FROM " + vTable3 + " T1 where T1.BarCode=CA.BarCode)");
+                        sbsql.AppendLine("AND EXISTS(SELECT 1 FROM " + tmpSortingBarCode + " T1 where T1.BarCode=CA.BarCode)");
                     }
-                    if (!string.IsNullOrEmpty(tmpName))
+                    if (!string.IsNullOrEmpty(tmpSortingGoods))
                     {
-                        sbsql.AppendLine("AND EXISTS(SELECT 1 FROM " + tmpName + " T2 ");
+                        sbsql.AppendLine("AND EXISTS(SELECT 1 FROM " + tmpSortingGoods + " T2 ");
                         sbsql.AppendLine(" INNER JOIN BarCode b on T2.Goods_no=b.Goods_no and T2.ColorID=b.ColorID and T2.Long=b.Long and T2.Size=b.Size");
                         sbsql.AppendLine("where b.BarCode=CA.BarCode)");
                     }
@@ -485,7 +483,6 @@ namespace Torvoza.Kingshop.NewDal
         public DataSet GetDeliveryGoodsInfoForOnlineStatus(string RetailOrderID, string EOrderID)
         {
             Database db = DatabaseService.NewDatabase();
-            StringBuilder sbsql = new StringBuilder();
             try
             {
                 using (System.Data.Common.DbConnection Conn = db.CreateConnection())

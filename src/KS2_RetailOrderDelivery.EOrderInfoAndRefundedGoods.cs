@@ -91,11 +91,11 @@ namespace Torvoza.Kingshop.NewDal
         /// <returns></returns>
         public DataTable GetEOrderGoodsInfoByRetailOrderID(string RetailOrderID, string EOrderID, bool IsAutoRemoveUnqualified)
         {
-            Database mDatabase = DatabaseService.NewDatabase();
+            Database db = DatabaseService.NewDatabase();
 
             try
             {
-                using (DbConnection dbConn = mDatabase.CreateConnection())
+                using (DbConnection dbConn = db.CreateConnection())
                 {
                     dbConn.Open();
 
@@ -174,13 +174,12 @@ namespace Torvoza.Kingshop.NewDal
                     #endregion
                     #endregion
 
-                    using (DbCommand dbCmd = mDatabase.GetSqlStringCommand(sb.ToString()))
+                    using (DbCommand dbCmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         dbCmd.Connection = dbConn;
-                        mDatabase.AddInParameter(dbCmd, "RetailOrderID", DbType.AnsiString, RetailOrderID);
-                        mDatabase.AddInParameter(dbCmd, "EOrderID", DbType.AnsiString, EOrderID);
-                        DataTable dt = Tool.ExecuteQueryForLog(mDatabase, dbCmd, null).Tables[0];
-                        return dt;
+                        db.AddInParameter(dbCmd, "RetailOrderID", DbType.AnsiString, RetailOrderID);
+                        db.AddInParameter(dbCmd, "EOrderID", DbType.AnsiString, EOrderID);
+                        return Tool.ExecuteQueryForLog(db, dbCmd, null).Tables[0];
                     }
                 }
                 
@@ -220,11 +219,11 @@ namespace Torvoza.Kingshop.NewDal
                 db.AddInParameter(dbCmd, "EOrderID", DbType.AnsiString, eOrderID);
                 db.AddInParameter(dbCmd, "PlatformID", DbType.AnsiString, platformID);
 
-                object obj = db.ExecuteScalar(dbCmd);
+                object difference = db.ExecuteScalar(dbCmd);
 
                 // Only a difference of exactly 0 means the whole order has shipped. Any negative
                 // value means some sibling order has not shipped yet.
-                return ConvertService.ConvertToInt(obj) == 0;
+                return ConvertService.ConvertToInt(difference) == 0;
             }
             catch (Exception ex)
             {
@@ -268,8 +267,7 @@ namespace Torvoza.Kingshop.NewDal
             db.AddInParameter(dbCmd, "RetailOrderID", DbType.AnsiString, retailOrderID);
 
             DataSet ds = db.ExecuteDataSet(dbCmd);
-            DataTable dt = ds.Tables[0];
-            return dt;
+            return ds.Tables[0];
         }
 
         /// <summary>
@@ -312,9 +310,9 @@ namespace Torvoza.Kingshop.NewDal
                     #endregion
 
                     #region  换货，只有一件退款 否则现实避免这个Bug
-                    string tmpUnfriendlyOrder = DatabaseService.NewTempTableName();
+                    string tmpFullyRefundedMergedOrder = DatabaseService.NewTempTableName();
                     sb.Length = 0;
-                    sb.AppendLine("SELECT A.RetailOrderID INTO " + tmpUnfriendlyOrder + " ");
+                    sb.AppendLine("SELECT A.RetailOrderID INTO " + tmpFullyRefundedMergedOrder + " ");
                     sb.AppendLine("FROM KS2_RetailOrder A ");
                     sb.AppendLine("INNER JOIN KS2_RetailOrderGoods B ON A.RetailOrderID=B.RetailOrderID");
                     sb.AppendLine("INNER JOIN " + tmpRetailOrder + " C ON C.RetailOrderID=A.MergeRetailOrderID");
@@ -343,7 +341,7 @@ namespace Torvoza.Kingshop.NewDal
                     //扫码赠品
                     sb.AppendLine("INNER JOIN KS2_RetailOrderGoods D On C.RetailOrderID = D.RetailOrderID AND B.BarCode = D.BarCode AND ISNULL(D.IsGiftGoods,0) = 1");
                     sb.AppendLine("INNER JOIN KS2_SortingTemp E ON D.AutoID=E.KBAutoID");
-                    sb.AppendLine("INNER JOIN " + tmpUnfriendlyOrder + " T ON T.RetailOrderID=A.RetailOrderID");
+                    sb.AppendLine("INNER JOIN " + tmpFullyRefundedMergedOrder + " T ON T.RetailOrderID=A.RetailOrderID");
 
                     using (DbCommand dbCmd = db.GetSqlStringCommand(sb.ToString()))
                     {
@@ -481,12 +479,12 @@ namespace Torvoza.Kingshop.NewDal
 
 
                     #region 换货 1,判断换货单的原零售订单下是否还有商品，若商品退货则出货的时候不需要考虑
-                    string tmpUnfriendlyOrder = DatabaseService.NewTempTableName();
+                    string tmpFullyRefundedMergedOrder = DatabaseService.NewTempTableName();
                     sb.Length = 0;
                     // This collects orders merged into an order that has refunded goods, where
                     // every non-gift line of the source order is refunded. Their gifts are handled
                     // in the next step.
-                    sb.AppendLine("SELECT A.RetailOrderID INTO " + tmpUnfriendlyOrder + " ");
+                    sb.AppendLine("SELECT A.RetailOrderID INTO " + tmpFullyRefundedMergedOrder + " ");
                     sb.AppendLine("FROM KS2_RetailOrder A ");
                     sb.AppendLine("INNER JOIN KS2_RetailOrderGoods B ON A.RetailOrderID=B.RetailOrderID");
                     sb.AppendLine("INNER JOIN " + tmpRefundGoods + " C ON C.RetailOrderID=A.MergeRetailOrderID");
@@ -517,7 +515,7 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("INNER JOIN KS2_SortingTemp E ON D.AutoID=E.KBAutoID");
                     sb.AppendLine("INNER JOIN BarCode BC On B.BarCode=BC.BarCode");
                     sb.AppendLine("INNER JOIN vGoodsSize GS ON GS.Size=D.Size AND GS.Goods_no=D.Goods_no");
-                    sb.AppendLine("INNER JOIN " + tmpUnfriendlyOrder + " T ON T.RetailOrderID=A.RetailOrderID");
+                    sb.AppendLine("INNER JOIN " + tmpFullyRefundedMergedOrder + " T ON T.RetailOrderID=A.RetailOrderID");
                     sb.AppendLine("GROUP BY C.RetailOrderID,E.SortingID,D.Goods_no,D.ColorID,D.Long,GS.FieldName,E.KBAutoID");
 
                     using (DbCommand dbCmd = db.GetSqlStringCommand(sb.ToString()))
@@ -528,14 +526,14 @@ namespace Torvoza.Kingshop.NewDal
                     #endregion
 
                     #region  最后根据tmpRefundGoods进行尺码横转
-                    string clsTmp = tmpRefundGoods;
-                    int max = Torvoza.Fgs.DAL.Generic.GetMaxSizeCount();
+                    string tmpRefundSizeTable = tmpRefundGoods;
+                    int maxSizeCount = Torvoza.Fgs.DAL.Generic.GetMaxSizeCount();
                     // The string starts with a self-assignment that changes nothing, so each size
-                    // iteration can add ",B.Sn=..." with a leading comma. With max = 2 it becomes
+                    // iteration can add ",B.Sn=..." with a leading comma. With maxSizeCount = 2 it becomes
                     // "
                     // B.SortingGoodsID=B.SortingGoodsID,B.S1=ISNULL(B.S1,0)-ISNULL(C.S1,0),B.S2=ISNULL(B.S2,0)-ISNULL(C.S2,0)".
-                    string onSql = " B.SortingGoodsID=B.SortingGoodsID";
-                    // The string starts at " 0" so each size adds " +ISNULL(A.Sn,0)". With max = 2
+                    string setSql = " B.SortingGoodsID=B.SortingGoodsID";
+                    // The string starts at " 0" so each size adds " +ISNULL(A.Sn,0)". With maxSizeCount = 2
                     // it is " 0 +ISNULL(A.S1,0) +ISNULL(A.S2,0)", which is used both to recompute
                     // totals and to find rows that are now zero.
                     string quantitySql = " 0";
@@ -544,19 +542,19 @@ namespace Torvoza.Kingshop.NewDal
                     string sizeDesc = " '' ";
                     sb.Length = 0;
                     //填充
-                    for (int i = 1; i <= max; i++)
+                    for (int i = 1; i <= maxSizeCount; i++)
                     {
                         // One placeholder row per size code S1..Smax, each with quantity 0, is
                         // added before the pivot. This makes the pivoted table have a column for
                         // every size, because the update, quantity and remark SQL refer to every
                         // S{i} column.
-                        sb.AppendLine("INSERT INTO " + clsTmp + "(RetailOrderID,SortingID,Goods_no,ColorID,Long,Size,Quantity,KBAutoID)");
+                        sb.AppendLine("INSERT INTO " + tmpRefundSizeTable + "(RetailOrderID,SortingID,Goods_no,ColorID,Long,Size,Quantity,KBAutoID)");
                         // The placeholder rows use '填充' as RetailOrderID and SortingID, so their
                         // SortingID does not join to any real sorting row. NEWID() gives each one
                         // its own KBAutoID.
                         sb.AppendLine(string.Format("VALUES('填充','填充','','','','S{0}',0,NEWID())", i));
                         //更新填充
-                        onSql += string.Format(",B.S{0}=ISNULL(B.S{1},0)-ISNULL(C.S{2},0)", i, i, i);
+                        setSql += string.Format(",B.S{0}=ISNULL(B.S{1},0)-ISNULL(C.S{2},0)", i, i, i);
 
                         quantitySql += string.Format(" +ISNULL(A.S{0},0)", i);
                         sizeDesc += string.Format("+ CASE WHEN ISNULL(tmp1.S{0},0)=0 THEN '' ELSE '尺码:S{1},数量:'+ CAST(tmp1.S{2} as varchar) END", i, i, i);
@@ -567,9 +565,9 @@ namespace Torvoza.Kingshop.NewDal
                         dbCmd.ExecuteNonQuery();
                     }
                     //先根据SortingID，Goods_no,ColorID,Long做融合
-                    tmpRefundGoods = Torvoza.Common.Dal.Commons.VerticalTohorizontal(db, dbConn, clsTmp, "Size", new Dictionary<string, string>() { { "", "Quantity" } });
+                    tmpRefundGoods = Torvoza.Common.Dal.Commons.VerticalTohorizontal(db, dbConn, tmpRefundSizeTable, "Size", new Dictionary<string, string>() { { "", "Quantity" } });
                     //尺码横转
-                    clsTmp = Torvoza.Common.Dal.Commons.VerticalTohorizontal(db, dbConn, clsTmp, "Size", new Dictionary<string, string>() { { "", "Quantity" } }, null, new List<string>() { "KBAutoID" });
+                    tmpRefundSizeTable = Torvoza.Common.Dal.Commons.VerticalTohorizontal(db, dbConn, tmpRefundSizeTable, "Size", new Dictionary<string, string>() { { "", "Quantity" } }, null, new List<string>() { "KBAutoID" });
                     #endregion
 
                     // The transaction starts only after all temp tables are built. Everything that
@@ -583,9 +581,9 @@ namespace Torvoza.Kingshop.NewDal
                     // This subtracts each refunded per-size quantity from the matching
                     // SortingDetail row, matched on sorting, goods number, color and length. A
                     // null on either side counts as 0.
-                    sb.AppendLine("UPDATE B SET " + onSql + " from SortingGoods A ");
+                    sb.AppendLine("UPDATE B SET " + setSql + " from SortingGoods A ");
                     sb.AppendLine("INNER JOIN SortingDetail B ON A.SortingGoodsID=B.SortingGoodsID");
-                    sb.AppendLine("INNER JOIN " + clsTmp + " C ON A.SortingID=C.SortingID AND A.Goods_No=C.Goods_No  AND B.ColorID=C.ColorID AND B.Long=C.Long");
+                    sb.AppendLine("INNER JOIN " + tmpRefundSizeTable + " C ON A.SortingID=C.SortingID AND A.Goods_No=C.Goods_No  AND B.ColorID=C.ColorID AND B.Long=C.Long");
                     sb.AppendLine("");
                     using (DbCommand dbCmd = db.GetSqlStringCommand(sb.ToString()))
                     {
@@ -600,7 +598,7 @@ namespace Torvoza.Kingshop.NewDal
                     // so a line with every size refunded ends at 0.
                     sb.AppendLine("UPDATE B SET B.Quantity=(SELECT  SUM(" + quantitySql + ") FROM  SortingDetail A WHERE A.SortingGoodsID=B.SortingGoodsID) from");
                     sb.AppendLine(" SortingGoods B ");
-                    sb.AppendLine("INNER JOIN " + clsTmp + " C ON B.SortingID=C.SortingID");
+                    sb.AppendLine("INNER JOIN " + tmpRefundSizeTable + " C ON B.SortingID=C.SortingID");
                     using (DbCommand dbCmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         dbCmd.Connection = dbConn;
@@ -610,7 +608,7 @@ namespace Torvoza.Kingshop.NewDal
                     #region  更新备注
                     string sqlRemarkTmp = @"select '['+SG1.SortingGoodsID+'货号:'+SG1.Goods_No+',颜色:'+tmp1.ColorID+',内长'+tmp1.Long+','+" + sizeDesc + @"+']'
                                             FROM  SortingGoods SG1 
-                                            INNER JOIN  " + clsTmp + @" tmp1 ON  SG1.SortingID=tmp1.SortingID AND SG1.Goods_No=tmp1.Goods_No
+                                            INNER JOIN  " + tmpRefundSizeTable + @" tmp1 ON  SG1.SortingID=tmp1.SortingID AND SG1.Goods_No=tmp1.Goods_No
                                             WHERE SG1.SortingID=A.SortingID
                                             FOR XML PATH('')";
                     sb.Length = 0;
@@ -618,7 +616,7 @@ namespace Torvoza.Kingshop.NewDal
                     // adds nothing. FOR XML PATH('') joins one bracketed entry per matching goods
                     // row into a single string.
                     sb.AppendLine("UPDATE A SET A.Remark=ISNULL(CAST(A.Remark as varchar(max)),'')+','+ISNULL(@RemarkPrefix,'')+(" + sqlRemarkTmp + ") from Sorting A ");
-                    sb.AppendLine("INNER JOIN " + clsTmp + " C ON A.SortingID=C.SortingID");
+                    sb.AppendLine("INNER JOIN " + tmpRefundSizeTable + " C ON A.SortingID=C.SortingID");
                     using (DbCommand dbCmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         dbCmd.Connection = dbConn;
@@ -637,10 +635,10 @@ namespace Torvoza.Kingshop.NewDal
                     // recount above.
                     sb.AppendLine("DELETE A FROM SortingGoods B ");
                     sb.AppendLine("INNER JOIN SortingDetail A ON A.SortingGoodsID=B.SortingGoodsID");
-                    sb.AppendLine("INNER JOIN " + clsTmp + " C ON B.SortingID=C.SortingID AND B.Goods_No=C.Goods_No  AND A.ColorID=C.ColorID AND A.Long=C.Long");
+                    sb.AppendLine("INNER JOIN " + tmpRefundSizeTable + " C ON B.SortingID=C.SortingID AND B.Goods_No=C.Goods_No  AND A.ColorID=C.ColorID AND A.Long=C.Long");
                     sb.AppendLine("WHERE (" + quantitySql + ")=0");
                     sb.AppendLine("DELETE A FROM SortingGoods A ");
-                    sb.AppendLine("INNER JOIN " + clsTmp + " C ON A.SortingID=C.SortingID ");
+                    sb.AppendLine("INNER JOIN " + tmpRefundSizeTable + " C ON A.SortingID=C.SortingID ");
                     sb.AppendLine("WHERE A.Quantity=0");
 
 

@@ -12,7 +12,6 @@ using Torvoza.Fgs.DAL.Common;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Kingshop.Dal.Picking;
 
-using Tool = Torvoza.Common.Dal;
 using Torvoza.Kingshop.Dal.RetailOrderProcess;
 
 namespace Torvoza.Kingshop.NewDal
@@ -39,12 +38,12 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbConnection conn = db.CreateConnection())
                 {
                     conn.Open();
-                    var dtablename1 = DatabaseService.NewTempTableName();
-                    var dtablename2 = DatabaseService.NewTempTableName();
+                    var tmpSortingSizeCols = DatabaseService.NewTempTableName();
+                    var tmpSortingSizeRows = DatabaseService.NewTempTableName();
                     // The temp table is loaded from the input table, Tables[0], which must have a
                     // RetailOrderID column. It filters the sorting query below.
-                    var table1 = DatabaseService.DataTableToSqlTmpTable(db, conn, dsRetailOrder.Tables[0]);
-                    Tool.Tool.CreateClusteredIndex(db, conn, sb, table1, "RetailOrderID");
+                    var tmpRetailOrder = DatabaseService.DataTableToSqlTmpTable(db, conn, dsRetailOrder.Tables[0]);
+                    Tool.CreateClusteredIndex(db, conn, sb, tmpRetailOrder, "RetailOrderID");
 
                     sb.Length = 0;
                     // Only orders that are both in the input and at OperatorStatusID 3 get sorting
@@ -52,40 +51,40 @@ namespace Torvoza.Kingshop.NewDal
                     // follows SizeCount.
                     sb.AppendLine("SELECT a.RetailOrderID,b.SortingID,b.Warehouse_No,c.Goods_No,g.Goods_Name,d.ColorID,vgc.Color,d.Long,a.OperatorStatusID,isnull(g.HelpRemember,'') HelpRemember");
                     sb.AppendLine("      ," + SizeField.GetSizeField(SizeCount, "d.", ""));
-                    sb.AppendLine("INTO " + dtablename1);
+                    sb.AppendLine("INTO " + tmpSortingSizeCols);
                     sb.AppendLine("FROM KS2_RetailOrder a WITH (NOLOCK) INNER JOIN Sorting b WITH (NOLOCK) ON a.RetailOrderID=b.RetailOrderID");
                     sb.AppendLine("               INNER JOIN SortingGoods c WITH (NOLOCK) ON b.SortingID=c.SortingID");
                     sb.AppendLine("               INNER JOIN SortingDetail d WITH (NOLOCK) ON d.SortingGoodsID=c.SortingGoodsID ");
                     sb.AppendLine("               INNER JOIN Goods g ON c.Goods_No=g.Goods_No");
                     sb.AppendLine("               INNER JOIN vGoodsColor vgc ON c.Goods_No=vgc.Goods_No AND d.ColorID=vgc.ColorID");
                     sb.AppendLine("WHERE ISNULL(a.OperatorStatusID,0)=3  ");
-                    sb.AppendFormat("AND EXISTS (SELECT 1 FROM [{0}] T WHERE T.RetailOrderID = A.RetailOrderID ) \n", table1);
+                    sb.AppendFormat("AND EXISTS (SELECT 1 FROM [{0}] T WHERE T.RetailOrderID = A.RetailOrderID ) \n", tmpRetailOrder);
 
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
-                        Tool.Tool.ExecuteNonQueryForLog(cmd);
+                        Tool.ExecuteNonQueryForLog(cmd);
                     }
 
                     sb.Length = 0;
-                    // p_GetColDataFromSize reads the size-column table and writes to dtablename2.
+                    // p_GetColDataFromSize reads the size-column table and writes to tmpSortingSizeRows.
                     // The final query joins that table on Size, so the join relies on one Size
                     // value per row.
-                    sb.AppendLine("exec p_GetColDataFromSize '" + dtablename1 + "','" + dtablename2 + "'");
+                    sb.AppendLine("exec p_GetColDataFromSize '" + tmpSortingSizeCols + "','" + tmpSortingSizeRows + "'");
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
-                        Tool.Tool.ExecuteNonQueryForLog(cmd);
+                        Tool.ExecuteNonQueryForLog(cmd);
                     }
 
                     sb.Length = 0;
-                    sb.AppendLine("CREATE CLUSTERED INDEX IX_RetailOrderID ON [dbo].[" + dtablename2 + "] (RetailOrderID)");
-                    sb.AppendLine("CREATE NONCLUSTERED INDEX IX_RetailOrderList1 ON [dbo].[" + dtablename2 + "] (Goods_No, ColorID, Long, Size)");
-                    sb.AppendLine("CREATE NONCLUSTERED INDEX IX_RetailOrderList2 ON [dbo].[" + dtablename2 + "] (RetailOrderID, Goods_No, ColorID, Long, Size)");
+                    sb.AppendLine("CREATE CLUSTERED INDEX IX_RetailOrderID ON [dbo].[" + tmpSortingSizeRows + "] (RetailOrderID)");
+                    sb.AppendLine("CREATE NONCLUSTERED INDEX IX_RetailOrderList1 ON [dbo].[" + tmpSortingSizeRows + "] (Goods_No, ColorID, Long, Size)");
+                    sb.AppendLine("CREATE NONCLUSTERED INDEX IX_RetailOrderList2 ON [dbo].[" + tmpSortingSizeRows + "] (RetailOrderID, Goods_No, ColorID, Long, Size)");
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
-                        Tool.Tool.ExecuteNonQueryForLog(cmd);
+                        Tool.ExecuteNonQueryForLog(cmd);
                     }
 
                     sb.Length = 0;
@@ -96,7 +95,7 @@ namespace Torvoza.Kingshop.NewDal
                     // This INNER JOIN keeps only goods lines that were sorted for an order at
                     // OperatorStatusID 3 and in the input. The WHERE clause can narrow that set
                     // but never widen it.
-                    sb.AppendFormat("INNER JOIN [{0}] T ON T.RetailOrderID  = A.RetailOrderID \n", dtablename2);
+                    sb.AppendFormat("INNER JOIN [{0}] T ON T.RetailOrderID  = A.RetailOrderID \n", tmpSortingSizeRows);
                     sb.AppendLine("                 AND T.Goods_No = B.Goods_No AND T.ColorID = B.ColorID AND T.Long = B.Long AND T.Size = B.Size");
                     sb.AppendLine("WHERE 1 = 1");
                     // A returned order needs all of these: OperatorStatusID 3, the customer's
@@ -112,21 +111,21 @@ namespace Torvoza.Kingshop.NewDal
                         myDS = db.ExecuteDataSet(cmd);
                         // The rows are read back by this table name below and by callers.
                         myDS.Tables[0].TableName = "KS2_ApplyRefundOrders";
-                        DatabaseService.DropTable(conn, dtablename1);
-                        DatabaseService.DropTable(conn, dtablename2);
+                        DatabaseService.DropTable(conn, tmpSortingSizeCols);
+                        DatabaseService.DropTable(conn, tmpSortingSizeRows);
                     }
 
 
                     if (myDS.Tables["KS2_ApplyRefundOrders"].Rows.Count > 0)
                     {
-                        KS2_RetailOrderProcess m_retailProcess = new KS2_RetailOrderProcess();
+                        KS2_RetailOrderProcess retailOrderProcess = new KS2_RetailOrderProcess();
                         // Each returned order is first restored by "AutoSYSTEM" and then has
                         // IsLock set. The two calls are separate, so a failure partway leaves
                         // earlier orders already restored and locked.
                         foreach (DataRow row in myDS.Tables["KS2_ApplyRefundOrders"].Rows)
                         {
-                            var m = m_retailProcess.RestoreRetailOrder(row["RetailOrderID"].ToString(), "AutoSYSTEM");
-                            m_retailProcess.UpdateFieldByID(row["RetailOrderID"].ToString(), "IsLock", true);
+                            retailOrderProcess.RestoreRetailOrder(row["RetailOrderID"].ToString(), "AutoSYSTEM");
+                            retailOrderProcess.UpdateFieldByID(row["RetailOrderID"].ToString(), "IsLock", true);
                         }
                     }
                     return myDS;
@@ -245,7 +244,7 @@ namespace Torvoza.Kingshop.NewDal
                         cmd.Transaction = tran;
                         db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, RetailOrderID);
                         db.AddInParameter(cmd, "Operator", DbType.AnsiString, UserNo);
-                        Tool.Tool.ExecuteNonQueryForLog(cmd);
+                        Tool.ExecuteNonQueryForLog(cmd);
                     }
 
 
@@ -258,7 +257,7 @@ namespace Torvoza.Kingshop.NewDal
                         cmd.Connection = conn;
                         cmd.Transaction = tran;
                         db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, RetailOrderID);
-                        Tool.Tool.ExecuteNonQueryForLog(cmd);
+                        Tool.ExecuteNonQueryForLog(cmd);
                     }
 
                     tran.Commit();
@@ -294,8 +293,8 @@ namespace Torvoza.Kingshop.NewDal
                     conn.Open();
                     //创建表
                     var tableName = DatabaseService.DataTableToSqlTmpTable(db, conn, dt);
-                    Tool.Tool.CreateClusteredIndex(db, conn, sb, tableName, "RetailOrderID");
-                    Tool.Tool.CreateIndex(db, conn, sb, tableName, "SortingID");
+                    Tool.CreateClusteredIndex(db, conn, sb, tableName, "RetailOrderID");
+                    Tool.CreateIndex(db, conn, sb, tableName, "SortingID");
 
                     //判断JIT订单发货前是否已装箱
                     int intSystemVersion = ConvertService.ConvertToInt(Generic.GetOptions("KS2_SystemVersion"));
@@ -337,7 +336,7 @@ namespace Torvoza.Kingshop.NewDal
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
-                        DataSet dsresult = Tool.Tool.ExecuteQueryForLog(db, cmd, null);
+                        DataSet dsresult = Tool.ExecuteQueryForLog(db, cmd, null);
                         result.Result = dsresult;
                         // Code is 101 when any order is not boxed and 0 otherwise. Result holds
                         // the offending rows either way. For example, orders X and Y give the
@@ -473,7 +472,6 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbConnection conn = db.CreateConnection())
                 {
                     conn.Open();
-                    var dtTempName = DatabaseService.NewTempTableName();
                     sb.Clear();
                     sb.AppendLine("SELECT A.*");
                     sb.AppendLine(" FROM KS2_RetailOrderGoods A");
@@ -565,14 +563,14 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         cmd.Connection = conn;
                         db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, RetailOrderID);
-                        object m = cmd.ExecuteScalar();
+                        object count = cmd.ExecuteScalar();
                         // Either SELECT yields a value, so null or DBNull only maps a missing
                         // result to 0.
-                        if (m == null || m == DBNull.Value)
+                        if (count == null || count == DBNull.Value)
                         {
                             return 0;
                         }
-                        return ConvertService.ConvertToInt(m);
+                        return ConvertService.ConvertToInt(count);
                     }
                 }
             }
@@ -675,7 +673,7 @@ namespace Torvoza.Kingshop.NewDal
                         cmd.Connection = conn;
                         db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, RetailOrderID);
                         db.AddInParameter(cmd, "EOrderID", DbType.AnsiString, EOrderID);
-                        var result = Tool.Tool.ExecuteQueryForLog(db, cmd, null);
+                        var result = Tool.ExecuteQueryForLog(db, cmd, null);
                         // Callers find the rows under the table name GoodsInfo.
                         result.Tables[0].TableName = "GoodsInfo";
                         return result;
