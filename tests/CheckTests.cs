@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Small helpers shared by the check tests (job 5).</summary>
+    /// <summary>Small helpers shared by the check tests.</summary>
     internal static class CheckSeed
     {
         /// <summary>An order of store KS02 in warehouse W01, order status 2, operator status 3, then the columns set given.</summary>
@@ -23,7 +23,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Job 5: JIT orders (platform 17, not JITX) must be boxed before they ship.
+    /// JIT orders (platform 17, not JITX) must be boxed before they ship.
     /// </summary>
     public class JitBoxingCheckTests : IClassFixture<TestDatabase>
     {
@@ -89,7 +89,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Job 5: each order has a picking list whose quantities agree with the order's.
+    /// Each order has a picking list whose quantities agree with the order's.
     /// </summary>
     public class SortingMatchCheckTests : IClassFixture<TestDatabase>
     {
@@ -167,7 +167,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Job 5: the platform order's lines can ship, the split family's unfinished orders, the whole
+    /// The platform order's lines can ship, the split family's unfinished orders, the whole
     /// platform order shipped.
     /// </summary>
     public class PlatformOrderCheckTests : IClassFixture<TestDatabase>
@@ -227,7 +227,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Job 5: refunds that block shipping.
+    /// Refunds that block shipping.
     /// </summary>
     public class OfflineRefundCheckTests : IClassFixture<TestDatabase>
     {

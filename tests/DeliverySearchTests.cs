@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Job 1: search the delivery screen (FindCount, FindByPageIndex, Find). Each test seeds its
+    /// Search the delivery screen (FindCount, FindByPageIndex, Find). Each test seeds its
     /// orders on a day of its own and searches that day, so the tests of the class do not meet.
     /// </summary>
     public class DeliverySearchTests : IClassFixture<TestDatabase>

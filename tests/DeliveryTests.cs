@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Job 4, first part: AddDelivery turns picking lists into deliveries, stock out, statuses,
+    /// AddDelivery turns picking lists into deliveries, stock out, statuses,
     /// labels, log, SMS, freight charge, bundle balance, reservations and central tasks.
     /// </summary>
     public class DeliveryTests : IClassFixture<TestDatabase>

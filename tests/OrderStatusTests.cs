@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Job 8: the log of status uploads to the platforms.
+    /// The log of status uploads to the platforms.
     /// </summary>
     public class StatusUploadLogTests : IClassFixture<TestDatabase>
     {
@@ -52,7 +52,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Job 9: order status and weight updates.
+    /// Order status and weight updates.
     /// </summary>
     public class OrderStatusTests : IClassFixture<TestDatabase>
     {

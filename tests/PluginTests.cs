@@ -6,7 +6,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Job 10: caller-supplied plugins that override steps.
+    /// Caller-supplied plugins that override steps.
     /// </summary>
     public class PluginTests : IClassFixture<TestDatabase>
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Job 6: refunded goods met at shipping (listing and stripping them from picking).
+    /// Refunded goods met at shipping (listing and stripping them from picking).
     /// </summary>
     public class RefundedGoodsTests : IClassFixture<TestDatabase>
     {
@@ -102,7 +102,7 @@ insert into ks2_sortingtemp select retailorderid, autoid, 'P{id}' from ks2_retai
     }
 
     /// <summary>
-    /// Job 6: orders under refund among those to ship come back restored and locked.
+    /// Orders under refund among those to ship come back restored and locked.
     /// </summary>
     public class RefundOrdersTests : IClassFixture<TestDatabase>
     {

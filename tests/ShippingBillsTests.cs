@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Job 4, the bills AddDelivery books for each new delivery: shop receipt and check, accounting,
+    /// The bills AddDelivery books for each new delivery: shop receipt and check, accounting,
     /// points, sharing charges. Every test starts from the seed and adds its case.
     /// </summary>
     public abstract class ShippingBills : IClassFixture<TestDatabase>

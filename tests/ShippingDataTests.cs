@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Job 7: shipping data for the sales platforms and carriers. Orders added to the seed: M1 merged
+    /// Shipping data for the sales platforms and carriers. Orders added to the seed: M1 merged
     /// from S1 (platform order T2001) and S2 (T2002); R8 on platform 8; SP split from SO; CU1 shipped by
     /// store C02 (Customer_id set) without picking; V1/V2 on platform 17 (V2 JIT); Y1..Y5 sharing T3001.
     /// </summary>
@@ -222,7 +222,7 @@ insert into ks2_options values ('KS01', 'KS2_AccessThridPartType', '2');");
         }
     }
 
-    /// <summary>Job 7: JD upload data of a warehouse transfer-out and its JD number.</summary>
+    /// <summary>JD upload data of a warehouse transfer-out and its JD number.</summary>
     public class JDUploadTests : IClassFixture<TestDatabase>
     {
         private readonly KS2_RetailOrderDelivery delivery = new KS2_RetailOrderDelivery();

@@ -45,7 +45,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Job 2: goods to pick for picking lists; the goods lines of one order.
+    /// Goods to pick for picking lists; the goods lines of one order.
     /// </summary>
     public class DeliveryGoodsTests : IClassFixture<TestDatabase>
     {
@@ -82,7 +82,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Job 3: stock check before shipping, against warehouse stock (picking lists) and store stock
+    /// Stock check before shipping, against warehouse stock (picking lists) and store stock
     /// (orders).
     /// </summary>
     public class StockCheckTests : IClassFixture<TestDatabase>

@@ -12,7 +12,7 @@ namespace Torvoza.Common.Dal
     public static class Tool
     {
         /// <summary>
-        /// Runs the command on its own connection and transaction; a failure is logged with the
+        /// Runs the command on the command's connection and transaction; a failure is logged with the
         /// SQL and rethrown.
         /// </summary>
         public static int ExecuteNonQueryForLog(this DbCommand cmd)
